@@ -1,0 +1,4 @@
+namespace ForgeReplay;
+
+/// <summary>Someone appears or leaves at their first or last appearance in a log.</summary>
+internal readonly record struct PresenceLine(uint TimeMs, int Slot, bool Joined, string Name, string Loadout);
