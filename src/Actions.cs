@@ -5,3 +5,6 @@ internal readonly record struct PlayerAction(uint TimeMs, int Slot, NoiseAction 
 
 /// How far a movement noise and a gunfire noise carry.
 internal readonly record struct Hearing(float Movement, float Gunfire);
+
+/// The kinds of noise a player makes.
+internal enum NoiseAction { Run, Jump, Land, Shot, Melee, DoorOpen, DoorBreak }

@@ -486,7 +486,7 @@ internal sealed class Analysis
         if (_fromHost) _hostKilled.Add(entity);
     }
 
-    internal IReadOnlyList<EstimatedHit> EstimatedHits => _estimate?.Hits ?? Array.Empty<EstimatedHit>();
+    internal IReadOnlyList<EstimatedHit> EstimatedHits => (IReadOnlyList<EstimatedHit>?)_estimate?.Hits ?? Array.Empty<EstimatedHit>();
 
     internal bool Synced { get; private set; }
 
@@ -1114,10 +1114,10 @@ internal sealed class Analysis
             {
                 if (TotalsOnly) break;
                 WorldEventLine display = ReplayExtras.WorldEvent(payload);
-                display.Intel = Untagged(display.Intel);
-                display.SubHeader = Untagged(display.SubHeader);
-                display.SubText = Untagged(display.SubText);
-                display.Subtitle = Untagged(display.Subtitle);
+                display = display with { Intel = Untagged(display.Intel) };
+                display = display with { SubHeader = Untagged(display.SubHeader) };
+                display = display with { SubText = Untagged(display.SubText) };
+                display = display with { Subtitle = Untagged(display.Subtitle) };
                 if (display.Accepted && display.Intel.Length + display.SubHeader.Length + display.SubText.Length + display.Subtitle.Length > 0)
                 {
                     WorldEvents.Add((timeMs, display));
@@ -1773,3 +1773,9 @@ internal sealed class Analysis
     private static readonly Regex Spacing = new(@"<(pos|indent|space)=([0-9.]+)(%|px|em)?>|\t",
         RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
 }
+
+/// <summary>The game's interaction values that use a tool or a pack (its pGenericInteractAnimation.TypeEnum).</summary>
+internal enum UsableAction { FoamActivate = 8, BuildWithTank = 9 }
+
+/// <summary>The game's door states (eDoorStatus) that make a door a wake source: opened, and its security scan started.</summary>
+internal enum VitalInteraction { Door = 10, Scan = 4 }

@@ -76,6 +76,14 @@ internal static partial class BodyRecorder
         Rec.EmitState(EventKind.BodyState, key);
     }
 
+    /// The animator of a player's body, kept per slot while the same agent holds the slot.
+    internal static Animator? BodyOf(PlayerAgent agent, int slot)
+    {
+        if (Agents[slot] == agent.Pointer) return Bodies[slot];
+        Agents[slot] = agent.Pointer;
+        return Bodies[slot] = agent.AnimatorBody;
+    }
+
     /// Writes what the recorded layers are doing now, and only where something
     /// changed since it was last written.
     internal static void Read(PlayerAgent agent, int slot, uint now)
@@ -128,6 +136,116 @@ internal static partial class BodyRecorder
     }
 
     private static readonly PayloadReader Reader = new();
+
+    private static readonly int Grip = Animator.StringToHash("DefaultGrip");
+
+    /// The local player's body is not animated where it can be read, so its layers are put
+    /// together from what the game says the player does: the locomotion state, the item in
+    /// hand, and the shots, swings, charges, interactions and throws Note queued. Each layer
+    /// goes through Set, so it is written only when it changes.
+    internal static void Local(int slot, PlayerInventoryBase inventory, int locomotionState, uint now)
+    {
+        _localSlot = slot;
+        bool crouched = locomotionState == 1, down = locomotionState == 7;
+        var item = inventory.WieldedItem;
+        nint pointer = item == null ? nint.Zero : item.Pointer;
+        if (pointer != _item)
+        {
+            _item = pointer;
+            _itemAt = now;
+            _wield = (int)inventory.WieldedSlot;
+            if (_wield == 10 && MeleeOf(item) is var melee && melee != _melee) { _melee = melee; ReadMelee(); }
+            _family = FamilyOf(_wield);
+            // Gear is held in both hands and a melee weapon in the right; anything else leaves the
+            // hands to the upper body.
+            _left = _wield is 1 or 2 or 3 ? Grip : BodyStates.Empty;
+            _right = _wield is 1 or 2 or 3 or 10 ? Grip : BodyStates.Empty;
+            // Taking an item plays its equip: a melee weapon its own, gear that of its slot.
+            if (item != null)
+                Act(slot, _wield == 10 ? _equipHash : BodyStates.EquipState(_wield), _wield == 10 ? BodyStates.EquipMeleeMs : BodyStates.EquipGunMs, _itemAt);
+        }
+
+        foreach (var (kind, argument) in Pending)
+            switch (kind)
+            {
+                case 11:
+                    _recoilUntil = now + BodyStates.RecoilMs;
+                    Set(slot, BodyStates.Additive, BodyStates.Recoil, BodyStates.FullWeight, now, true);
+                    break;
+                // Swing kinds 0 light, 1 heavy (a released charge) and 2 push.
+                case 12 when argument == 0: Act(slot, crouched ? _swingCrouchHash : _swingHash, BodyStates.SwingMs, now); break;
+                case 12 when argument == 1: Act(slot, crouched ? _releaseCrouchHash : _releaseHash, BodyStates.ReleaseMs, now); break;
+                case 12: Act(slot, crouched ? _shoveCrouchHash : _shoveHash, BodyStates.ShoveMs, now); break;
+                // A charge is held until it ends; an end that finds a swing already playing leaves it.
+                case 63 when argument != 0: Act(slot, crouched ? _chargeCrouchHash : _chargeHash, -1, now); break;
+                case 63: if (_action == _chargeHash || _action == _chargeCrouchHash) _actionUntil = now; break;
+                case 30: Act(slot, BodyStates.InteractState(argument), BodyStates.InteractMs(argument), now); break;
+                // Throw status 1 charges and is held, 2 throws, anything else puts the throw down.
+                case 31 when argument == 1: Act(slot, BodyStates.ThrowState(1), -1, now); break;
+                case 31 when argument == 2: Act(slot, BodyStates.ThrowState(2), BodyStates.ThrowMs, now); break;
+                case 31: if (_action == BodyStates.ThrowState(1)) _actionUntil = now; break;
+            }
+        Pending.Clear();
+
+        // A jump keeps its start through the air after it; a fall from a ledge is mid-air at once.
+        _jumped = locomotionState == 3 || locomotionState == 4 && _jumped;
+        int body;
+        if (down)
+        {
+            // Going down plays the fall once, then lies still.
+            if (_downAt == 0) _downAt = now;
+            body = now - _downAt < BodyStates.DeadMs ? BodyStates.Dead : BodyStates.DeadIdle;
+        }
+        else
+        {
+            // Getting up plays the revive before moving again.
+            if (_downAt != 0) { _downAt = 0; _reviveUntil = now + BodyStates.ReviveMs; }
+            body = now < _reviveUntil ? BodyStates.Revive : BodyStates.FullBodyState(_family, locomotionState, _jumped);
+        }
+        Set(slot, BodyStates.FullBody, body, BodyStates.FullWeight, now, false);
+
+        var (aim, aimWeight) = BodyStates.Aim(_family);
+        Set(slot, BodyStates.AimOffset, aim, aimWeight, now, false);
+        if (now >= _recoilUntil) Set(slot, BodyStates.Additive, BodyStates.Empty, BodyStates.FullWeight, now, false);
+
+        bool busy = now < _actionUntil;
+        if (!busy) _action = 0;
+        // At rest a melee weapon is held in its idle; otherwise, or while down, the upper body is
+        // left to the full body.
+        int rest = down || _wield != 10 ? 0 : crouched ? _idleCrouchHash : _idleHash;
+        if (!busy || down) Set(slot, BodyStates.UpperBody, rest != 0 ? rest : BodyStates.UpperRest, rest != 0 ? BodyStates.FullWeight : 0, now, false);
+        // The hands let go while an action plays or the player is down.
+        int hands = busy || down ? 0 : BodyStates.FullWeight;
+        Set(slot, BodyStates.LeftHand, _left, hands, now, false);
+        Set(slot, BodyStates.RightHand, _right, hands, now, false);
+    }
+
+    /// Starts an upper-body action lasting ms from start, or held until ended when ms is
+    /// negative. A state of 0, an animation the game lacks, starts nothing.
+    private static void Act(int slot, int state, int ms, uint start)
+    {
+        if (state == 0) return;
+        _action = state;
+        _actionUntil = ms < 0 ? uint.MaxValue : start + (uint)ms;
+        Set(slot, BodyStates.UpperBody, state, BodyStates.FullWeight, start, true);
+    }
+
+    /// The melee animation set of a melee weapon, through its gear category and archetype.
+    private static GameData.MeleeAnimationSetDataBlock? MeleeOf(Gear.ItemEquippable? item)
+    {
+        var category = GameData.GearCategoryDataBlock.GetBlock(item?.GearIDRange?.GetCompID(Gear.eGearComponent.Category) ?? 0);
+        var archetype = category == null ? null : GameData.MeleeArchetypeDataBlock.GetBlock(category.MeleeArchetype);
+        return archetype == null ? null : GameData.MeleeAnimationSetDataBlock.GetBlock(archetype.MeleeAnimationSet);
+    }
+
+    /// The movement family BodyStates numbers: gear is the rifle's, a melee weapon goes by the
+    /// prefix of its idle (4 knife, 5 spear, 2 any other), and anything else is 3, the default.
+    private static int FamilyOf(int wield) => wield switch
+    {
+        1 or 2 or 3 => BodyStates.RifleFamily,
+        10 => (_idle == null ? "" : BodyStates.MeleePrefix(_idle)) switch { "Knife" => 4, "Spear" => 5, _ => 2 },
+        _ => 3,
+    };
 
     private static int Hash(string? name) => string.IsNullOrEmpty(name) ? 0 : Animator.StringToHash(name);
 

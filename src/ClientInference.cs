@@ -556,3 +556,12 @@ sealed class ClientInference
     /// <summary>How long after going down a health rise is taken as the revive's own heal.</summary>
     const uint ReviveHealthMs = 4000;
 }
+
+/// <summary>The packet kinds the inference reads.</summary>
+static class PuppetWorld
+{
+    internal const ushort ExitVis = EventKind.EnemyGone, Locomotion = EventKind.PlayerStatus, Revive = EventKind.Revive,
+        Interaction = EventKind.Interact, Mine = EventKind.Mine, ExplosionCrown = EventKind.Explosion,
+        TongueLaunch = EventKind.Tongue, ProjectileCrown = EventKind.Projectile, Noise = EventKind.Noise,
+        HurtGeometry = EventKind.EnemyAttack;
+}

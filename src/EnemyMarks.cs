@@ -123,7 +123,7 @@ internal static class EnemyMarks
         OutlineColor colour = viewed
             ? new(UIKitColors.MenuOver.r, UIKitColors.MenuOver.g, UIKitColors.MenuOver.b, 1f)
             : Colour(alert);
-        Shown[entity] = (agent.Pointer, alert, viewed, Outlines.Add(Plugin.GUID, agent, colour));
+        Shown[entity] = (agent.Pointer, alert, viewed, Outlines.Add(Plugin.Id, agent, colour));
     }
 
     private static OutlineColor Colour(EnemyAlert alert)

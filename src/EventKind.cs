@@ -116,6 +116,16 @@ internal static class EventKind
     internal const ushort TrackedObject = 114;
     internal const ushort TrackedState = 115;
 
+    /// <summary>Second names some readers use for the kinds above.</summary>
+    internal const ushort EnemySpawned = EnemySpawn, EnemyDied = EnemyGone, EnemyLimbGone = EnemyLimb;
+    internal const ushort ItemSpawned = ItemSpawn, Pickup = ItemState, EnemyStateChange = EnemyState;
+    internal const ushort HitEffect = PlayerStatus, PlayerGear = PlayerKit, PlayerOffline = Presence;
+    internal const ushort Container = ResourceBox, WardenReactor = Reactor, HSU = HsuActivator, SlimeSpitter = Spitter;
+    internal const ushort PoseLinePoint = ShownPose, BodyState = PlayerAnimLayer;
+
+    /// <summary>The kinds kept per enemy in the extras, which go when the enemy dies.</summary>
+    internal const ushort SentryState = EnemyMind, MineDeckState = EnemyLook, BulkheadTurretState = WakeUp;
+
     /// <summary>
     /// A kind whose every event sets the state the next one starts from rather than saying what
     /// happened, so only the last one in each frame is worth writing down.

@@ -15,6 +15,8 @@ internal readonly record struct Highlight(
     internal uint JumpMs => Highlights.Before(TimeMs, Kind == HighlightKind.BossKill ? SpawnMs : 0);
 }
 
+internal enum HighlightKind { MultiKill, BossKill, Rescue, Wipe }
+
 internal static class Highlights
 {
     /// How far ahead of a moment a jump lands, so the build-up is seen.

@@ -296,3 +296,12 @@ internal readonly record struct HostHit(
 internal readonly record struct HostWake(
     ushort Key, bool Propagated, bool Heard, int Detection, int Player, int Action,
     bool HasPropagator, ushort PropagatorKey, uint AgeMs);
+
+/// <summary>The hit kinds a shot's last field names: 1 terrain, 2 an enemy limb, 3 a player.</summary>
+internal static class TelemetryKinds
+{
+    internal const uint Ray = 2;
+}
+
+/// <summary>A melee swing's kind: 0 light, 1 charged, 2 a push.</summary>
+internal enum StrikeKind { Light, Charged }

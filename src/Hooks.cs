@@ -329,10 +329,36 @@ namespace ForgeReplay
 
         private static float SettleEnter(EnemyDamageCall call) => Rec.On ? call.Receiver.Health : 0f;
 
+        /// <summary>
+        /// The settled side of a hit: the health the receiver lost while processing it is what
+        /// was taken. Only the hit Pending noted on this receiver in this frame is written, since
+        /// only it names the kind and attacker, and the note is used up so it cannot match twice.
+        /// </summary>
+        private static void SettleLeave(EnemyDamageCall call, float before, bool ran)
+        {
+            if (!Rec.On || !ran || _pendingFrame != Time.frameCount || _pendingOn != call.Receiver.Pointer) return;
+            _pendingFrame = -1;
+            try
+            {
+                var receiver = call.Receiver;
+                var taken = before - receiver.Health;
+                // Lethal is the hit that took the last health; its overkill is the damage beyond
+                // what was left.
+                var lethal = before > 0f && receiver.Health <= 0f;
+                var behind = _pendingDirectional && Behind(receiver, call.LimbId, call.Position, call.Direction);
+                // As for own hits, the distance runs from the source's transform to the hit point;
+                // 0 without a source.
+                var distance = call.Source != null ? Vector3.Distance(call.Source.transform.position, call.Position) : 0f;
+                EnemyDamage(receiver, _pendingKind, call.Damage, _pendingAttacker, call.LimbId, true, taken, lethal,
+                    lethal ? call.Damage - taken : 0f, behind, call.GearCategoryId, distance);
+            }
+            catch (Exception error) { Rec.Fail("enemy-hurt", error); }
+        }
+
         private static void PlayerReceived(PlayerReceive call)
         {
             if (!Rec.On) return;
-            var kind = call.Kind switch
+            ulong kind = call.Kind switch
             {
                 PlayerReceiveKind.Enemy => 0UL,
                 PlayerReceiveKind.EnemyProjectile => 1,

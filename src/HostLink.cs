@@ -409,3 +409,9 @@ internal static class HostLink
         }
     }
 }
+
+/// <summary>One player's running totals as the host counts them: damage in tenths, the rest as counts.</summary>
+internal struct HostTotals
+{
+    internal uint BulletTenths, MeleeTenths, ExplosionTenths, Kills, Landed, Weak, Backstabs, Woken, Packs, Supplied;
+}

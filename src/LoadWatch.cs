@@ -4,6 +4,8 @@ namespace ForgeReplay;
 // building.
 internal readonly record struct LoadReport(LoadReportKind Kind, double TotalMs, double BuildingAtMs);
 
+internal enum LoadReportKind { StillLoading, EnteredSlow, Failed }
+
 internal sealed class LoadWatch
 {
     internal const double SlowMs = 60_000;

@@ -1,5 +1,8 @@
 namespace ForgeReplay;
 
+/// How much of the recorded sound plays at a speed.
+internal enum SoundTier { All, KeyOnly, Mute }
+
 /// The timeline's transport: where we are, whether we're playing, and how fast.
 internal sealed class PlaybackClock(uint durationMs)
 {

@@ -24,7 +24,7 @@ internal static class PlaybackHooks
     /// <summary>
     /// A Harmony id of its own keeps these patches apart from the add-on's others.
     /// </summary>
-    private static readonly LazyPatches Hooks = Patches.Lazy(Plugin.Id + ".playback", Patch);
+    private static readonly LazyPatches Hooks = ForgeCore.Patches.Lazy(Plugin.Id + ".playback", Patch);
 
     /// <summary>
     /// Each kind of hook on its own: a hook that fails does not take the rest with it.

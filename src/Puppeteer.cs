@@ -770,6 +770,62 @@ internal static partial class Puppeteer {
         }
     }
 
+    // Gives the recorded players stand-in bodies and drives them from the recording: dressed in
+    // their outfit and look, holding what their status says, lamp as their kit says, layers as
+    // recorded, and placed, turned and moving as their pose says.
+    private static void SyncPlayers(WorldState state, uint nowMs, int follow, bool eyes, float rate,
+        IReadOnlyList<PlayerEntry> recorded)
+    {
+        float seconds = ForgeCore.Frame.UnscaledDeltaTime;
+        // The first frame after a jump takes every pose and layer at once.
+        bool jumped = _landed;
+        _landed = false;
+        for (int slot = 0; slot < 4; slot++)
+        {
+            bool present = state.Shown(slot, nowMs, out float x, out float y, out float z,
+                out float qx, out float qy, out float qz, out float qw);
+            if (!StandIns.TryGetValue(slot, out StandIn stand) || !stand.Held)
+            {
+                // Bodies are made for the header's players, so they stand ready before playback
+                // starts, and for anyone who joined later once they stand in the level.
+                bool listed = false;
+                foreach (PlayerEntry entry in recorded) listed |= entry.Slot == slot;
+                if ((!present && !listed) || (stand = MakeStandIn(slot)) == null) continue;
+            }
+
+            // An empty slot shows nothing, and the followed player is not drawn over the eyes the
+            // view looks through.
+            stand.Visible = present && !(eyes && slot == follow);
+            if (!present) continue;
+            NoteWield(slot, state);
+            string loadout = Recorded.LoadoutOf(slot);
+            stand.Dress(slot, Recorded.OutfitOf(loadout), Recorded.LookOf(loadout));
+            if (Wielded[slot] >= 0) stand.Hold(Wielded[slot], WieldLine[slot]);
+            stand.Lamp(state.PlayerKits[slot].Flashlight);
+            // Layers go first, so a paused body takes them when Pose updates it. Weights are
+            // recorded in tenths and fades in milliseconds.
+            foreach (int layer in BodyStates.Recorded)
+                if (ReplayExtras.AnimLayer(state, slot, layer, out BodyLayer played))
+                    stand.Play(layer, played.State, played.StartMs, nowMs, played.FadeMs / 1000f, played.Weight / 10f, jumped, seconds);
+            // The recorded rotation is the look's, so its forward is where the player looks.
+            stand.Pose(new Vector3(x, y, z), new Quaternion(qx, qy, qz, qw) * Vector3.forward, state.PlayerForward[slot],
+                state.PlayerRight[slot], state.PlayerCrouch[slot], state.PlayerAimPitch[slot], rate, seconds, jumped);
+        }
+    }
+
+    // A stand-in copied from the local player's rig. One that cannot be made is noted and tried
+    // again after MakeRetrySeconds rather than every frame.
+    private static StandIn MakeStandIn(int slot)
+    {
+        if (ForgeCore.Frame.UnscaledTime < _retryAt[slot] || ForgeCore.Players.Local is not { } local) return null;
+        if (StandIns.Remove(slot, out StandIn gone)) gone.Dispose();
+        StandIn made = StandIn.Make(local, Skipped.Note, out string why);
+        if (made != null) return StandIns[slot] = made;
+        _retryAt[slot] = ForgeCore.Frame.UnscaledTime + MakeRetrySeconds;
+        Skipped.Note("a recorded player's stand-in body could not be made", why);
+        return null;
+    }
+
     private static void SpawnFailed(int entity, string why, ulong dataId)
     {
         SpawnFailures[entity] = (why, dataId);

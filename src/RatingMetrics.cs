@@ -30,3 +30,6 @@ internal static class RatingMetrics
         return Array.FindIndex(All, m => m.Key == key);
     }
 }
+
+/// <summary>How a member's rating came out: rated, or left unrated for having too few dimensions.</summary>
+internal enum RatingState { Rated, TooFewDimensions }

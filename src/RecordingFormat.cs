@@ -5,6 +5,12 @@ using System.Collections.Generic;
 using System.Linq;
 using ForgeCore;
 
+/// <summary>The chunk types of a recording file. A delta chunk is Data to the reader and Live to the writer.</summary>
+internal static class ChunkType
+{
+    internal const ushort Header = 0, Data = 1, Live = 1, Final = 2, Summary = 3;
+}
+
 /// <summary>How a run ended.</summary>
 public enum Outcome : byte
 {
@@ -19,6 +25,10 @@ public enum Outcome : byte
     Success = 2,
 
     Fail = 3,
+
+    Left = Abort,
+
+    Failed = Fail,
 }
 
 /// <summary>What a run ended as, and how a recording's file says it.</summary>

@@ -7,6 +7,9 @@ using static ForgeCore.Vec;
 
 namespace ForgeReplay;
 
+/// The camera's views. Free comes first, so a default means no person view was chosen.
+internal enum ViewMode { Free, Orbit, Follow, Eye, Overhead }
+
 /// Moving the camera over a replay.
 internal static class ReplayCamera
 {

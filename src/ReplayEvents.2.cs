@@ -70,7 +70,7 @@ public static class ReplayProbe
             string recordedLine = Recorded.GearLineOf(Recorded.LoadoutOf(slot), asked);
             // Zero means no expected item, and itemOk then passes.
             uint expectedId = recordedLine.Length > 0
-                ? (uint)new Gear.GearIDRange(recordedLine).GetCompID(Gear.eGearComponent.PublicGearIDReplacement)
+                ? (uint)new global::Gear.GearIDRange(recordedLine).GetCompID(global::Gear.eGearComponent.PublicGearIDReplacement)
                 : 0;
             var held = Puppeteer.StandInOf(slot);
             string body, item = "";
@@ -124,7 +124,7 @@ public static class ReplayProbe
                 names.TryAdd(id, field.Name);
         var text = new System.Text.StringBuilder();
         // Times are relative to the first sound; 12.5 and 13.25 print as 0.000 and 0.750.
-        float t0 = trace.Count > 0 ? trace[0].When : 0f;
+        float t0 = trace.Count > 0 ? trace[0].Seconds : 0f;
         foreach (var (when, id, replayed) in trace)
             text.Append((when - t0).ToString("0.000")).Append(' ')
                 .Append(names.TryGetValue(id, out var name) ? name : "#" + id)

@@ -6,13 +6,29 @@ internal readonly record struct ScanSpan(
     ulong Key,
     uint FromMs,
     long DoneMs,
-    int Slots);
+    int Slots,
+    int MaxPercent,
+    uint LastMs)
+{
+    internal uint StartMs => FromMs;
+    // Done, or else the last progress seen.
+    internal uint EndMs => DoneMs >= 0 ? (uint)DoneMs : LastMs;
+    // The players seen inside, a bit per slot.
+    internal uint Zones => (uint)Slots;
+    internal int Completions => DoneMs >= 0 ? 1 : 0;
+}
 
 internal readonly record struct TerminalSpan(
     ulong Key,
     int Slot,
     uint FromMs,
-    uint ToMs);
+    uint ToMs,
+    int Uses)
+{
+    // The terminal, and how long this use of it (its Uses-th) lasted.
+    internal ulong Item => Key;
+    internal float SecondsHeld => (ToMs - FromMs) / 1000f;
+}
 
 internal readonly record struct ObjectiveSpan(
     int Layer,

@@ -7,6 +7,9 @@ namespace ForgeReplay;
 /// <summary>Payload decoders for the recorded extras.</summary>
 internal static class ReplayExtras
 {
+    /// <summary>The terminal kinds: a printed line, the terminal's state, and what is typed.</summary>
+    internal const ushort TerminalPrint = EventKind.TerminalLine, TerminalState = EventKind.TerminalState, TerminalTyping = EventKind.TerminalInput;
+
     /// <summary>
     /// Every decoder here reads fields in the exact order they were written. C# evaluates arguments
     /// and tuple elements left to right, so reordering constructor arguments changes which field
@@ -247,7 +250,7 @@ internal static class ReplayExtras
             parameters, message, description, warden, objective);
     }
 
-    internal static (int Delay, float Distance, string Path) Intel(byte[] payload)
+    internal static (int Delay, float Distance, string Text) Intel(byte[] payload)
     {
         var r = PayloadReader.Over(payload);
         // Distance is stored in tenths, so 125 decodes to 12.5.
@@ -295,6 +298,10 @@ internal readonly record struct KillLine(uint TimeMs, int Killer, int Kind, ulon
 internal readonly record struct WakeLine(uint TimeMs, int Entity, ulong EnemyDataId, int Waker,
     WakeCause Cause, int Action, int Chain);
 
+internal enum WakeCause { Unknown, Noise, Passed, Damage, Sensed, Door, Explosion, Sentry }
+
 internal readonly record struct StatCell(string Text, StatQuality Quality);
+
+internal enum StatQuality { Exact, Estimate, Empty }
 
 internal readonly record struct SlotHolder(bool Filled, string Name, string Loadout, bool Known);

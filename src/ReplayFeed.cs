@@ -3,6 +3,12 @@ using System.Collections.Generic;
 
 namespace ForgeReplay;
 
+// The stats rows, in the order the tables show them.
+internal enum StatRow
+{
+    Kills, Damage, Hits, WeakSpots, Backstabs, Taken, Downs, Dodges, Revives, Rescues, Packs, Supplied, Woken, Mines
+}
+
 // The side panel's cells, and who holds each slot.
 internal static class ReplayFeed
 {

@@ -21,6 +21,9 @@ internal readonly record struct NamedHash(String Name, String Hash);
 
 // The session's header: the build, plugins, content, rundown, seeds and
 // roster a replay starts from.
+// How the recorder came into the level: at its launch, or joining one under way.
+internal enum StartMode : Byte { Launch, MidJoin }
+
 internal sealed class ReplayHeader
 {
     internal const UInt32 FormatVersion = 13;

@@ -159,6 +159,114 @@ internal static partial class ReplayLibrary
         }
     }
 
+    /// <summary>The entry for one recording: the settled reading while the file keeps its length
+    /// and write time, else read afresh. A recording of an older format is converted in the
+    /// background and listed as converting until that ends, unless the caller waits for it.
+    /// </summary>
+    internal static ReplayEntry One(string path, bool starred, bool waitForConversion)
+    {
+        var file = new FileInfo(path);
+        if (!file.Exists)
+        {
+            throw new FileNotFoundException("The recording is gone.", path);
+        }
+        Task<ReplayEntry>? conversion;
+        lock (Known)
+        {
+            if (Known.TryGetValue(path, out var known) && known.Bytes == file.Length && known.Written == file.LastWriteTimeUtc)
+            {
+                return known.Entry;
+            }
+            Conversions.TryGetValue(path, out conversion);
+        }
+        var entry = Named(path, starred);
+        if (conversion == null)
+        {
+            try
+            {
+                entry = Read(entry);
+            }
+            // Formats 9 to 12 have a converter. Until it has run the entry has no header, so the
+            // recording cannot be started unconverted.
+            catch (ForgeCore.ChunkLogFormatException e) when (e.FoundVersion is >= 9 and <= 12)
+            {
+                lock (Known)
+                {
+                    if (!Conversions.TryGetValue(path, out conversion))
+                    {
+                        Conversions[path] = conversion = Task.Run(() =>
+                        {
+                            var converted = Convert(entry, e.FoundVersion);
+                            // Advanced once the result is settled, so the list reads it anew.
+                            Interlocked.Increment(ref _conversionRevision);
+                            return converted;
+                        });
+                    }
+                }
+            }
+        }
+        if (conversion != null)
+        {
+            // Outside the lock, which the conversion takes to settle its result.
+            return Result(entry, conversion, waitForConversion);
+        }
+        lock (Known)
+        {
+            Known[path] = (file.Length, file.LastWriteTimeUtc, entry);
+        }
+        return entry;
+    }
+
+    /// <summary>Reads a recording afresh, keeping the entry's path and starring: its header, and
+    /// the footer summary when the run was written to its end. A file that does not decode is
+    /// listed without a header, with the reason as its refusal. A format that can be converted
+    /// throws its ChunkLogFormatException.</summary>
+    internal static ReplayEntry Read(ReplayEntry entry)
+    {
+        entry = Named(entry.Path, entry.Starred);
+        try
+        {
+            // Shared for writing, so the recording being written this session can be read too.
+            using var stream = new FileStream(entry.Path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+            var log = ForgeCore.ChunkLog.Open(stream, ReplayHeader.FormatVersion);
+            if (log.Chunks.Count == 0 || log.Chunks[0].Type != ChunkType.Header)
+            {
+                return entry with { Refusal = "The recording has no header." };
+            }
+            var header = ReplayHeader.Decode(log.Read(log.Chunks[0]));
+            // The summary is the last chunk, written only when the run ended.
+            var last = log.Chunks[^1];
+            var summary = last.Type == ChunkType.Summary ? RunSummary.Decode(log.Read(last)) : null;
+            return entry with
+            {
+                Header = header,
+                Summary = summary,
+                // Without a summary the run lasted as far as its last chunk reaches.
+                DurationMs = summary?.DurationMs ?? log.Chunks.Max(c => c.EndMs),
+                Outcome = summary?.Outcome ?? Outcome.Interrupted,
+                // Complete means the writer sealed the file.
+                Complete = log.IsComplete,
+            };
+        }
+        catch (Exception e) when (e is FormatException or OverflowException or InvalidDataException or EndOfStreamException
+            && e is not ForgeCore.ChunkLogFormatException { FoundVersion: >= 9 and <= 12 })
+        {
+            return entry with { Refusal = e.Message };
+        }
+    }
+
+    /// <summary>What the file name alone says, as Session names it
+    /// (<c>yyyyMMdd-HHmmss_R7C1.frpl</c>): the local start time and the level key.</summary>
+    private static ReplayEntry Named(string path, bool starred)
+    {
+        var name = Path.GetFileNameWithoutExtension(path);
+        var cut = name.IndexOf('_');
+        // An unparsed name leaves the start at default, which the list shows as unknown.
+        DateTime.TryParseExact(cut < 0 ? name : name[..cut], "yyyyMMdd-HHmmss", System.Globalization.CultureInfo.InvariantCulture,
+            System.Globalization.DateTimeStyles.None, out var start);
+        return new ReplayEntry(path, starred, start, cut < 0 ? "" : name[(cut + 1)..], 0, Outcome.Interrupted, false, null, null);
+    }
+
     /// <summary>The finished conversion when it is done or the caller waits for it; otherwise the
     /// entry as read so far, marked as converting.</summary>
     private static ReplayEntry Result(ReplayEntry entry, Task<ReplayEntry> conversion, bool wait)

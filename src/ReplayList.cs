@@ -1498,7 +1498,7 @@ internal static class ReplayList
         // different should not need working out.
         ModDifference difference = ModDifference.Of(header.Plugins, Session.PluginsHere());
         var missingHere = new HashSet<string>(difference.OnlyRecorded, StringComparer.Ordinal);
-        var otherVersion = difference.OtherVersion.ToDictionary(v => v.Guid, v => v.Theirs, StringComparer.Ordinal);
+        var otherVersion = difference.OtherVersion.ToDictionary(v => v.Name, v => v.Here, StringComparer.Ordinal);
         var here = Session.PluginsHere().ToDictionary(p => p.Guid, p => p.Version, StringComparer.Ordinal);
         // Plugin, its version, and whether it was there.
         details.Columns(new[] { 52f, 70f });

@@ -6,6 +6,12 @@ using ForgeUI;
 
 namespace ForgeReplay;
 
+// The event kinds whose payloads changed between formats.
+internal static class EventType
+{
+    internal const ushort ShownPose = EventKind.ShownPose, Intent = EventKind.PlayerMotion, Co2Shown = EventKind.ShownModelState;
+}
+
 internal static class ReplayUpgrade
 {
     private static readonly object Gate = new object();

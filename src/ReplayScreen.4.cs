@@ -435,51 +435,51 @@ static partial class ReplayScreen
             {
                 new(_ui.Text("keys.group.play"), new KeyGuideRow[]
                 {
-                    KeyRow("keys.play", zl(ReplayKeys.Play)),
-                    KeyRow("keys.speed", zl(ReplayKeys.Faster), zl(ReplayKeys.Slower)),
-                    KeyRow("keys.frame", zl(ReplayKeys.FrameBack), zl(ReplayKeys.FrameForward)),
-                    KeyRow("keys.ends", zl(ReplayKeys.ToStart), zl(ReplayKeys.ToEnd)),
-                    KeyRow("keys.skip", zl(ReplayKeys.Back), zl(ReplayKeys.Forward)),
-                    KeyRow("keys.mark", zl(ReplayKeys.PreviousMark), zl(ReplayKeys.NextMark)),
-                    KeyRow("keys.mark", zl(ReplayKeys.MarkBack), zl(ReplayKeys.MarkForward)),
+                    KeyRow("keys.play", KeyName(ReplayKeys.Play)),
+                    KeyRow("keys.speed", KeyName(ReplayKeys.Faster), KeyName(ReplayKeys.Slower)),
+                    KeyRow("keys.frame", KeyName(ReplayKeys.FrameBack), KeyName(ReplayKeys.FrameForward)),
+                    KeyRow("keys.ends", KeyName(ReplayKeys.ToStart), KeyName(ReplayKeys.ToEnd)),
+                    KeyRow("keys.skip", KeyName(ReplayKeys.Back), KeyName(ReplayKeys.Forward)),
+                    KeyRow("keys.mark", KeyName(ReplayKeys.PreviousMark), KeyName(ReplayKeys.NextMark)),
+                    KeyRow("keys.mark", KeyName(ReplayKeys.MarkBack), KeyName(ReplayKeys.MarkForward)),
                 }),
                 new(_ui.Text("keys.group.camera"), new KeyGuideRow[]
                 {
-                    KeyRow("keys.view", zl(ReplayKeys.CameraNext), zl(ReplayKeys.CameraNextKey)),
-                    KeyRow("keys.free", zl(ReplayKeys.Free)),
-                    KeyRow("keys.above", zl(ReplayKeys.Above)),
-                    KeyRow("keys.reset", zl(ReplayKeys.Reset)),
+                    KeyRow("keys.view", KeyName(ReplayKeys.CameraNext), KeyName(ReplayKeys.CameraNextKey)),
+                    KeyRow("keys.free", KeyName(ReplayKeys.Free)),
+                    KeyRow("keys.above", KeyName(ReplayKeys.Above)),
+                    KeyRow("keys.reset", KeyName(ReplayKeys.Reset)),
                     KeyRow("keys.distance", distance),
                 }),
                 new(_ui.Text("keys.group.who"), new KeyGuideRow[]
                 {
-                    KeyRow("keys.next", zl(ReplayKeys.PlayerNext), zl(ReplayKeys.PlayerNextKey)),
-                    KeyRow("keys.previous", zl(ReplayKeys.PlayerPrevious), zl(ReplayKeys.PlayerPreviousKey)),
-                    KeyRow("keys.watch", zl(ReplayKeys.Watch[0]) + "–" + zl(ReplayKeys.Watch[3])),
-                    KeyRow("keys.auto", zl(ReplayKeys.Auto)),
-                    KeyRow("keys.enemy", zl(ReplayKeys.Enemy)),
+                    KeyRow("keys.next", KeyName(ReplayKeys.PlayerNext), KeyName(ReplayKeys.PlayerNextKey)),
+                    KeyRow("keys.previous", KeyName(ReplayKeys.PlayerPrevious), KeyName(ReplayKeys.PlayerPreviousKey)),
+                    KeyRow("keys.watch", KeyName(ReplayKeys.Watch[0]) + "–" + KeyName(ReplayKeys.Watch[3])),
+                    KeyRow("keys.auto", KeyName(ReplayKeys.Auto)),
+                    KeyRow("keys.enemy", KeyName(ReplayKeys.Enemy)),
                 }),
                 new(_ui.Text("keys.group.fly"), new KeyGuideRow[]
                 {
                     KeyRow("keys.fly", _ui.Text("keys.movekeys")),
-                    KeyRow("keys.updown", zl(ReplayKeys.Rise), zl(ReplayKeys.Sink)),
-                    KeyRow("keys.fast", zl(ReplayKeys.Fast)),
+                    KeyRow("keys.updown", KeyName(ReplayKeys.Rise), KeyName(ReplayKeys.Sink)),
+                    KeyRow("keys.fast", KeyName(ReplayKeys.Fast)),
                     KeyRow("keys.flyspeed", distance),
                 }),
                 new(_ui.Text("keys.group.film"), new KeyGuideRow[]
                 {
-                    KeyRow("keys.pathmark", zl(ReplayKeys.PathMark)),
-                    KeyRow("keys.pathclear", zl(ReplayKeys.PathClear)),
-                    KeyRow("keys.pathplay", zl(ReplayKeys.PathPlay)),
+                    KeyRow("keys.pathmark", KeyName(ReplayKeys.PathMark)),
+                    KeyRow("keys.pathclear", KeyName(ReplayKeys.PathClear)),
+                    KeyRow("keys.pathplay", KeyName(ReplayKeys.PathPlay)),
                 }),
                 new(_ui.Text("keys.group.screen"), new KeyGuideRow[]
                 {
                     KeyRow("keys.mouse", "Ctrl"),
-                    KeyRow("keys.scores", zl(ReplayKeys.Scores)),
-                    KeyRow("keys.chat", zl(ReplayKeys.Chat)),
-                    KeyRow("keys.hide", zl(ReplayKeys.HideUi)),
-                    KeyRow("keys.keys", zl(ReplayKeys.Help)),
-                    KeyRow("keys.close", zl(ReplayKeys.Close)),
+                    KeyRow("keys.scores", KeyName(ReplayKeys.Scores)),
+                    KeyRow("keys.chat", KeyName(ReplayKeys.Chat)),
+                    KeyRow("keys.hide", KeyName(ReplayKeys.HideUi)),
+                    KeyRow("keys.keys", KeyName(ReplayKeys.Help)),
+                    KeyRow("keys.close", KeyName(ReplayKeys.Close)),
                 }),
             });
         }

@@ -538,11 +538,11 @@ internal static partial class ReplayScreen
                     ? ZoneName(z.Other.Value)
                     : WholeMap), Dim)));
         Popup("lv.group.session", report.Session.Where(l => l.Kind is SessionKind.Left or SessionKind.VoiceOn or SessionKind.VoiceOff
-            || (l.Kind == SessionKind.Join && l.TimeMs > 5000)).Select(l =>
+            || (l.Kind == SessionKind.Joined && l.TimeMs > 5000)).Select(l =>
             (_ui.Text("lv.session",
                 Names[l.Slot], TimelineMath.Clock(l.TimeMs), l.Kind switch
                 {
-                    SessionKind.Join => _ui.Text("session.joined"),
+                    SessionKind.Joined => _ui.Text("session.joined"),
                     SessionKind.Left => _ui.Text("session.left"),
                     SessionKind.VoiceOn => _ui.Text("session.unmuted"),
                     _ => _ui.Text("session.muted")

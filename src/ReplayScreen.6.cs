@@ -110,6 +110,23 @@ internal static partial class ReplayScreen
     private static readonly HudTable ResourceTable = new();
     private static readonly HudTable LevelTable = new();
     private static readonly Dictionary<string, PageRow> TeamExtra = new();
+
+    /// <summary>An extra row of the team page: its title and a cell per slot.</summary>
+    internal sealed class PageRow
+    {
+        internal string Label = "";
+        internal StatCell[] Cells = Array.Empty<StatCell>();
+    }
+
+    /// <summary>How the rating page is laid out.</summary>
+    private readonly record struct RatingBox(float Width, float Height, bool Wide, float Radius, float CardWidth);
+
+    /// <summary>The pointer as an overlay reads it.</summary>
+    private struct OverlayInput
+    {
+        internal bool pointer;
+        internal float px, py;
+    }
     private static readonly StatCell None = new("—", StatQuality.Empty);
     private static readonly string[] PageKeys =
     {
@@ -155,7 +172,26 @@ internal static partial class ReplayScreen
     internal static bool TripleEmpty(int[,] v, int s) =>
         v[s, 0] + v[s, 1] + v[s, 2] == 0;
 
-    internal static void AddLines(string key, IEnumerable<(string text, Color colour)> lines)
+    /// <summary>Who held a slot at a time; uint.MaxValue asks for the last holder.</summary>
+    private static string Name(int slot, uint timeMs) =>
+        PlayerName.Plain(HolderAt(Replayer.Report, slot, timeMs).Name);
+
+    /// <summary>A resource row: its title, then one whole value for each slot ever held.</summary>
+    private static void Source(string key, Func<int, float> value)
+    {
+        var cells = new List<TableCell> { new(_ui.Text(key), Dim) };
+        for (var slot = 0; slot < 4; slot++)
+            if (EverHeld[slot]) cells.Add(StatTableCell(Exact(Whole(value(slot)))));
+        ResourceTable.AddRow(cells.ToArray());
+    }
+
+    /// <summary>A zone by the name the game shows it under.</summary>
+    private static string ZoneName((int Dimension, int Layer, int Zone) key) => "ZONE " + key.Zone;
+
+    /// <summary>What a zone was entered from when it was entered from no zone.</summary>
+    private static string WholeMap => _ui.Text("lv.wholemap");
+
+    internal static void Popup(string key, IEnumerable<(string text, Color colour)> lines)
     {
         // The section heading is added only once the first line arrives, so an empty sequence adds
         // nothing.
@@ -444,4 +480,10 @@ internal static partial class ReplayScreen
     }
 
     private readonly record struct Pop(Vector3 At, string Text, Color Colour, float Born);
+}
+
+/// <summary>One line of a side panel list: when, in what colour, what it says, and which entry it is.</summary>
+internal readonly record struct ListRow(uint TimeMs, Color Colour, string Text, int Index)
+{
+    internal string Clock => TimelineMath.Clock(TimeMs);
 }

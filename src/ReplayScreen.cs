@@ -163,7 +163,7 @@ internal static partial class ReplayScreen
 
     private static float _missionFull;
     private static float _menuRight;
-    private static HudBox? _missionBox;
+    private static HudBox _missionBox;
     private static bool _cardsOpen;
 
     private const float MenuMinWidth = 300f;
@@ -178,6 +178,15 @@ internal static partial class ReplayScreen
 
     private static float _statsWidth;
     private static StatsPage _page;
+
+    /// <summary>The stats pages, in the order of their buttons (PageKeys).</summary>
+    internal enum StatsPage { Team, Rating, Weapons, Enemies, Resources, Level }
+
+    /// <summary>The side panels.</summary>
+    internal enum Tab { Events, Highlights, Chat, Stats }
+
+    /// <summary>The extra gap after the Auto camera button.</summary>
+    private const float CameraStep = 12f;
 
     private const float LevelWidth = 900f;
     private const float RatingPad = 18f;

@@ -311,7 +311,7 @@ internal static class Replayer
 		// shorter.
 		for (uint ms = 0; ms <= MaxRideMs && ms < timeline.DurationMs; ms += 100)
 		{
-			timeline.Advance(ms);
+			timeline.Advance(ms, null);
 			// The slot is masked to 0..3. The first value of the status payload is skipped, and
 			// the second is the player state.
 			var status = timeline.State.PlayerStatus[slot & 3];
@@ -640,4 +640,10 @@ internal static class Replayer
 internal static class Version
 {
 	internal static long Revision => CellBuildData.GetRevision();
+}
+
+/// The game's locomotion state the player status carries (PlayerLocomotion.PLOC_State).
+internal enum PlayerStateValue
+{
+	InsideElevator = 15,
 }

@@ -109,7 +109,7 @@ namespace ForgeReplay
             json.WriteStartObject("resources");
             // Every matrix is written as four slots by three columns, so the source arrays must be
             // at least [4, 3].
-            void matrix(string name, float[,] values)
+            void matrix(string name, int[,] values)
             {
                 json.WriteStartArray(name);
                 for (int s = 0; s < 4; s++)

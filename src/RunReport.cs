@@ -120,7 +120,7 @@ internal sealed class RunReport
     private readonly (int Dimension, int Layer, int Zone)?[] _in = new (int, int, int)?[4];
 
     /// <summary>Each scan that progressed: when it started, what it reported, and when it was done.</summary>
-    private readonly Dictionary<ulong, (uint FromMs, int Flags, long DoneMs)> _scanning = new();
+    private readonly Dictionary<ulong, (uint FromMs, int Flags, long DoneMs, int MaxPercent, uint LastMs)> _scanning = new();
 
     /// <summary>Each terminal in use: by whom, and since when.</summary>
     private readonly Dictionary<ulong, (int Slot, uint FromMs)> _terminalOpen = new();
@@ -302,8 +302,10 @@ internal sealed class RunReport
                     kind == KindExplosive ? WieldedExplosive : _wielded[slot]));
 
                 var type_ = Type(data);
-                // Only settled hits add damage and overkill.
+                // Only settled hits add damage and overkill, to the enemy type and to the zone the
+                // player struck from.
                 if (settled) { type_.HealthTaken += damage; type_.Overkill += excess; }
+                if (settled && _in[slot] is { } at && Zones.TryGetValue(at, out var where)) { where.Damage += damage; if (died) where.Enemies++; }
                 // Distance is only meaningful for what was fired or swung by hand.
                 if (metres >= 0 && kind <= KindMelee)
                 {
@@ -535,8 +537,10 @@ internal sealed class RunReport
                 // A starting event carries no progress and opens nothing.
                 if (percent <= 0) break;
 
-                if (!_scanning.TryGetValue(scan, out var open)) open = (timeMs, 0, -1);
+                if (!_scanning.TryGetValue(scan, out var open)) open = (timeMs, 0, -1, 0, 0);
                 open.Flags |= flags;
+                open.MaxPercent = Math.Max(open.MaxPercent, percent);
+                open.LastMs = timeMs;
                 if (percent >= 100 && open.DoneMs < 0) open.DoneMs = timeMs;
                 _scanning[scan] = open;
                 break;
@@ -588,7 +592,7 @@ internal sealed class RunReport
                 // A terminal's span ends when someone else, or nobody, is at it.
                 if (_terminalOpen.TryGetValue(terminal, out var open) && open.Slot != user)
                 {
-                    TerminalSpans.Add(new TerminalSpan(terminal, open.Slot, open.FromMs, timeMs));
+                    TerminalSpans.Add(new TerminalSpan(terminal, open.Slot, open.FromMs, timeMs, TerminalSpans.Count(t => t.Key == terminal) + 1));
                     _terminalOpen.Remove(terminal);
                 }
                 if (user >= 0 && user <= 3 && !_terminalOpen.ContainsKey(terminal)) _terminalOpen[terminal] = (user, timeMs);
@@ -603,6 +607,7 @@ internal sealed class RunReport
                 int layer = (int)r.U();
                 // A player always leaves the zone they were in first, even when re-entering the
                 // same zone. A negative zone means they are in none.
+                var from = _in[mover];
                 Leave(mover, timeMs);
                 if (zone < 0)
                 {
@@ -614,7 +619,7 @@ internal sealed class RunReport
                 _in[mover] = key;
                 if (!Zones.TryGetValue(key, out var stat))
                 {
-                    Zones[key] = stat = new ZoneStat { Dimension = dimension, Layer = layer, Zone = zone, FirstSlot = mover, FirstMs = timeMs };
+                    Zones[key] = stat = new ZoneStat { Dimension = dimension, Layer = layer, Zone = zone, FirstSlot = mover, FirstMs = timeMs, Other = from ?? (-1, -1, -1) };
 
                     // A new zone is credited to whoever last opened a door in the two minutes before.
                     for (int i = Doors.Count - 1; i >= 0; i--)
@@ -784,8 +789,8 @@ internal sealed class RunReport
         foreach (var z in Zones.Values)
             if (z.Occupants > 0) { z.StayMs += durationMs - z.SinceMs; z.Occupants = 0; }
 
-        foreach (var (box, open) in _scanning) Scans.Add(new(box, open.FromMs, open.DoneMs, open.Flags));
-        foreach (var (term, open) in _terminalOpen) TerminalSpans.Add(new(term, open.Slot, open.FromMs, durationMs));
+        foreach (var (box, open) in _scanning) Scans.Add(new(box, open.FromMs, open.DoneMs, open.Flags, open.MaxPercent, open.LastMs));
+        foreach (var (term, open) in _terminalOpen) TerminalSpans.Add(new(term, open.Slot, open.FromMs, durationMs, TerminalSpans.Count(t => t.Key == term) + 1));
         // Spans are appended as they close, so they are sorted by start here.
         TerminalSpans.Sort((a, b) => a.FromMs.CompareTo(b.FromMs));
         Scans.Sort((a, b) => a.FromMs.CompareTo(b.FromMs));
@@ -1110,6 +1115,50 @@ internal sealed class RunReport
         hunters = PeakTension;
         return PeakTension > 0;
     }
+
+    /// <summary>Friendly fire a slot dealt: the rays of it that hit a player, and the damage
+    /// its victims were known to take from it.</summary>
+    internal (int Count, float Amount) GivenWithAmount(int slot)
+    {
+        float amount = 0;
+        for (int victim = 0; victim < 4; victim++) amount += FriendlyDamage[victim, slot];
+        return (FriendlyShots[slot], amount);
+    }
+
+    /// <summary>Friendly fire a slot took: no count is kept, only the damage where its hurts
+    /// were known.</summary>
+    internal (int Count, float Amount) TakenWithAmount(int slot)
+    {
+        float amount = 0;
+        for (int attacker = 0; attacker < 4; attacker++) amount += FriendlyDamage[slot, attacker];
+        return (-1, amount);
+    }
+
+    /// <summary>A slot's downs and its time down. -1 is unknown: the time spent getting up is
+    /// not recorded.</summary>
+    internal (int Episodes, long DownMs, long UpMs) DownTalliesOf(int slot) =>
+        (Downs.Count(d => d.Slot == slot), DownMsOf[slot], -1);
+
+    /// <summary>How often a slot was brought back and how long it lay down before, which
+    /// stands for the revive time. -1 is unknown: crouching time is not recorded.</summary>
+    internal (int Episodes, long ReviveMs, long CrouchMs) RescueTalliesOf(int slot) =>
+        (RescuedOf[slot], RescueMsOf[slot], -1);
+
+    /// <summary>What put a slot down, by kind of cause.</summary>
+    internal DownCauses Devastation(int slot)
+    {
+        int friendly = 0, self = 0, hazard = 0, edge = 0, enemy = 0;
+        foreach (var d in Downs.Where(d => d.Slot == slot))
+            if (d.Attacker >= 0) friendly++;
+            else if (d.Cause == DownCause.Explosion && d.EnemyDataId == 0) self++;
+            else if (d.Cause == DownCause.Fall) edge++;
+            else if (d.Cause == DownCause.Other) hazard++;
+            else if (d.Cause != DownCause.Unknown) enemy++;
+        return new DownCauses(friendly, self, hazard, edge, enemy);
+    }
+
+    /// <summary>What each player used, gave, found and placed.</summary>
+    internal ResourceBook Resources => new(this);
 
     internal List<WeaponStat> WeaponsOfSlot(int slot) =>
         Weapons.Values.Where(w => w.Slot == slot).OrderByDescending(w => w.Damage).ToList();

@@ -8,6 +8,30 @@ namespace ForgeReplay;
 // quantisation and appended-field drift.
 internal readonly record struct TrackedStateRecord(int Name, string Value);
 
+internal readonly record struct TrackedRecord(int Name, bool Shown, float X, float Y, float Z,
+    float Qx, float Qy, float Qz, float Qw, float Sx, float Sy, float Sz);
+
+internal readonly record struct ShownPoseRecord(bool Stopped, byte Anchor, int Id, int Track, int Name, long StartMs,
+    bool Loop, float Weight, float FadeIn, float FadeOut, ulong Joints, byte[]? Weights, float StopFade)
+{
+    internal PoseTrackId Key => new(Anchor, Id, Track);
+}
+
+internal readonly record struct ShownModelRecord(ulong Key, byte Phase, int Name, byte Anchor, int Id, string Path,
+    float X, float Y, float Z, float Qx, float Qy, float Qz, float Qw, float Sx, float Sy, float Sz, int Follows)
+{
+    // The phase that ends a model, and the anchors: none, a person, and a place near the recorded position.
+    internal const byte Gone = ShownCodec.ModelEnded, Nothing = 0, PersonHead = 1, Near = ShownCodec.WorldRoot;
+}
+
+// The event kinds the shown world is logged under.
+internal static class ShownLog
+{
+    internal const ushort Name = EventKind.ShownName, Effect = EventKind.ShownFx, Sound = EventKind.ShownSound,
+        Pose = EventKind.ShownPose, Model = EventKind.ShownModelState, EffectToMe = EventKind.ShownHeld,
+        SoundToMe = EventKind.ShownLoop, Tracked = EventKind.TrackedObject, TrackedState = EventKind.TrackedState;
+}
+
 internal static class ShownCodec
 {
     internal const int StateBytes = 2000;  // state.text cap

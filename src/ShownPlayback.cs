@@ -5,6 +5,7 @@ using ForgeCore;
 using ForgeVisual;
 using UnityEngine;
 using LgPickupItem = LevelGeneration.LG_PickupItem_Sync;
+using Object = UnityEngine.Object;
 
 namespace ForgeReplay;
 

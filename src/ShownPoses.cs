@@ -14,6 +14,12 @@ namespace ForgeReplay;
 /// from the game's own files, never from the recorder's.
 /// </para>
 /// </summary>
+/// <summary>The pose anchor of a replayed person's stand-in.</summary>
+internal static class ReplayerPuppet
+{
+    internal const byte Official = 1;
+}
+
 internal static class ShownPoses
 {
     private static readonly Dictionary<PoseTrackId, Playing> Tracks = new();
@@ -50,7 +56,7 @@ internal static class ShownPoses
         {
             _restore = null;
             foreach (var (key, rd) in r.Extras)
-                if (key.Kind == ReplayExtras.ShownPose)
+                if (key.Kind == EventKind.ShownPose)
                 {
                     var posed = ShownCodec.ReadPose(new PayloadReader(rd));
                     Begin(in posed, r, positionMs);

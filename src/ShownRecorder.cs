@@ -217,6 +217,63 @@ internal sealed partial class ShownRecorder : IShownObserver
 
     void IShownObserver.Model(in ShownModel model) => Model(in model);
 
+    /// A model put into the world, something in it hidden, or either of them ended. Each token
+    /// gets its own key on first sight. A model put in is followed by Tick from then on,
+    /// something hidden is said once, and the end of either is said once.
+    private static void Model(in ShownModel model)
+    {
+        if (!Rec.On) return;
+        try
+        {
+            object token = model.Token;
+            int at = Tokens.FindIndex(t => ReferenceEquals(t.Token, token));
+            if (model.Phase == ShownModelPhase.Gone)
+            {
+                // A token never reported has nothing to end.
+                if (at < 0) return;
+                ulong gone = (ulong)Tokens[at].Key;
+                Tokens.RemoveAt(at);
+                Models.RemoveAll(m => m.Key == gone);
+                WriteEnd(gone);
+                return;
+            }
+            bool hidden = model.Phase == ShownModelPhase.Hidden;
+            // The hidden bit keeps what was hidden apart from a model put in under the same number.
+            if (at < 0) { at = Tokens.Count; Tokens.Add((token, (int)ShownCodec.ModelKey((ulong)_nextToken++, hidden))); }
+            ulong key = (ulong)Tokens[at].Key;
+            if (hidden)
+            {
+                // Hidden on a player or enemy, it is found again by its path there; anywhere else,
+                // by what stands near the place it was hidden at.
+                int id = 0;
+                string path = "";
+                byte anchor = model.Node == null ? (byte)0 : Resolve(model.Node, out id, out path);
+                ShownCodec.Write(Rec.Begin(), new ShownModelRecord(key, ShownCodec.ModelHidden, 0,
+                    anchor == 0 ? ShownCodec.WorldRoot : anchor, id, path,
+                    model.At.x, model.At.y, model.At.z, 0, 0, 0, 1, 1, 1, 1, -1));
+                Rec.EmitState(99, key);
+                return;
+            }
+            if (model.Body == null || model.Body.WasCollected) return;
+            TrackedModel? tracked = Models.Find(m => m.Key == key);
+            if (tracked == null)
+            {
+                // A model hung on a player or enemy keeps its place under what it hangs on; any
+                // other keeps its place in the world.
+                Transform? parent = model.Body.transform.parent;
+                tracked = new TrackedModel { Model = model.Body, Place = model.Body.transform, Key = key };
+                tracked.Anchor = parent == null ? (byte)0 : Resolve(parent, out tracked.Id, out tracked.Path);
+                Models.Add(tracked);
+            }
+            // A model reported again, for example to follow someone now, is said again at once.
+            tracked.Name = (int)NameId(model.Name);
+            tracked.Follows = model.Follows;
+            tracked.Written = false;
+            WriteState(tracked);
+        }
+        catch (Exception e) { Rec.Fail("model", e); }
+    }
+
     internal static void Tick()
     {
         if (_subscription == null || !Rec.On) return;

@@ -15,3 +15,4 @@ internal readonly record struct InferredPack(uint TimeMs, int User, int Receiver
 /// </summary>
 internal readonly record struct InferredDodge(uint TimeMs, int Slot, int Entity, bool TargetRecorded = false);
 internal readonly record struct InferredRevive(uint TimeMs, int Slot, int Reviver);
+internal enum HurtSource { Unknown, Tongue, Projectile, Explosion, EnemyAttack }

@@ -15,7 +15,7 @@ internal sealed class WorldState
 
     internal readonly Pose[] Poses = new Pose[MaxEntities];
 
-    internal readonly Dictionary<int, (ulong, ulong, float)> Enemies = new();
+    internal readonly Dictionary<int, (ulong DataId, ulong Dimension, float Max)> Enemies = new();
 
     internal readonly Dictionary<StateKey, byte[]> Objects = new();
 
@@ -174,4 +174,14 @@ internal sealed class WorldState
         velocity = (velocity - Omega * hurry) * brake;
         return target + (gap + hurry) * brake;
     }
+}
+
+/// Where one body was last sampled, and its next sample when one is known.
+internal struct Pose
+{
+    internal bool Present, HasNext;
+    internal uint TimeMs, NextMs;
+    internal float X, Y, Z, Qx, Qy, Qz, Qw;
+    internal float NextX, NextY, NextZ, NextQx, NextQy, NextQz, NextQw;
+    internal byte State;
 }

@@ -582,10 +582,9 @@ internal sealed class WorldStateSetter
             Skipped.Note("a spawned item has no course node at its recorded place", $"item {spawn.ItemId} at {at}");
             return SpawnOutcome.Failed;
         }
-        ForgeCore.ItemSpawnRefusal refused = default;
         ItemReplicator? replicator = ForgeCore.Items.Spawn(spawn.ItemId, block.inventorySlot,
             null, ItemMode.Pickup, at, ForgeCore.Vec.Identity, node,
-            ref refused);
+            out ForgeCore.ItemSpawnRefusal refused);
         // An asleep refusal is not tried again.
         if (refused == ForgeCore.ItemSpawnRefusal.Asleep) return SpawnOutcome.Done;
         // Not open yet or busy is tried again later.

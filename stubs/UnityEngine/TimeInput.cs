@@ -1,0 +1,284 @@
+// Stand-in for UnityEngine's Time, Input, KeyCode, Screen, Application and Debug (the engine is the host, not
+// rebuilt here): values the host example sets and advances with its frame loop.
+namespace UnityEngine
+{
+    public static class Time
+    {
+        public static int frameCount { get; private set; }
+        public static float time { get; private set; }
+        public static float deltaTime { get; private set; }
+        public static float unscaledTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
+        public static float realtimeSinceStartup { get; private set; }
+        public static double timeAsDouble => time;
+        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
+        public static float timeScale { get; set; } = 1f;
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float maximumDeltaTime { get; set; } = 1f / 3f;
+        public static float smoothDeltaTime => deltaTime;
+
+        // The host's frame loop: one frame of dt seconds of real time.
+        public static void Advance(float dt)
+        {
+            frameCount++;
+            unscaledDeltaTime = dt;
+            unscaledTime += dt;
+            realtimeSinceStartup += dt;
+            deltaTime = Mathf.Min(dt, maximumDeltaTime) * timeScale;
+            time += deltaTime;
+        }
+
+        public static void Reset()
+        {
+            frameCount = 0;
+            time = deltaTime = unscaledTime = unscaledDeltaTime = realtimeSinceStartup = 0f;
+            timeScale = 1f;
+        }
+    }
+
+    public static class Input
+    {
+        private static readonly HashSet<KeyCode> Held = new(), Down = new(), Up = new();
+        private static readonly Dictionary<string, float> Axes = new();
+
+        public static Vector3 mousePosition { get; set; }
+        public static Vector2 mouseScrollDelta { get; set; }
+        public static bool anyKey => Held.Count > 0;
+        public static bool anyKeyDown => Down.Count > 0;
+        public static string inputString { get; set; } = "";
+
+        public static bool GetKey(KeyCode key) => Held.Contains(key);
+        public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
+        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
+        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
+        public static float GetAxis(string axisName) => Axes.TryGetValue(axisName, out float v) ? v : 0f;
+        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
+
+        // The host presses and releases keys (mouse buttons are KeyCode.Mouse0..6).
+        public static void Press(KeyCode key)
+        {
+            if (Held.Add(key)) Down.Add(key);
+        }
+
+        public static void Release(KeyCode key)
+        {
+            if (Held.Remove(key)) Up.Add(key);
+        }
+
+        public static void SetKey(KeyCode key, bool down)
+        {
+            if (down) Press(key);
+            else Release(key);
+        }
+
+        public static void SetAxis(string axisName, float value) => Axes[axisName] = value;
+
+        // Called by the host at the start of each frame: Down/Up last one frame, as do scroll and typed text.
+        public static void NextFrame()
+        {
+            Down.Clear();
+            Up.Clear();
+            mouseScrollDelta = Vector2.zero;
+            inputString = "";
+        }
+
+        public static void ReleaseAll()
+        {
+            foreach (var key in Held.ToArray()) Release(key);
+        }
+    }
+
+    public static class Screen
+    {
+        public static int width { get; set; } = 1920;
+        public static int height { get; set; } = 1080;
+        public static bool fullScreen { get; set; } = true;
+        public static float dpi { get; set; } = 96f;
+    }
+
+    public static class Application
+    {
+        public static string version { get; set; } = "1.0";
+        public static string unityVersion { get; set; } = "2019.4.21f1";
+        public static string productName { get; set; } = "GTFO";
+        public static string persistentDataPath { get; set; } = System.IO.Path.GetTempPath();
+        public static string dataPath { get; set; } = System.IO.Path.GetTempPath();
+        public static bool isFocused { get; set; } = true;
+        public static bool isPlaying => true;
+        public static int targetFrameRate { get; set; } = -1;
+
+        // URLs the plug-in asked to open, in order, for the host example to show.
+        public static readonly List<string> OpenedUrls = new();
+        public static event Action<string>? UrlOpened;
+
+        public static void OpenURL(string url)
+        {
+            OpenedUrls.Add(url);
+            UrlOpened?.Invoke(url);
+        }
+
+        public static void Quit() { }
+    }
+
+    public static class Debug
+    {
+        public static void Log(object message) => Console.WriteLine(message);
+        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
+        public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
+        public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
+        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
+        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
+    }
+
+    public enum KeyCode
+    {
+        None = 0,
+        Backspace = 8,
+        Delete = 127,
+        Tab = 9,
+        Clear = 12,
+        Return = 13,
+        Pause = 19,
+        Escape = 27,
+        Space = 32,
+        Keypad0 = 256,
+        Keypad1 = 257,
+        Keypad2 = 258,
+        Keypad3 = 259,
+        Keypad4 = 260,
+        Keypad5 = 261,
+        Keypad6 = 262,
+        Keypad7 = 263,
+        Keypad8 = 264,
+        Keypad9 = 265,
+        KeypadPeriod = 266,
+        KeypadDivide = 267,
+        KeypadMultiply = 268,
+        KeypadMinus = 269,
+        KeypadPlus = 270,
+        KeypadEnter = 271,
+        KeypadEquals = 272,
+        UpArrow = 273,
+        DownArrow = 274,
+        RightArrow = 275,
+        LeftArrow = 276,
+        Insert = 277,
+        Home = 278,
+        End = 279,
+        PageUp = 280,
+        PageDown = 281,
+        F1 = 282,
+        F2 = 283,
+        F3 = 284,
+        F4 = 285,
+        F5 = 286,
+        F6 = 287,
+        F7 = 288,
+        F8 = 289,
+        F9 = 290,
+        F10 = 291,
+        F11 = 292,
+        F12 = 293,
+        F13 = 294,
+        F14 = 295,
+        F15 = 296,
+        Alpha0 = 48,
+        Alpha1 = 49,
+        Alpha2 = 50,
+        Alpha3 = 51,
+        Alpha4 = 52,
+        Alpha5 = 53,
+        Alpha6 = 54,
+        Alpha7 = 55,
+        Alpha8 = 56,
+        Alpha9 = 57,
+        Exclaim = 33,
+        DoubleQuote = 34,
+        Hash = 35,
+        Dollar = 36,
+        Percent = 37,
+        Ampersand = 38,
+        Quote = 39,
+        LeftParen = 40,
+        RightParen = 41,
+        Asterisk = 42,
+        Plus = 43,
+        Comma = 44,
+        Minus = 45,
+        Period = 46,
+        Slash = 47,
+        Colon = 58,
+        Semicolon = 59,
+        Less = 60,
+        Equals = 61,
+        Greater = 62,
+        Question = 63,
+        At = 64,
+        LeftBracket = 91,
+        Backslash = 92,
+        RightBracket = 93,
+        Caret = 94,
+        Underscore = 95,
+        BackQuote = 96,
+        A = 97,
+        B = 98,
+        C = 99,
+        D = 100,
+        E = 101,
+        F = 102,
+        G = 103,
+        H = 104,
+        I = 105,
+        J = 106,
+        K = 107,
+        L = 108,
+        M = 109,
+        N = 110,
+        O = 111,
+        P = 112,
+        Q = 113,
+        R = 114,
+        S = 115,
+        T = 116,
+        U = 117,
+        V = 118,
+        W = 119,
+        X = 120,
+        Y = 121,
+        Z = 122,
+        LeftCurlyBracket = 123,
+        Pipe = 124,
+        RightCurlyBracket = 125,
+        Tilde = 126,
+        Numlock = 300,
+        CapsLock = 301,
+        ScrollLock = 302,
+        RightShift = 303,
+        LeftShift = 304,
+        RightControl = 305,
+        LeftControl = 306,
+        RightAlt = 307,
+        LeftAlt = 308,
+        RightCommand = 309,
+        RightApple = 309,
+        LeftCommand = 310,
+        LeftApple = 310,
+        LeftWindows = 311,
+        RightWindows = 312,
+        AltGr = 313,
+        Help = 315,
+        Print = 316,
+        SysReq = 317,
+        Break = 318,
+        Menu = 319,
+        Mouse0 = 323,
+        Mouse1 = 324,
+        Mouse2 = 325,
+        Mouse3 = 326,
+        Mouse4 = 327,
+        Mouse5 = 328,
+        Mouse6 = 329,
+    }
+}
