@@ -25,7 +25,8 @@ internal static class ReplayCamera
     private const float NearestFollow = 1.5f;
     private const float FarthestFollow = 8f;
 
-    private static readonly InputAction[] Blocked;
+    private static readonly InputAction[] Blocked = { InputAction.Fire, InputAction.LookHorizontal, InputAction.LookVertical,
+        InputAction.MoveHorizontal, InputAction.MoveVertical };
 
     private static CameraLease _view;
     private static InputLease _input;

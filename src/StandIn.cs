@@ -135,6 +135,7 @@ internal sealed class StandIn : IDisposable
                     sync.m_fullbodyBipedIK, sync.m_FPSSpineIK, sync.m_FPSLookAt })
                     if (part != null && keep.Add(part.Pointer)) parts.Add(part);
             }
+            Transform socket = models2 != null ? models2.ItemAlign : null;
             Strip(body, keep);
             var animator = body.GetComponentInChildren<Animator>(true);
             // Destroying the holder takes the half-built body with it.
@@ -145,7 +146,6 @@ internal sealed class StandIn : IDisposable
             // It animates even when off screen, so its states stay in step and nothing jumps when
             // it comes into view.
             animator.cullingMode = AnimatorCullingMode.AlwaysAnimate;
-            Transform socket = models2 != null ? models2.ItemAlign : null;
             // The copy's rotation under the holder is its rest turn; Pose puts the yaw in front of
             // it.
             var standIn = new StandIn(body, animator, body.transform.localRotation, note)

@@ -1,6 +1,6 @@
 // Replacement for the plug-in maker's ForgeCore library, written from the plug-in's calls.
 // The game's players and enemies as the library sees them: the local player, the world camera, and the live
-// enemies in stable slots (a slot keeps its agent until the agent is gone; Version changes with the set).
+// enemies in stable slots (a slot keeps its agent until the agent dies or is gone; Version changes with the set).
 using Agents;
 using Enemies;
 using Player;
@@ -72,7 +72,7 @@ namespace ForgeCore
         {
             var found = UnityEngine.Object.FindObjectsOfType<EnemyAgent>(true);
             var present = new HashSet<EnemyAgent>(ReferenceEqualityComparer.Instance);
-            foreach (var agent in found) present.Add(agent);
+            foreach (var agent in found) if (agent.Alive) present.Add(agent);
             bool changed = false;
             for (int i = 0; i < _count; i++)
             {
@@ -82,7 +82,7 @@ namespace ForgeCore
                 _slots[i] = null;
                 changed = true;
             }
-            foreach (var agent in found)
+            foreach (var agent in found.Where(a => a.Alive))
             {
                 if (SlotOf.ContainsKey(agent)) continue;
                 int slot = 0;

@@ -19,7 +19,6 @@ internal static class Game
     const float Dt = 1f / 60f;
 
     internal static bool LevelOn { get; private set; }
-    internal static LevelId CurrentLevel { get; private set; }
     internal static readonly List<LG_SecurityDoor> Doors = new();
     internal static readonly List<LG_ComputerTerminal> Terminals = new();
     internal static readonly Dictionary<int, EnemyAgent> EnemiesById = new();
@@ -58,6 +57,7 @@ internal static class Game
         menu.AddPage<CellMenu.CM_PageSettings>(eCM_MenuPage.SettingsPage);
         menu.ChangePage(eCM_MenuPage.RundownPage);
         GuiManager.MainMenuLayer = menu;
+        playerLayer.SetVisible(false);
 
         var camera = new GameObject("MainCamera") { tag = "MainCamera" };
         camera.AddComponent<Camera>();
@@ -151,13 +151,15 @@ internal static class Game
             if (SNet.LocalPlayer != null) SNet.LocalPlayer.IsInSessionHub = true;
             State(eGameStateName.Lobby);
         }
+        // The menu gives way to the level's HUD.
         GuiManager.MainMenuLayer?.ChangePage(eCM_MenuPage.None);
+        GuiManager.MainMenuLayer?.SetVisible(false);
+        GuiManager.PlayerLayer?.SetVisible(true);
         ForgeUI.UIKit.CloseScreen();
         State(eGameStateName.Generating);
         LevelAPI.RaiseBuildStart();
         BuildFloor(level, seeds);
         ForgeCore.Level.SetCurrent(level, seeds);
-        CurrentLevel = level;
         LevelAPI.RaiseBuildDone();
         // In a solo drop only the local player goes in.
         for (int slot = 0; slot < 4; slot++)
@@ -256,6 +258,8 @@ internal static class Game
             SNet.IsInLobby = false;
             if (SNet.LocalPlayer != null) SNet.LocalPlayer.IsInSessionHub = false;
         }
+        GuiManager.PlayerLayer?.SetVisible(false);
+        GuiManager.MainMenuLayer?.SetVisible(true);
         GuiManager.MainMenuLayer?.ChangePage(eCM_MenuPage.RundownPage);
     }
 

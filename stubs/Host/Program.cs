@@ -83,7 +83,7 @@ internal static class Program
         foreach (var name in new[] { "ForgeReplay.dll", "texts.txt", "rating.forge" })
             if (File.Exists(Path.Combine(here, name))) File.Copy(Path.Combine(here, name), Path.Combine(into, name), true);
 
-        var assembly = Assembly.Load("ForgeReplay");
+        var assembly = typeof(ForgeReplay.ReplayControl).Assembly;
         foreach (var type in assembly.GetTypes())
         {
             if (type.GetCustomAttribute<BepInPlugin>() is not { } meta || !typeof(BasePlugin).IsAssignableFrom(type)) continue;
@@ -142,6 +142,11 @@ internal static class Program
                 Say($"enemy {I(1)} (data {enemy.EnemyDataID}, global {enemy.GlobalID}) at {enemy.Position}, health {enemy.Damage.Health}{(sleeping ? ", sleeping" : "")}");
                 break;
             }
+            case "enemies":
+                foreach (var (n, enemy) in Game.EnemiesById)
+                    Say(enemy.WasCollected ? $"enemy {n}: gone" : $"enemy {n} (data {enemy.EnemyDataID}) at {enemy.Position}, health {enemy.Damage.Health:0.#}, "
+                        + $"{enemy.AI.Mode}, {enemy.Locomotion.CurrentStateEnum}{(enemy.Disabled ? ", disabled" : "")}");
+                break;
             case "shoot":
             {
                 var enemy = Enemy(I(2));
@@ -198,11 +203,11 @@ internal static class Program
                 break;
             case "frames":
                 Game.Frames(I(1));
-                Say($"frame {Time.frameCount}, {Time.time:0.00} s");
+                Say($"frame {Time.frameCount}, {Time.unscaledTime:0.00} s");
                 break;
             case "seconds":
                 Game.Frames((int)MathF.Round(F(1) * 60f));
-                Say($"frame {Time.frameCount}, {Time.time:0.00} s");
+                Say($"frame {Time.frameCount}, {Time.unscaledTime:0.00} s");
                 break;
             case "screen":
                 foreach (var text in ForgeUI.UIKit.DescribeLines()) Console.WriteLine("  " + text);
