@@ -42,17 +42,7 @@ internal static class Program
             return 2;
         }
 
-        // ---- as the loader ----
-        Paths.SetRoot(folder);
-        if (net != null)
-        {
-            Net.Configure(net, host, id);
-            SNet.IsMaster = host;
-            Console.WriteLine($"net: {(host ? "host" : "peer")} {Net.LocalId} in {Net.Folder}");
-        }
-        LoadPlugins();
-        Game.Setup();
-        Game.Frames(1);
+        Start(folder, net, host, id);
 
         // ---- as the player ----
         string? line;
@@ -71,6 +61,21 @@ internal static class Program
         }
         Game.Frames(30);
         return 0;
+    }
+
+    // ---- as the loader ---- (the tests start the host through here too)
+    internal static void Start(string folder, string? net = null, bool host = false, ulong id = 0)
+    {
+        Paths.SetRoot(folder);
+        if (net != null)
+        {
+            Net.Configure(net, host, id);
+            SNet.IsMaster = host;
+            Console.WriteLine($"net: {(host ? "host" : "peer")} {Net.LocalId} in {Net.Folder}");
+        }
+        LoadPlugins();
+        Game.Setup();
+        Game.Frames(1);
     }
 
     // Copies the plug-in beside its data into BepInEx/plugins, finds the class with BepInPlugin, makes it, calls
@@ -101,7 +106,7 @@ internal static class Program
         IL2CPPChainloader.Instance.RaiseFinished();
     }
 
-    static void Run(string line)
+    internal static void Run(string line)
     {
         var words = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         string command = words[0].ToLowerInvariant();
