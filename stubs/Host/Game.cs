@@ -48,7 +48,11 @@ internal static class Game
 
         var hud = new GameObject("PlayerGuiLayer");
         var playerLayer = hud.AddComponent<PlayerGuiLayer>();
-        playerLayer.m_objectiveTimer = hud.AddComponent<PUI_ObjectiveTimer>();
+        // The objective timer is hidden until an objective runs one.
+        var timer = new GameObject("ObjectiveTimer");
+        timer.transform.SetParent(hud.transform, false);
+        timer.SetActive(false);
+        playerLayer.m_objectiveTimer = timer.AddComponent<PUI_ObjectiveTimer>();
         playerLayer.m_wardenIntel = hud.AddComponent<PUI_WardenIntel>();
         playerLayer.m_gameEventLog = hud.AddComponent<PUI_GameEventLog>();
         GuiManager.PlayerLayer = playerLayer;
@@ -64,6 +68,9 @@ internal static class Game
 
         // The game's data: the player's block (full health).
         PlayerDataBlock.AddBlock(new PlayerDataBlock { persistentID = 1, name = "Player" });
+        // ... and the rundown the levels are in, with its title.
+        RundownDataBlock.AddBlock(new RundownDataBlock { persistentID = 31, name = "Rundown_31",
+            StorytellingData = { _Title_k__BackingField = new Localization.LocalizedText(0, "RUNDOWN #7 TITLE: RISE") } });
 
         // A replay asks for its level through a solo drop; it is built at the next frame.
         SoloDrop.Requested += (level, seeds) => _drop = (level, seeds);
@@ -112,6 +119,9 @@ internal static class Game
             else if (enemy.Locomotion.Dead is ES_Dead dead && dead.m_currentDecayCoroutine == null)
                 dead.m_currentDecayCoroutine = enemy.StartCoroutine(Decay(enemy));
         }
+        // The game's move axes follow the held W A S D keys.
+        InputLease.SetAxis(InputAction.MoveVertical, (Input.GetKey(KeyCode.W) ? 1f : 0f) - (Input.GetKey(KeyCode.S) ? 1f : 0f));
+        InputLease.SetAxis(InputAction.MoveHorizontal, (Input.GetKey(KeyCode.D) ? 1f : 0f) - (Input.GetKey(KeyCode.A) ? 1f : 0f));
         ForgeCore.Frame.RunUpdate();
         Coroutine.StepAll();
         var local = ForgeCore.Players.Local;
@@ -269,7 +279,11 @@ internal static class Game
     {
         var player = new SNet_Player(name, 76561190000000000UL + (ulong)slot, local);
         SNet.Join(player, slot);
-        PlayerBackpackManager.Register(player);
+        var backpack = PlayerBackpackManager.Register(player);
+        // The gear chosen in the lobby: a main and a special weapon, a tool and a melee weapon (item = category).
+        foreach (var gear in new[] { InventorySlot.GearStandard, InventorySlot.GearSpecial, InventorySlot.GearClass, InventorySlot.GearMelee })
+            backpack.SetItem(gear, (uint)gear, global::Gear.GearIDRange.Make(gear + "_" + name,
+                (global::Gear.eGearComponent.BaseItem, (uint)gear), (global::Gear.eGearComponent.Category, (uint)gear)));
         if (LevelOn) Spawn(player);
         return player;
     }
