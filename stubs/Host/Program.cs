@@ -74,6 +74,13 @@ internal static class Program
             Console.WriteLine($"net: {(host ? "host" : "peer")} {Net.LocalId} in {Net.Folder}");
         }
         LoadPlugins();
+        // As another mod: the plug-in's public events, printed as they come (and on which thread).
+        int main = Environment.CurrentManagedThreadId;
+        ForgeReplay.ReplayEvents.RecordingFinished += r => Say($"event: recording finished {Path.GetFileName(r.Path)} {r.RundownName} {r.LevelCode} "
+            + $"{r.Outcome} {r.DurationMs} ms{(r.Complete ? " complete" : "")}{(Environment.CurrentManagedThreadId == main ? " (main thread)" : " (other thread)")}");
+        ForgeReplay.ReplayEvents.OnNote += n => Say($"event: note at {n.TimeMs} ms from {n.ModId}: {n.Kind} '{n.Payload}'{(n.Mark ? " mark" : "")}");
+        // As the system: what the game asks to open (a file manager here has no explorer.exe).
+        Application.UrlOpened += url => Say("opened in the system: " + url);
         Game.Setup();
         Game.Frames(1);
     }
@@ -178,6 +185,15 @@ internal static class Program
                 Say($"slot {I(1)} health {agent.Damage.Health:0.#}/{agent.Damage.HealthMax:0.#} ({agent.Locomotion.m_currentStateEnum})");
                 break;
             }
+            case "synced":
+            {
+                // synced <enemy> <health>: on a peer, the host's health for the enemy arrives; at 0 it dies here too.
+                var enemy = Enemy(I(1));
+                enemy.Damage.ReceiveSetHealth(F(2));
+                if (enemy.Damage.Health <= 0f) enemy.OnDead();
+                SayEnemy(I(1), enemy);
+                break;
+            }
             case "door":
             {
                 var door = Pick(Game.Doors, I(1), "door");
@@ -257,7 +273,13 @@ internal static class Program
                 foreach (var text in ForgeUI.UIKit.DescribeKeys().Split('\n')) Console.WriteLine("  " + text);
                 break;
             case "control":
-                Control(words[1], words.Skip(2).ToArray());
+            case "probe":
+                Control(words[1], words.Skip(2).ToArray(), command == "probe" ? typeof(ForgeReplay.ReplayProbe) : typeof(ForgeReplay.ReplayControl));
+                break;
+            case "note":
+                // note <mod> <kind> [payload]: another mod writes a recording note through ForgeVisual.
+                ForgeVisual.Recording.Note(words[1], words[2], Rest(3));
+                Say($"note {words[1]} {words[2]} '{Rest(3)}'");
                 break;
             case "sounds":
             {
@@ -339,16 +361,16 @@ internal static class Program
         Say($"terminal {terminal.SyncID} ({terminal.CurrentStateName}) took {command}: {text}");
     }
 
-    // Calls a public static method of ForgeReplay.ReplayControl by name, the words turned into its parameters.
-    static void Control(string name, string[] values)
+    // Calls a public static method of ForgeReplay.ReplayControl (or ReplayProbe) by name, the words turned into its parameters.
+    static void Control(string name, string[] values, Type on)
     {
-        var method = typeof(ForgeReplay.ReplayControl).GetMethods(BindingFlags.Public | BindingFlags.Static)
+        var method = on.GetMethods(BindingFlags.Public | BindingFlags.Static)
             .Where(m => string.Equals(m.Name, name, StringComparison.OrdinalIgnoreCase))
             .FirstOrDefault(m => m.GetParameters().Length >= values.Length && m.GetParameters().Skip(values.Length).All(p => p.HasDefaultValue));
         if (method == null)
         {
-            Say("error: ReplayControl has no method " + name + " taking " + values.Length + " values; it has "
-                + string.Join(", ", typeof(ForgeReplay.ReplayControl).GetMethods(BindingFlags.Public | BindingFlags.Static).Select(m => m.Name).Distinct()));
+            Say("error: " + on.Name + " has no method " + name + " taking " + values.Length + " values; it has "
+                + string.Join(", ", on.GetMethods(BindingFlags.Public | BindingFlags.Static).Select(m => m.Name).Distinct()));
             return;
         }
         var parameters = method.GetParameters();
