@@ -36,7 +36,7 @@ internal static class ReplayCamera
     private static float _yaw;
     private static float _pitch;
     private static float _height;
-    private static float _speed;
+    private static float _speed = 8;
     private static float _distance;
     private static float _orbitYaw;
     private static float _orbitPitch;
