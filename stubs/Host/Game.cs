@@ -68,6 +68,9 @@ internal static class Game
 
         // The game's data: the player's block (full health).
         PlayerDataBlock.AddBlock(new PlayerDataBlock { persistentID = 1, name = "Player" });
+        // ... the items of the lobby gear (item id = slot number, see Join) ...
+        foreach (var slot in new[] { InventorySlot.GearStandard, InventorySlot.GearSpecial, InventorySlot.GearClass, InventorySlot.GearMelee })
+            ItemDataBlock.AddBlock(new ItemDataBlock { persistentID = (uint)slot, name = slot.ToString(), publicName = slot.ToString(), inventorySlot = slot });
         // ... and the rundown the levels are in, with its title.
         RundownDataBlock.AddBlock(new RundownDataBlock { persistentID = 31, name = "Rundown_31",
             StorytellingData = { _Title_k__BackingField = new Localization.LocalizedText(0, "RUNDOWN #7 TITLE: RISE") } });
