@@ -148,7 +148,7 @@ public class PlaybackTests
     [Fact]
     public void TheStatsPagesFiguresComeFromTheRecordingUpToThePlayingMoment()
     {
-        HostRun.Script("player 0 Alice local", "player 1 Bob", "level 31 2 6 8160", "enemy 1 20 12 0 3", "frames 2",
+        HostRun.Script("player 0 Alice local", "player 1 Bob", "level 31 2 6 8160", "enemy 1 20 12 0 3", "seconds 1.1",
             "shoot 0 1 30", "frames 2", "kill 1 1", "hurt 0 5", "frames 3", "success", "frames 3");
         string path = Newest("R31B7");
         var analysis = Replayer.Analyse(path, ReplayLibrary.Find(HostRun.ReplayFolder, path)!.Header!).Result;
