@@ -71,9 +71,6 @@ namespace BepInEx
         public static string ConfigPath => Path.Combine(BepInExRootPath, "config");
         public static string CachePath => Path.Combine(BepInExRootPath, "cache");
         public static string PluginPath => Path.Combine(BepInExRootPath, "plugins");
-        public static string PatcherPluginPath => Path.Combine(BepInExRootPath, "patchers");
-        public static string BepInExAssemblyDirectory => Path.Combine(BepInExRootPath, "core");
-        public static string ExecutablePath => Path.Combine(GameRootPath, "GTFO.exe");
         public static string ProcessName => "GTFO";
 
         public static void SetRoot(string gameRoot)
@@ -144,12 +141,9 @@ namespace BepInEx.Logging
             _ => level.ToString(),
         };
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 
     public static class Logger

@@ -40,14 +40,6 @@ public static class GameEvents
     // The id of the game's master (host).
     public static ulong Master { get; private set; }
 
-    public static void RaiseCheckpointReached() => CheckpointReached?.Invoke();
-
-    public static void RaiseCheckpointReloaded()
-    {
-        Checkpoint.Recalling = false;
-        CheckpointReloaded?.Invoke();
-    }
-
     // Sets the master; raises MasterChanged when it differs from the one before.
     public static void SetMaster(ulong id)
     {

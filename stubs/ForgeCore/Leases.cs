@@ -40,11 +40,6 @@ namespace ForgeCore
             foreach (var action in actions) _blocked.Add(action);
         }
 
-        public void Unblock(params InputAction[] actions)
-        {
-            foreach (var action in actions) _blocked.Remove(action);
-        }
-
         public void Press(InputAction action)
         {
             if (!Disposed) _pressed.Add(action);
@@ -58,7 +53,6 @@ namespace ForgeCore
         public bool Blocks(InputAction action) => !Disposed && _blocked.Contains(action);
         public bool Presses(InputAction action) => !Disposed && _pressed.Contains(action);
         public IReadOnlyCollection<InputAction> Pressed => _pressed;
-        public IReadOnlyCollection<InputAction> BlockedActions => _blocked;
 
         public void Dispose()
         {

@@ -48,7 +48,6 @@ public static class Net
 
     public static event Action<NetWorld>? WorldChanged;
 
-    public static bool Configured => _folder != null;
     public static string? Folder => _folder;
     public static ulong LocalId { get; private set; } = (ulong)Random.Shared.NextInt64(1, long.MaxValue);
     public static bool IsHost => Session.IsHost;

@@ -89,23 +89,6 @@ namespace ForgeUI
 
         public static bool PressKey(KeyCode key) => PressKey(key.ToString());
 
-        // Presses the chord bound to a registered key action, by its name (e.g. "Play"). False when there is none.
-        public static bool PressAction(string name)
-        {
-            var action = FindAction(name);
-            if (action == null) return false;
-            PressKey(string.Join("+", ChordParts(action.Chord)));
-            return true;
-        }
-
-        static IEnumerable<string> ChordParts(KeyChord c)
-        {
-            if (c.Shift) yield return "Shift";
-            if (c.Ctrl) yield return "Ctrl";
-            if (c.Alt) yield return "Alt";
-            yield return c.Key;
-        }
-
         // Keeps a chord down until ReleaseKey.
         public static void HoldKey(string chord)
         {
@@ -117,14 +100,6 @@ namespace ForgeUI
         {
             SettleTaps();
             foreach (var key in KeyChord.Parse(chord).Codes()) Input.Release(key);
-        }
-
-        public static KeyAction? FindAction(string name)
-        {
-            foreach (var mod in Mods)
-                foreach (var action in mod.Keys)
-                    if (string.Equals(action.ActionName, name, StringComparison.OrdinalIgnoreCase)) return action;
-            return null;
         }
 
         static List<KeyAction> BoundTo(string chord)
@@ -157,8 +132,6 @@ namespace ForgeUI
             HudPointer.X = x;
             HudPointer.Y = y;
         }
-
-        public static void PointerAway() => HudPointer.Placed = false;
 
         // ---- screens ----
 

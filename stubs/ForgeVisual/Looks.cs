@@ -213,7 +213,6 @@ public sealed class EnemyOutlineTracker
 
     public int SelectedSlot(int i) => _selected[i].Slot;
     public EnemyAlert SelectedState(int i) => _slots[_selected[i].Slot].Alert;
-    public float SelectedFade(int i) => _selected[i].Fade;
     public void ClearSelection() => _selected.Clear();
 }
 

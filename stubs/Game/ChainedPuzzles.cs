@@ -20,8 +20,6 @@ namespace ChainedPuzzles
     {
         public pChainedPuzzleState m_lastState;
 
-        public bool IsSolved => m_lastState.status == eChainedPuzzleStatus.Solved;
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void OnStateChange(pChainedPuzzleState oldState, pChainedPuzzleState newState, bool isRecall) => m_lastState = newState;
 

@@ -13,7 +13,6 @@ namespace GameData
 
         public uint persistentID;
         public string name = "";
-        public bool internalEnabled = true;
 
         public static T GetBlock(uint id)
         {
@@ -182,7 +181,6 @@ namespace GameData
     public class VanityItemsTemplateDataBlock : GameDataBlockBase<VanityItemsTemplateDataBlock>
     {
         public Gear.ClothesType type;
-        public string prefab = "";
     }
 
     public class RundownStorytellingData

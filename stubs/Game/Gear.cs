@@ -210,7 +210,6 @@ namespace Gear
         }
 
         public int GetCurrentClip() => _clip;
-        public void SetCurrentClip(int bullets) => _clip = Math.Clamp(bullets, 0, ClipSize);
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool TryTriggerReloadAnimationSequence()

@@ -174,13 +174,6 @@ public class PUI_ObjectiveTimer : MonoBehaviour
     public float m_lastSetTimer;
     public bool IsBlinking { get; set; }
     public string CurrentTimerTitle { get; set; } = "";
-
-    public void SetTimer(string title, float seconds, bool blinking)
-    {
-        CurrentTimerTitle = title;
-        m_lastSetTimer = seconds;
-        IsBlinking = blinking;
-    }
 }
 
 public class PUI_WardenIntel : MonoBehaviour

@@ -98,11 +98,6 @@ namespace LevelGeneration
             return courseNode != null;
         }
 
-        public static void AddWarpable(IWarpableObject warpable)
-        {
-            if (!Warpables.Contains(warpable)) Warpables.Add(warpable);
-        }
-
         public static void RemoveWarpable(IWarpableObject warpable) => Warpables.Remove(warpable);
     }
 

@@ -242,7 +242,6 @@ namespace Player
         public struct pSimpleItemSyncData
         {
             public bool inFireMode;
-            public bool inAimMode;
         }
 
         public PlayerAgent Owner { get; set; }
@@ -318,17 +317,10 @@ namespace Player
         }
 
         public uint GetBackpackVanityItem(ClothesType type) => _vanity.TryGetValue(type, out var id) ? id : 0u;
-        public void SetVanityItem(ClothesType type, uint id) => _vanity[type] = id;
 
         public int Ammo(AmmoType type) => _ammo.TryGetValue(type, out var n) ? n : 0;
         public void SetAmmo(AmmoType type, int bullets) => _ammo[type] = Math.Max(0, bullets);
         public void AddAmmoRel(AmmoType type, float rel) => SetAmmo(type, Ammo(type) + (int)MathF.Round(rel * 100f));
-
-        public void AddPocketItem(int group, uint itemId)
-        {
-            while (PocketItemsGroups.Count <= group) PocketItemsGroups.Add(new Il2CppSystem.Collections.Generic.List<PocketItem>());
-            PocketItemsGroups[group].Add(new PocketItem { itemID = itemId });
-        }
     }
 
     public static class PlayerBackpackManager

@@ -311,15 +311,6 @@ namespace Player
             m_projectiles.Add(projectile);
         }
 
-        // Removes a projectile that landed or timed out.
-        public void RemoveProjectile(ProjectileTargeting projectile)
-        {
-            if (projectile == null) return;
-            projectile.m_active = false;
-            m_projectiles.Remove(projectile);
-            UnityEngine.Object.Destroy(projectile.gameObject);
-        }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void DoFireGlue(pFireGlue data)
             => Glue(data.syncID, data.position, new GlueVolumeDesc { volume = 0f, expandVolume = data.expandVolume, currentScale = 0f });

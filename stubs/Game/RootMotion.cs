@@ -7,7 +7,6 @@ namespace RootMotion.FinalIK
     public class IKSolver
     {
         public Transform transform { get; set; }
-        public float IKPositionWeight { get; set; } = 1f;
         public float IKRotationWeight { get; set; } = 1f;
     }
 

@@ -6,22 +6,15 @@ namespace UnityEngine
     public class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
         public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
-        public Color backgroundColor { get; set; } = Color.black;
-        public int pixelWidth => Screen.width;
-        public int pixelHeight => Screen.height;
         public float aspect => Screen.height == 0 ? 1f : (float)Screen.width / Screen.height;
 
         // The enabled camera on an active object tagged "MainCamera", as in Unity.
         public static Camera main => FindObjectsOfType<Camera>().FirstOrDefault(c => c.enabled && c.CompareTag("MainCamera"))!;
         public static Camera current => main;
-        public static Camera[] allCameras => FindObjectsOfType<Camera>().Where(c => c.enabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
 
         // Viewport: (0,0) bottom left, (1,1) top right, z the distance in front of the camera.
         public Vector3 WorldToViewportPoint(Vector3 position)
@@ -33,34 +26,6 @@ namespace UnityEngine
             float z = Mathf.Abs(local.z) < 1E-06f ? 1E-06f : local.z;
             return new Vector3(0.5f + local.x / (z * tan * aspect) * 0.5f, 0.5f + local.y / (z * tan) * 0.5f, local.z);
         }
-
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 v = WorldToViewportPoint(position);
-            return new Vector3(v.x * pixelWidth, v.y * pixelHeight, v.z);
-        }
-
-        public Vector3 ViewportToWorldPoint(Vector3 position)
-        {
-            float tan = Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            var local = orthographic
-                ? new Vector3((position.x - 0.5f) * 2f * orthographicSize * aspect, (position.y - 0.5f) * 2f * orthographicSize, position.z)
-                : new Vector3((position.x - 0.5f) * 2f * position.z * tan * aspect, (position.y - 0.5f) * 2f * position.z * tan, position.z);
-            return transform.position + transform.rotation * local;
-        }
-
-        public Vector3 ScreenToWorldPoint(Vector3 position)
-            => ViewportToWorldPoint(new Vector3(position.x / pixelWidth, position.y / pixelHeight, position.z));
-
-        public Vector3 ScreenToViewportPoint(Vector3 position) => new(position.x / pixelWidth, position.y / pixelHeight, position.z);
-
-        public Ray ViewportPointToRay(Vector3 position)
-        {
-            Vector3 far = ViewportToWorldPoint(new Vector3(position.x, position.y, 1f));
-            return new Ray(transform.position, far - transform.position);
-        }
-
-        public Ray ScreenPointToRay(Vector3 position) => ViewportPointToRay(ScreenToViewportPoint(position));
     }
 
     public enum AnimatorCullingMode
@@ -87,15 +52,6 @@ namespace UnityEngine
         public float speed { get; set; }
         public float speedMultiplier { get; set; }
         public bool loop { get; set; }
-        public int tagHash { get; set; }
-        public bool IsName(string name) => Animator.StringToHash(name) == shortNameHash || Animator.StringToHash(name) == fullPathHash;
-        public bool IsTag(string tag) => Animator.StringToHash(tag) == tagHash;
-    }
-
-    public struct AnimatorTransitionInfo
-    {
-        public float normalizedTime { get; set; }
-        public float duration { get; set; }
     }
 
     // Per layer: the current state, and while a cross-fade runs, the next one. Time moves in Update(dt).
@@ -112,18 +68,13 @@ namespace UnityEngine
 
         private readonly Dictionary<int, Layer> _layers = new();
         private readonly Dictionary<int, float> _floats = new();
-        private readonly Dictionary<int, int> _ints = new();
-        private readonly Dictionary<int, bool> _bools = new();
         private readonly Dictionary<HumanBodyBones, Transform> _bones = new();
 
         public bool isHuman { get; set; } = true;
         public bool applyRootMotion { get; set; }
         public AnimatorCullingMode cullingMode { get; set; } = AnimatorCullingMode.CullUpdateTransforms;
         public float speed { get; set; } = 1f;
-        public bool hasBoundPlayables => false;
         public int layerCount { get; set; } = 1;
-        public bool isInitialized => true;
-        public bool keepAnimatorControllerStateOnDisable { get; set; }
         // The length in seconds the stand-in gives a state that starts playing (set per state with SetStateLength).
         public Dictionary<int, (float Length, bool Loop)> StateLengths { get; } = new();
 
@@ -149,12 +100,6 @@ namespace UnityEngine
         public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => L(layerIndex).Current;
         public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => L(layerIndex).InTransition ? L(layerIndex).Next : default;
 
-        public AnimatorTransitionInfo GetAnimatorTransitionInfo(int layerIndex)
-        {
-            var l = L(layerIndex);
-            return l.InTransition ? new AnimatorTransitionInfo { duration = l.FadeTotal, normalizedTime = l.FadeTotal <= 0f ? 1f : 1f - l.FadeLeft / l.FadeTotal } : default;
-        }
-
         public bool IsInTransition(int layerIndex) => L(layerIndex).InTransition;
         public float GetLayerWeight(int layerIndex) => L(layerIndex).Weight;
         public void SetLayerWeight(int layerIndex, float weight) => L(layerIndex).Weight = weight;
@@ -175,13 +120,6 @@ namespace UnityEngine
         public void Play(int stateNameHash, int layer) => Play(stateNameHash, layer, 0f);
         public void Play(int stateNameHash) => Play(stateNameHash, 0, 0f);
         public void Play(string stateName, int layer = 0, float normalizedTime = 0f) => Play(StringToHash(stateName), layer, normalizedTime);
-
-        public void PlayInFixedTime(int stateNameHash, int layer, float fixedTime)
-        {
-            Play(stateNameHash, layer, 0f);
-            var l = L(Math.Max(0, layer));
-            l.Current.normalizedTime = l.Current.length > 0f ? fixedTime / l.Current.length : 0f;
-        }
 
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer, float fixedTimeOffset)
         {
@@ -204,10 +142,6 @@ namespace UnityEngine
 
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration)
             => CrossFadeInFixedTime(stateHashName, fixedTransitionDuration, 0, 0f);
-
-        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer, float normalizedTimeOffset)
-            => CrossFadeInFixedTime(stateHashName, normalizedTransitionDuration * L(Math.Max(0, layer)).Current.length, layer,
-                                    normalizedTimeOffset * State(stateHashName, 0f).length);
 
         // Moves every layer's states dt seconds on (times speed) and finishes cross-fades that are due.
         public void Update(float deltaTime)
@@ -240,12 +174,6 @@ namespace UnityEngine
         public void SetFloat(int id, float value) => _floats[id] = value;
         public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value, float dampTime, float deltaTime) => SetFloat(id, value);
-        public int GetInteger(int id) => _ints.TryGetValue(id, out var v) ? v : 0;
-        public void SetInteger(int id, int value) => _ints[id] = value;
-        public bool GetBool(int id) => _bools.TryGetValue(id, out var v) && v;
-        public void SetBool(int id, bool value) => _bools[id] = value;
-        public void SetTrigger(int id) => _bools[id] = true;
-        public void ResetTrigger(int id) => _bools[id] = false;
 
         // A humanoid's bone: the one set with SetBoneTransform, or a child named after the bone made on first ask.
         public Transform GetBoneTransform(HumanBodyBones humanBoneId)
@@ -265,8 +193,6 @@ namespace UnityEngine
         private Bounds? _bounds;
         public bool enabled { get; set; } = true;
         public bool forceRenderingOff { get; set; }
-        public bool isVisible => enabled && !forceRenderingOff && gameObject.activeInHierarchy;
-        public int sortingOrder { get; set; }
 
         // Around the object's position, one unit in size unless set.
         public Bounds bounds
@@ -314,8 +240,6 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
-        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
         public Bounds bounds => new(transform.position, Vector3.zero);
     }
 
@@ -340,32 +264,21 @@ namespace UnityEngine
 
     public class MeshCollider : Collider
     {
-        public bool convex { get; set; }
     }
 
     public class Rigidbody : Component
     {
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
-        public bool detectCollisions { get; set; } = true;
-        public float mass { get; set; } = 1f;
         public Vector3 velocity { get; set; }
         public Vector3 angularVelocity { get; set; }
         public Vector3 position { get => transform.position; set => transform.position = value; }
         public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
-        public void MovePosition(Vector3 p) => transform.position = p;
-        public void MoveRotation(Quaternion r) => transform.rotation = r;
-        public void AddForce(Vector3 force) => velocity += force / Mathf.Max(mass, 1E-06f) * Time.fixedDeltaTime;
         public void Sleep() { velocity = Vector3.zero; angularVelocity = Vector3.zero; }
         public void WakeUp() { }
     }
 
     public class Joint : Component
     {
-        public Rigidbody connectedBody { get; set; }
-        public float breakForce { get; set; } = float.PositiveInfinity;
-        public float breakTorque { get; set; } = float.PositiveInfinity;
-        public bool enableCollision { get; set; }
     }
 
     public class CharacterJoint : Joint
@@ -375,7 +288,6 @@ namespace UnityEngine
     public class LODGroup : Component
     {
         public bool enabled { get; set; } = true;
-        public int lodCount { get; set; } = 1;
         // The level forced with ForceLOD, or -1 for none.
         public int ForcedLOD { get; private set; } = -1;
         public void ForceLOD(int index) => ForcedLOD = index;
@@ -385,8 +297,6 @@ namespace UnityEngine
     {
         public bool isPlaying { get; private set; }
         public bool isPaused { get; private set; }
-        public bool isStopped => !isPlaying && !isPaused;
-        public bool isEmitting => isPlaying;
         public int particleCount { get; set; }
         public float time { get; set; }
 
@@ -426,7 +336,6 @@ namespace UnityEngine
         }
 
         public void Emit(int count) => particleCount += count;
-        public void Simulate(float t) => time += t;
 
         private IEnumerable<ParticleSystem> Children() => GetComponentsInChildren<ParticleSystem>(true).Where(p => p != this);
     }
@@ -469,7 +378,6 @@ namespace UnityEngine
         public virtual int height { get; set; }
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; } = TextureWrapMode.Repeat;
-        public int anisoLevel { get; set; } = 1;
     }
 
     // Keeps its pixels; Apply counts uploads so the host example can tell a texture was sent to the GPU.
@@ -496,9 +404,6 @@ namespace UnityEngine
         public Texture2D(int width, int height, TextureFormat textureFormat, bool mipChain, bool linear)
             : this(width, height, textureFormat, mipChain) { }
 
-        public Color32[] GetPixels32() => (Color32[])_pixels.Clone();
-        public Color[] GetPixels() => _pixels.Select(p => (Color)p).ToArray();
-
         public void SetPixels32(Color32[] colors)
         {
             if (colors.Length != _pixels.Length) throw new ArgumentException("Texture2D.SetPixels32: size of data to be filled was larger than the size of data the texture holds.");
@@ -511,12 +416,6 @@ namespace UnityEngine
             for (int i = 0; i < colors.Length; i++) _pixels[i] = colors[i];
         }
 
-        public Color GetPixel(int x, int y) => _pixels[Math.Clamp(y, 0, height - 1) * width + Math.Clamp(x, 0, width - 1)];
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = color;
-        }
-
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable)
         {
             AppliedCount++;
@@ -525,21 +424,12 @@ namespace UnityEngine
 
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
         public void Apply() => Apply(true, false);
-
-        public bool Reinitialize(int width, int height)
-        {
-            this.width = width;
-            this.height = height;
-            _pixels = new Color32[width * height];
-            return true;
-        }
     }
 
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        public Rect textureRect => rect;
         public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; } = 100f;
         public Bounds bounds => new(Vector3.zero, new Vector3(rect.width / pixelsPerUnit, rect.height / pixelsPerUnit, 0f));
@@ -557,7 +447,6 @@ namespace UnityEngine
         public float distance { get; set; }
         public Collider collider { get; set; }
         public Transform transform => collider != null ? collider.transform : null!;
-        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null!;
     }
 
     public enum QueryTriggerInteraction
@@ -570,10 +459,6 @@ namespace UnityEngine
     // The stand-in world has no collision geometry: every cast misses and every overlap is empty.
     public static class Physics
     {
-        public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
-        public static Vector3 gravity { get; set; } = new(0f, -9.81f, 0f);
-
         public static bool Raycast(Vector3 origin, Vector3 direction) => false;
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance) => false;
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => false;
@@ -590,9 +475,7 @@ namespace UnityEngine
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
         public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance) { hitInfo = default; return false; }
         public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance, int layerMask) { hitInfo = default; return false; }
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask) => Array.Empty<RaycastHit>();
         public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask) => Array.Empty<Collider>();
         public static Collider[] OverlapSphere(Vector3 position, float radius) => Array.Empty<Collider>();
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask) => false;
     }
 }

@@ -66,7 +66,6 @@ namespace UnityEngine
         public static void Destroy(Object? obj, float delay) => Destroy(obj);
         public static void DestroyImmediate(Object? obj) => Destroy(obj);
         public static void DestroyImmediate(Object? obj, bool allowDestroyingAssets) => Destroy(obj);
-        public static void DontDestroyOnLoad(Object obj) { }
 
         public static T Instantiate<T>(T original) where T : Object => Instantiate(original, null!);
 
@@ -188,8 +187,6 @@ namespace UnityEngine
 
         public void SetActive(bool value) => _activeSelf = value;
 
-        public bool isStatic { get; set; }
-
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(System.Type type)
@@ -278,8 +275,6 @@ namespace UnityEngine
         }
 
         internal static Il2CppArrayBase<T> Wrap<T>(IEnumerable<T> items) => new(items.ToArray());
-
-        public void SendMessage(string methodName) { }
 
         public static GameObject? Find(string name)
         {
@@ -382,13 +377,9 @@ namespace UnityEngine
         public MonoBehaviour() { }
         public MonoBehaviour(IntPtr pointer) { }
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine) => Coroutine.Start(this, routine);
         public void StopCoroutine(Coroutine routine) => Coroutine.Stop(routine);
-        public void StopAllCoroutines() => Coroutine.StopAll(this);
         public void Invoke(string methodName, float time) { }
-        public void CancelInvoke() { }
     }
 
     public class YieldInstruction
@@ -479,7 +470,6 @@ namespace UnityEngine
 
         public int childCount => Children.Count;
         public Transform GetChild(int index) => Children[index];
-        public int GetSiblingIndex() => _parent?.Children.IndexOf(this) ?? 0;
 
         public void SetParent(Transform? p) => SetParent(p, true);
 
@@ -537,12 +527,6 @@ namespace UnityEngine
             set => rotation = Quaternion.Euler(value);
         }
 
-        public Vector3 localEulerAngles
-        {
-            get => localRotation.eulerAngles;
-            set => localRotation = Quaternion.Euler(value);
-        }
-
         public Vector3 forward
         {
             get => rotation * Vector3.forward;
@@ -567,12 +551,6 @@ namespace UnityEngine
             this.rotation = rotation;
         }
 
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            this.localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
         public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
 
         public Vector3 InverseTransformPoint(Vector3 p)
@@ -582,12 +560,6 @@ namespace UnityEngine
             return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
         }
 
-        public Vector3 TransformDirection(Vector3 d) => rotation * d;
-        public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
-        public Vector3 TransformVector(Vector3 v) => rotation * Vector3.Scale(lossyScale, v);
-
-        public void Translate(Vector3 translation) => position += rotation * translation;
-        public void Rotate(Vector3 eulers) => localRotation = localRotation * Quaternion.Euler(eulers);
         public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
         public void LookAt(Transform target) => LookAt(target.position);
 
@@ -608,8 +580,6 @@ namespace UnityEngine
             }
             return t;
         }
-
-        public Transform? FindChild(string name) => Find(name);
 
         public IEnumerator GetEnumerator() => Children.ToList().GetEnumerator();
     }

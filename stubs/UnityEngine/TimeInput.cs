@@ -10,12 +10,8 @@ namespace UnityEngine
         public static float unscaledTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float realtimeSinceStartup { get; private set; }
-        public static double timeAsDouble => time;
-        public static double realtimeSinceStartupAsDouble => realtimeSinceStartup;
         public static float timeScale { get; set; } = 1f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float maximumDeltaTime { get; set; } = 1f / 3f;
-        public static float smoothDeltaTime => deltaTime;
 
         // The host's frame loop: one frame of dt seconds of real time.
         public static void Advance(float dt)
@@ -41,20 +37,11 @@ namespace UnityEngine
         private static readonly HashSet<KeyCode> Held = new(), Down = new(), Up = new();
         private static readonly Dictionary<string, float> Axes = new();
 
-        public static Vector3 mousePosition { get; set; }
         public static Vector2 mouseScrollDelta { get; set; }
-        public static bool anyKey => Held.Count > 0;
-        public static bool anyKeyDown => Down.Count > 0;
         public static string inputString { get; set; } = "";
 
         public static bool GetKey(KeyCode key) => Held.Contains(key);
         public static bool GetKeyDown(KeyCode key) => Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => Up.Contains(key);
-        public static bool GetMouseButton(int button) => GetKey(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonDown(int button) => GetKeyDown(KeyCode.Mouse0 + button);
-        public static bool GetMouseButtonUp(int button) => GetKeyUp(KeyCode.Mouse0 + button);
-        public static float GetAxis(string axisName) => Axes.TryGetValue(axisName, out float v) ? v : 0f;
-        public static float GetAxisRaw(string axisName) => GetAxis(axisName);
 
         // The host presses and releases keys (mouse buttons are KeyCode.Mouse0..6).
         public static void Press(KeyCode key)
@@ -67,12 +54,6 @@ namespace UnityEngine
             if (Held.Remove(key)) Up.Add(key);
         }
 
-        public static void SetKey(KeyCode key, bool down)
-        {
-            if (down) Press(key);
-            else Release(key);
-        }
-
         public static void SetAxis(string axisName, float value) => Axes[axisName] = value;
 
         // Called by the host at the start of each frame: Down/Up last one frame, as do scroll and typed text.
@@ -83,31 +64,18 @@ namespace UnityEngine
             mouseScrollDelta = Vector2.zero;
             inputString = "";
         }
-
-        public static void ReleaseAll()
-        {
-            foreach (var key in Held.ToArray()) Release(key);
-        }
     }
 
     public static class Screen
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static bool fullScreen { get; set; } = true;
-        public static float dpi { get; set; } = 96f;
     }
 
     public static class Application
     {
         public static string version { get; set; } = "1.0";
-        public static string unityVersion { get; set; } = "2019.4.21f1";
-        public static string productName { get; set; } = "GTFO";
-        public static string persistentDataPath { get; set; } = System.IO.Path.GetTempPath();
-        public static string dataPath { get; set; } = System.IO.Path.GetTempPath();
-        public static bool isFocused { get; set; } = true;
         public static bool isPlaying => true;
-        public static int targetFrameRate { get; set; } = -1;
 
         // URLs the plug-in asked to open, in order, for the host example to show.
         public static readonly List<string> OpenedUrls = new();
@@ -118,8 +86,6 @@ namespace UnityEngine
             OpenedUrls.Add(url);
             UrlOpened?.Invoke(url);
         }
-
-        public static void Quit() { }
     }
 
     public static class Debug
@@ -127,9 +93,6 @@ namespace UnityEngine
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
-        public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
     }
 
     public enum KeyCode
