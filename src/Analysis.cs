@@ -1114,10 +1114,8 @@ internal sealed class Analysis
             {
                 if (TotalsOnly) break;
                 WorldEventLine display = ReplayExtras.WorldEvent(payload);
-                display = display with { Intel = Untagged(display.Intel) };
-                display = display with { SubHeader = Untagged(display.SubHeader) };
-                display = display with { SubText = Untagged(display.SubText) };
-                display = display with { Subtitle = Untagged(display.Subtitle) };
+                display = display with { Intel = Untagged(display.Intel), SubHeader = Untagged(display.SubHeader),
+                    SubText = Untagged(display.SubText), Subtitle = Untagged(display.Subtitle) };
                 if (display.Accepted && display.Intel.Length + display.SubHeader.Length + display.SubText.Length + display.Subtitle.Length > 0)
                 {
                     WorldEvents.Add((timeMs, display));

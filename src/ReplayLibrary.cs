@@ -217,13 +217,12 @@ internal static partial class ReplayLibrary
         return entry;
     }
 
-    /// <summary>Reads a recording afresh, keeping the entry's path and starring: its header, and
+    /// <summary>Reads a recording afresh into the entry its name gave: its header, and
     /// the footer summary when the run was written to its end. A file that does not decode is
     /// listed without a header, with the reason as its refusal. A format that can be converted
     /// throws its ChunkLogFormatException.</summary>
     internal static ReplayEntry Read(ReplayEntry entry)
     {
-        entry = Named(entry.Path, entry.Starred);
         try
         {
             // Shared for writing, so the recording being written this session can be read too.

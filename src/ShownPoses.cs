@@ -7,6 +7,12 @@ using Models = ForgeVisual.Models;
 
 namespace ForgeReplay;
 
+/// <summary>The pose anchor of a replayed person's stand-in.</summary>
+internal static class ReplayerPuppet
+{
+    internal const byte Official = 1;
+}
+
 /// <summary>
 /// A pose the world showed while it played: started when the log reaches it, followed every frame until it ends, and
 /// restored when playback jumps past where it started.
@@ -14,12 +20,6 @@ namespace ForgeReplay;
 /// from the game's own files, never from the recorder's.
 /// </para>
 /// </summary>
-/// <summary>The pose anchor of a replayed person's stand-in.</summary>
-internal static class ReplayerPuppet
-{
-    internal const byte Official = 1;
-}
-
 internal static class ShownPoses
 {
     private static readonly Dictionary<PoseTrackId, Playing> Tracks = new();
