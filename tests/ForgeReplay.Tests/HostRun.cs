@@ -10,6 +10,13 @@ internal static class HostRun
 
     internal static string ReplayFolder => Path.Combine(Folder, "replay");
 
+    internal static string[] Recordings() =>
+        Directory.Exists(ReplayFolder) ? Directory.GetFiles(ReplayFolder, "*.frpl") : [];
+
+    // The newest recording of a level, by the start time its name begins with.
+    internal static string Newest(string level) =>
+        Directory.GetFiles(ReplayFolder, "*_" + level + ".frpl").Max(StringComparer.Ordinal)!;
+
     // Runs the lines and returns what the host printed; a failing command fails the test.
     internal static string Script(params string[] lines)
     {

@@ -49,13 +49,11 @@ public class HostShareTests
         }
     }
 
-    private static string[] Recordings() => Directory.Exists(HostRun.ReplayFolder) ? Directory.GetFiles(HostRun.ReplayFolder, "*.frpl") : [];
-
     [Fact]
     public void HostRecordsOnTheChannelBecomeHostRowsInThePeersRecording()
     {
         using var game = new NetGame();
-        var before = Recordings();
+        var before = HostRun.Recordings();
         HostRun.Script("player 0 Alice local", "player 1 Bob", "level 31 1 0 5150", "enemy 1 20 12 0 3", "frames 2");
         ushort key = Host.Game.EnemiesById[1].GlobalID;
         int entity = EnemyRecorder.EntityOfGlobal(key);
@@ -68,7 +66,7 @@ public class HostShareTests
         game.Send(7, w.Seal());
         HostRun.Script("frames 2", "success", "frames 3");
 
-        string path = Assert.Single(Recordings().Except(before));
+        string path = Assert.Single(HostRun.Recordings().Except(before));
         using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
         var timeline = new Timeline(ChunkLog.Open(stream, 13));
         var rows = new List<(ushort, string)>();

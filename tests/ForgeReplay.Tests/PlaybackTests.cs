@@ -9,9 +9,6 @@ namespace ForgeReplay.Tests;
 [Collection("Static")]
 public class PlaybackTests
 {
-    private static string Newest(string level) =>
-        Directory.GetFiles(HostRun.ReplayFolder, "*_" + level + ".frpl").Max(StringComparer.Ordinal)!;
-
     private static (float, float, float) At(UnityEngine.Vector3 v) => (MathF.Round(v.x, 1), MathF.Round(v.y, 1), MathF.Round(v.z, 1));
 
     [Fact]
@@ -19,7 +16,7 @@ public class PlaybackTests
     {
         HostRun.Script("player 0 Alice local", "player 1 Bob", "level 31 2 5 8150", "move 0 5 0 4 0.2", "frames 14",
             "door 1 open", "chat 1 on my way", "frames 6", "success");
-        string name = Path.GetFileName(Newest("R31B6"));
+        string name = Path.GetFileName(HostRun.Newest("R31B6"));
         try
         {
             HostRun.Script("open List", "click All", "click R7 RISE · B6", "click Play", "click Leave the lobby and play");
@@ -150,7 +147,7 @@ public class PlaybackTests
     {
         HostRun.Script("player 0 Alice local", "player 1 Bob", "level 31 2 6 8160", "enemy 1 20 12 0 3", "seconds 1.1",
             "shoot 0 1 30", "frames 2", "kill 1 1", "hurt 0 5", "frames 3", "success", "frames 3");
-        string path = Newest("R31B7");
+        string path = HostRun.Newest("R31B7");
         var analysis = Replayer.Analyse(path, ReplayLibrary.Find(HostRun.ReplayFolder, path)!.Header!).Result;
         var report = analysis.Report!;
 

@@ -9,11 +9,8 @@ namespace ForgeReplay.Tests;
 [Collection("Static")]
 public class RecordLevelTests
 {
-    private static string[] Files() =>
-        Directory.Exists(HostRun.ReplayFolder) ? Directory.GetFiles(HostRun.ReplayFolder, "*.frpl") : [];
-
     private static string Newest(string[] before, string level) =>
-        Files().Except(before).Where(f => f.EndsWith("_" + level + ".frpl", StringComparison.Ordinal)).Single();
+        HostRun.Recordings().Except(before).Where(f => f.EndsWith("_" + level + ".frpl", StringComparison.Ordinal)).Single();
 
     // The recording as the code reads it: header, footer, and the timeline played to its end.
     private static (ReplayHeader Header, RunSummary Summary, List<Record> Events, List<Record> Samples) Read(string path)
@@ -31,7 +28,7 @@ public class RecordLevelTests
     [Fact]
     public void ALevelPlayedIsRecordedWithItsPlayersMovesEventsAndOutcome()
     {
-        var before = Files();
+        var before = HostRun.Recordings();
         var finished = new List<RecordingInfo>();
         void Heard(RecordingInfo info) => finished.Add(info);
         ReplayEvents.RecordingFinished += Heard;
@@ -82,7 +79,7 @@ public class RecordLevelTests
     [Fact]
     public void AFailedLevelThenOneLeftEarlyKeepTheirOwnOutcomes()
     {
-        var before = Files();
+        var before = HostRun.Recordings();
         HostRun.Script("player 0 Alice local", "level 31 4 0 11", "seconds 0.2", "fail", "level 31 4 1 12", "seconds 0.2", "leave", "frames 5");
         Assert.Equal(Outcome.Fail, Read(Newest(before, "R31D1")).Summary.Outcome);
         Assert.Equal(Outcome.Left, Read(Newest(before, "R31D2")).Summary.Outcome);
@@ -91,11 +88,11 @@ public class RecordLevelTests
     [Fact]
     public void WithRecordingSwitchedOffALevelLeavesNoFile()
     {
-        var before = Files();
+        var before = HostRun.Recordings();
         HostRun.Script("player 0 Alice local");
         Plugin.RecordingEnabled.Value = false;
         try { HostRun.Script("level 31 4 2 13", "seconds 0.2", "success", "frames 5"); }
         finally { Plugin.RecordingEnabled.Value = true; }
-        Assert.Empty(Files().Except(before));
+        Assert.Empty(HostRun.Recordings().Except(before));
     }
 }

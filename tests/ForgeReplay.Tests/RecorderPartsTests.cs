@@ -11,13 +11,10 @@ namespace ForgeReplay.Tests;
 [Collection("Static")]
 public class RecorderPartsTests
 {
-    private static string[] Files() =>
-        Directory.Exists(HostRun.ReplayFolder) ? Directory.GetFiles(HostRun.ReplayFolder, "*.frpl") : [];
-
     // The events of the newest recording made since `before`, read as Timeline reads them, and its footer.
     private static (List<Record> Events, RunSummary? Summary, string File) Recorded(string[] before)
     {
-        var path = Files().Except(before).OrderBy(File.GetLastWriteTimeUtc).Last();
+        var path = HostRun.Recordings().Except(before).OrderBy(File.GetLastWriteTimeUtc).Last();
         using var stream = File.OpenRead(path);
         var log = ChunkLog.Open(stream, ReplayHeader.FormatVersion);
         var events = new List<Record>();
@@ -32,7 +29,7 @@ public class RecorderPartsTests
     [Fact]
     public void HostSettlesTheLocalPlayersHitAndCountsItInItsTotals()
     {
-        var before = Files();
+        var before = HostRun.Recordings();
         HostRun.Script("player 0 Alice local", "level 31 1 0 7001", "enemy 1 20 12 0 3", "frames 5", "shoot 0 1 30", "kill 1 0", "frames 5");
         Span<HostTotals> totals = stackalloc HostTotals[4];
         PlayerRecorder.SnapshotTotals(totals);
@@ -51,7 +48,7 @@ public class RecorderPartsTests
     [Fact]
     public void LocalBodyLayersAreWrittenAndGoingDownChangesTheFullBody()
     {
-        var before = Files();
+        var before = HostRun.Recordings();
         HostRun.Script("player 0 Alice local", "level 31 1 0 7002", "frames 10", "hurt 0 1000", "frames 10", "leave", "frames 5");
 
         var fullBody = Recorded(before).Events
@@ -67,7 +64,7 @@ public class RecorderPartsTests
     [Fact]
     public void AModelForgeVisualShowsIsRecordedAndShownAgainInPlayback()
     {
-        var before = Files();
+        var before = HostRun.Recordings();
         HostRun.Script("player 0 Alice local", "level 31 1 0 7003", "frames 2");
         var model = ForgeVisual.Models.Get("ht2_crate")!.Spawn(new Vector3(13f, 0f, 4f), Quaternion.identity, null)!;
         HostRun.Script("frames 6");

@@ -13,9 +13,6 @@ public class ReplayListTests : IDisposable
 
     public void Dispose() => _folders.ForEach(f => Directory.Delete(f, true));
 
-    private static string Newest(string level) =>
-        Directory.GetFiles(HostRun.ReplayFolder, "*_" + level + ".frpl").Max(StringComparer.Ordinal)!;
-
     // Waits (in game frames) until the details page has read the recording, and returns the screen.
     private static string Read()
     {
@@ -35,7 +32,7 @@ public class ReplayListTests : IDisposable
     {
         HostRun.Script("player 0 Alice local", "player 1 Bob", "level 31 5 3 7140", "enemy 1 20 12 0 3", "shoot 0 1 30",
             "kill 1 1", "note J14 door opened", "frames 30", "success", "frames 3");
-        string path = Newest("R31E4");
+        string path = HostRun.Newest("R31E4");
         var entry = ReplayLibrary.List(HostRun.ReplayFolder).Single(e => e.Path == path);
         Assert.Equal((Outcome.Success, true, 2), (entry.Outcome, entry.Complete, entry.Header!.Players.Count));
 
@@ -153,7 +150,7 @@ public class ReplayListTests : IDisposable
     public void DeleteAsksAndRefusesTheRecordingBeingWritten()
     {
         HostRun.Script("player 0 Alice local", "level 31 6 1 7141", "frames 20", "open List", "click All", "click R7 RISE · F2");
-        string path = Newest("R31F2");
+        string path = HostRun.Newest("R31F2");
         Click("Delete");
         Assert.Contains("[Delete for good] [Cancel]", HostRun.Script("screen"));
         Assert.Contains("! Warn: This recording is still being made and cannot be deleted.", HostRun.Script("click Delete for good", "screen"));
