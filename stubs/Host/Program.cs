@@ -223,11 +223,8 @@ internal static class Program
                 Say($"level ended ({command}); game state {GameStateManager.CurrentStateName}");
                 break;
             case "frames":
-                Game.Frames(I(1));
-                Say($"frame {Time.frameCount}, {Time.unscaledTime:0.00} s");
-                break;
             case "seconds":
-                Game.Frames((int)MathF.Round(F(1) * 60f));
+                Game.Frames(command == "frames" ? I(1) : (int)MathF.Round(F(1) * 60f));
                 Say($"frame {Time.frameCount}, {Time.unscaledTime:0.00} s");
                 break;
             case "screen":
