@@ -112,8 +112,8 @@ internal static class ReplayList
     static Reading? _reading;
     static MenuScreen? _built;
     /// <summary>
-    /// Set on every Build. PollSummaries releases everything once IdleReleaseSeconds pass without
-    /// one.
+    /// Set on every Build and ExportStats. PollSummaries releases everything once IdleReleaseSeconds
+    /// pass without one.
     /// </summary>
     static float _lastBuilt;
     /// Summaries are rebuilt from the file if the page is reopened after this.
@@ -875,8 +875,9 @@ internal static class ReplayList
     /// being read asks to be asked again.
     internal static string ExportStats(ReplayEntry e, bool reveal = false)
     {
-        // Collects a read that finished since the last tick, so a repeated call can find its
-        // result.
+        // Counts as use of the page, so the read it starts is not released as idle. Collects a read
+        // that finished since the last tick, so a repeated call can find its result.
+        _lastBuilt = Frame.UnscaledTime;
         PollSummaries();
         Analysis? analysis = Summary(e);
         if (analysis == null)

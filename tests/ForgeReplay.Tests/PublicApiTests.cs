@@ -70,6 +70,22 @@ public class PublicApiTests
         }
     }
 
+    // An export asked for long after the list was last built keeps the read it starts, so asking again exports.
+    [Fact]
+    public void ExportStatsFinishesWithoutTheListOpen()
+    {
+        HostRun.Script("player 0 Alice local", "level 31 1 0 7170", "frames 3", "success", "frames 3");
+        string name = Path.GetFileName(HostRun.Newest("R31A1"));
+        UnityEngine.Time.Advance(61f);
+        string answer = ReplayControl.ExportStats(name);
+        for (int i = 0; i < 60 && answer.StartsWith("reading "); i++)
+        {
+            HostRun.Script("frames 1");
+            answer = ReplayControl.ExportStats(name);
+        }
+        Assert.StartsWith("exported ", answer);
+    }
+
     // With no replay running the calls that need one say so, and the others report the idle state.
     [Fact]
     public void WithNothingPlayingTheCallsSaySo()
