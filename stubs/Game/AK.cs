@@ -28,6 +28,8 @@ namespace AK
         public static readonly uint BIRTHER_HURT_SMALL = Fnv.Id(nameof(BIRTHER_HURT_SMALL));
         public static readonly uint BULLETHITCONCRETESYNC = Fnv.Id(nameof(BULLETHITCONCRETESYNC));
         public static readonly uint BULLETHITENEMYSYNC = Fnv.Id(nameof(BULLETHITENEMYSYNC));
+        // The host example's main weapon fires with this (its WeaponAudioDataBlock names it).
+        public static readonly uint CARBINE_FIRE_AUTO = Fnv.Id(nameof(CARBINE_FIRE_AUTO));
         public static readonly uint ENEMYDETECTIONSCREAM = Fnv.Id(nameof(ENEMYDETECTIONSCREAM));
         public static readonly uint ENEMYVOICEDEATH = Fnv.Id(nameof(ENEMYVOICEDEATH));
         public static readonly uint ENEMYVOICEHURT = Fnv.Id(nameof(ENEMYVOICEHURT));

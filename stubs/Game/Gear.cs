@@ -17,7 +17,7 @@ namespace Gear
     }
 
     // A gear description: a JSON text naming its parts. The stand-in's JSON is
-    // {"name":"...","comps":{"BaseItem":12,"Category":3,...}}; unknown parts read as 0.
+    // {"Name":"...","comps":{"BaseItem":12,"Category":3,...}}; unknown parts read as 0.
     public class GearIDRange : Il2CppSystem.Object
     {
         private readonly string _json;
@@ -30,7 +30,7 @@ namespace Gear
             _json = json ?? "";
             using var doc = JsonDocument.Parse(_json.Length == 0 ? "{}" : _json);
             var root = doc.RootElement;
-            if (root.TryGetProperty("name", out var name) && name.ValueKind == JsonValueKind.String) PublicGearName = name.GetString() ?? "";
+            if (root.TryGetProperty("Name", out var name) && name.ValueKind == JsonValueKind.String) PublicGearName = name.GetString() ?? "";
             if (root.TryGetProperty("comps", out var comps) && comps.ValueKind == JsonValueKind.Object)
                 foreach (var comp in comps.EnumerateObject())
                     if (Enum.TryParse<eGearComponent>(comp.Name, out var which) && comp.Value.TryGetUInt32(out var id))
@@ -39,7 +39,7 @@ namespace Gear
 
         public static GearIDRange Make(string name, params (eGearComponent Comp, uint Id)[] comps)
         {
-            var text = "{\"name\":" + JsonSerializer.Serialize(name) + ",\"comps\":{"
+            var text = "{\"Name\":" + JsonSerializer.Serialize(name) + ",\"comps\":{"
                        + string.Join(",", comps.Select(c => "\"" + c.Comp + "\":" + c.Id)) + "}}";
             return new GearIDRange(text);
         }
@@ -97,7 +97,11 @@ namespace Gear
             item.pItemData.itemID_gearCRC = itemId;
             item.pItemData.slot = slot;
             item.ItemDataBlock = ItemDataBlock.GetBlock(itemId);
-            if (item is BulletWeapon gun) gun.SetArchetype(ArchetypeDataBlock.GetBlock(gear.GetCompID(eGearComponent.Archetype)));
+            if (item is BulletWeapon gun)
+            {
+                gun.SetArchetype(ArchetypeDataBlock.GetBlock(gear.GetCompID(eGearComponent.Archetype)));
+                gun.AudioData = WeaponAudioDataBlock.GetBlock(gear.GetCompID(eGearComponent.AudioSetting));
+            }
             return item;
         }
     }
@@ -198,6 +202,8 @@ namespace Gear
         public string[] m_audioFireSemi = Array.Empty<string>();
         public string[] m_audioFireBurst = Array.Empty<string>();
         public int ClipSize { get; set; } = 30;
+        // What one bullet does (the archetype's damage, or what the host gives a shot).
+        public float Damage { get; set; } = 10f;
         public int ShotsFired { get; private set; }
         public int LastHits { get; private set; }
 
@@ -206,7 +212,9 @@ namespace Gear
         public void SetArchetype(ArchetypeDataBlock archetype)
         {
             m_archeType = archetype == null ? null : new WeaponArchetype { m_archetypeData = archetype };
-            if (archetype != null) ClipSize = _clip = archetype.DefaultClipSize;
+            if (archetype == null) return;
+            ClipSize = _clip = archetype.DefaultClipSize;
+            Damage = archetype.Damage;
         }
 
         public int GetCurrentClip() => _clip;
@@ -220,7 +228,7 @@ namespace Gear
             return true;
         }
 
-        // One shot: a bullet leaves the clip and one ray is traced; a hit limb takes the archetype's damage.
+        // One shot: a bullet leaves the clip and one ray is traced; a hit limb takes the gun's damage (no bonus from behind).
         [MethodImpl(MethodImplOptions.NoInlining)]
         public virtual void Fire(bool resetRecoilSimilarity) => Shoot(1);
 
@@ -236,12 +244,12 @@ namespace Gear
             var archetype = ArchetypeData;
             for (var i = 0; i < rays; i++)
             {
-                var data = new WeaponHitData { fireDir = dir, owner = Owner, damage = archetype?.Damage ?? 10f, precisionMulti = archetype?.PrecisionDamageMulti ?? 1f };
+                var data = new WeaponHitData { fireDir = dir, owner = Owner, damage = Damage, precisionMulti = archetype?.PrecisionDamageMulti ?? 1f };
                 if (!CastWeaponRay(MuzzleAlign, ref data, origin, 0)) continue;
                 LastHits++;
                 var limb = data.rayHit.collider.GetComponent<Dam_EnemyDamageLimb>();
                 var category = GearIDRange?.GetCompID(eGearComponent.Category) ?? 0u;
-                limb?.BulletDamage(data.damage, Owner, data.rayHit.point, dir, data.rayHit.normal, true, data.staggerMulti, data.precisionMulti, category);
+                limb?.BulletDamage(data.damage, Owner, data.rayHit.point, dir, data.rayHit.normal, false, data.staggerMulti, data.precisionMulti, category);
             }
         }
     }

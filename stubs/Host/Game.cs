@@ -71,6 +71,11 @@ internal static class Game
         // ... the items of the lobby gear (item id = slot number, see Join) ...
         foreach (var slot in new[] { InventorySlot.GearStandard, InventorySlot.GearSpecial, InventorySlot.GearClass, InventorySlot.GearMelee })
             ItemDataBlock.AddBlock(new ItemDataBlock { persistentID = (uint)slot, name = slot.ToString(), publicName = slot.ToString(), inventorySlot = slot });
+        // ... the main weapon's archetype, sounds and category (gear id 1) ...
+        ArchetypeDataBlock.AddBlock(new ArchetypeDataBlock { persistentID = 1, name = "Carbine", PublicName = new Localization.LocalizedText(0, "Carbine"),
+            FireMode = eWeaponFireMode.Auto, DefaultClipSize = 30, Damage = 30f, DamageFalloff = new Vector2(20f, 40f) });
+        WeaponAudioDataBlock.AddBlock(new WeaponAudioDataBlock { persistentID = 1, name = "Carbine", eventOnSyncedAutoFirePerShot3D = { "CARBINE_FIRE_AUTO" } });
+        GearCategoryDataBlock.AddBlock(new GearCategoryDataBlock { persistentID = 1, name = "Rifle", PublicName = new Localization.LocalizedText(0, "Rifle") });
         // ... and the rundown the levels are in, with its title.
         RundownDataBlock.AddBlock(new RundownDataBlock { persistentID = 31, name = "Rundown_31",
             StorytellingData = { _Title_k__BackingField = new Localization.LocalizedText(0, "RUNDOWN #7 TITLE: RISE") } });
@@ -283,10 +288,13 @@ internal static class Game
         var player = new SNet_Player(name, 76561190000000000UL + (ulong)slot, local);
         SNet.Join(player, slot);
         var backpack = PlayerBackpackManager.Register(player);
-        // The gear chosen in the lobby: a main and a special weapon, a tool and a melee weapon (item = category).
+        // The gear chosen in the lobby: a main and a special weapon, a tool and a melee weapon (item = category); the
+        // main weapon is built from archetype 1 with sounds 1.
         foreach (var gear in new[] { InventorySlot.GearStandard, InventorySlot.GearSpecial, InventorySlot.GearClass, InventorySlot.GearMelee })
             backpack.SetItem(gear, (uint)gear, global::Gear.GearIDRange.Make(gear + "_" + name,
-                (global::Gear.eGearComponent.BaseItem, (uint)gear), (global::Gear.eGearComponent.Category, (uint)gear)));
+                (global::Gear.eGearComponent.BaseItem, (uint)gear), (global::Gear.eGearComponent.Category, (uint)gear),
+                (global::Gear.eGearComponent.Archetype, gear == InventorySlot.GearStandard ? 1u : 0u),
+                (global::Gear.eGearComponent.AudioSetting, gear == InventorySlot.GearStandard ? 1u : 0u)));
         if (LevelOn) Spawn(player);
         return player;
     }
@@ -298,6 +306,13 @@ internal static class Game
         agent.name = "PlayerAgent_" + player.NickName;
         agent.Damage.HealthMax = agent.Damage.Health = PlayerDataBlock.GetBlock(1)?.health ?? agent.Damage.HealthMax;
         Place(agent, _start + new Vector3(slot * 1.5f, 0f, 0f), Vector3.forward);
+        // The player takes up its main weapon, built from its lobby gear.
+        if (PlayerBackpackManager.TryGetBackpack(player, out var backpack) && backpack.TryGetBackpackItem(InventorySlot.GearStandard, out var main))
+        {
+            main.Instance = global::Gear.GearManager.Assemble(main.GearIDRange, player.IsLocal ? ItemMode.FirstPerson : ItemMode.ThirdPerson);
+            main.Instance.transform.SetParent(agent.transform, false);
+            agent.Sync.WantsToWieldSlot(InventorySlot.GearStandard, false);
+        }
         agent.Sync.OnSpawn();
     }
 
@@ -346,12 +361,15 @@ internal static class Game
         return enemy;
     }
 
-    // A bullet from the player's weapon strikes the enemy's first limb, as the weapon's ray would.
-    internal static void Shoot(PlayerAgent shooter, EnemyAgent enemy, float damage)
+    // The player looks at the enemy and fires its wielded gun once, its bullet doing the damage given; the gun's ray
+    // strikes what is in its way. Returns whether it hit.
+    internal static bool Shoot(PlayerAgent shooter, EnemyAgent enemy, float damage)
     {
-        var from = shooter.FPSCamera.transform.position;
-        var direction = (enemy.Position - from).normalized;
-        enemy.Damage.DamageLimbs[0].BulletDamage(damage, shooter, enemy.Position, direction, -direction, false, 1f, 1f, 0);
+        var gun = shooter.Inventory.WieldedItem?.TryCast<global::Gear.BulletWeapon>() ?? throw new ArgumentException("slot " + shooter.PlayerSlotIndex + " holds no gun");
+        shooter.TargetLookDir = (enemy.Position - shooter.FPSCamera.transform.position).normalized;
+        gun.Damage = damage;
+        gun.Fire(false);
+        return gun.LastHits > 0;
     }
 
     // A melee swing strikes the enemy's first limb.

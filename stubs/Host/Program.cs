@@ -162,7 +162,7 @@ internal static class Program
             case "shoot":
             {
                 var enemy = Enemy(I(2));
-                Game.Shoot(Player(I(1)), enemy, F(3));
+                Say(Game.Shoot(Player(I(1)), enemy, F(3)) ? $"slot {I(1)} fires and hits" : $"slot {I(1)} fires and misses");
                 SayEnemy(I(2), enemy);
                 break;
             }

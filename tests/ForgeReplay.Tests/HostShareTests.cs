@@ -6,30 +6,48 @@ using Xunit;
 
 namespace ForgeReplay.Tests;
 
-// Host sharing, the peer's side: the host's records come in on the plug-in's net channel, land in the peer's
-// recording as host rows, and the peer's analysis counts them as the host's own figures.
+// Host sharing: the host's own players' records go out on the plug-in's net channel; on the peer's side they come
+// in, land in the peer's recording as host rows, and the peer's analysis counts them as the host's own figures.
 [Collection("Static")]
 public class HostShareTests
 {
-    // This process joins a net folder as peer 8 of host 7; 9 is another peer. The other processes' packet files are
-    // written in ForgeCore's layout: uint32 length, kind (1 hello, 4 data), sender, is-host, then for data the
-    // channel, content tag, bytes name (uint16-prefixed UTF-8), version (int32) and payload.
+    // This process joins a net folder as peer 8 of host 7; 9 is another peer. Or it is host 7, and peer 8 has
+    // opened the plug-in's channel. The packet files are written in ForgeCore's layout: uint32 length, kind (1 hello,
+    // 3 channel, 4 data), sender, is-host, then the channel, content tag and, for data, bytes name (uint16-prefixed
+    // UTF-8), version (int32) and payload.
     private sealed class NetGame : IDisposable
     {
+        private static readonly byte[] Channel = [.. Text("EvtaNix.ForgeReplay"), .. Text("frpl-13")];
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "frpl-net-" + Guid.NewGuid().ToString("N"));
         private readonly ulong _master = GameEvents.Master;
 
-        internal NetGame()
+        internal NetGame(bool host = false)
         {
             HostRun.Script();
             Directory.CreateDirectory(_folder);
-            Append(7, 1, []);
-            Append(9, 1, []);
-            Net.Configure(_folder, isHost: false, id: 8);
+            if (host) { Append(8, 1, []); Append(8, 3, Channel); }
+            else { Append(7, 1, []); Append(9, 1, []); }
+            Net.Configure(_folder, isHost: host, id: host ? 7UL : 8UL);
         }
 
-        internal void Send(ulong from, byte[] payload) =>
-            Append(from, 4, [.. Text("EvtaNix.ForgeReplay"), .. Text("frpl-13"), .. Text("records"), 3, 0, 0, 0, .. payload]);
+        internal void Send(ulong from, byte[] payload) => Append(from, 4, [.. Channel, .. Text("records"), 3, 0, 0, 0, .. payload]);
+
+        // The record payloads this process (as host 7) has sent.
+        internal List<byte[]> Sent()
+        {
+            var sent = new List<byte[]>();
+            using var file = new FileStream(Path.Combine(_folder, "7.pkt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+            var all = new byte[file.Length];
+            file.ReadExactly(all);
+            for (int at = 0; at < all.Length; at += 4 + BitConverter.ToInt32(all, at))
+            {
+                if (all[at + 4] != 4) continue;
+                int from = at + 14;
+                for (int i = 0; i < 3; i++) from += 2 + BitConverter.ToUInt16(all, from);
+                sent.Add(all[(from + 4)..(at + 4 + BitConverter.ToInt32(all, at))]);
+            }
+            return sent;
+        }
 
         private static byte[] Text(string s) => [(byte)Encoding.UTF8.GetByteCount(s), 0, .. Encoding.UTF8.GetBytes(s)];
 
@@ -77,6 +95,30 @@ public class HostShareTests
             (104, Row(p => HostLink.WriteHit(p, entity, in hit))),
             (110, Row(p => HostLink.WritePack(p, new HostPack(1, 0)))),
         ], rows);
+    }
+
+    private sealed class Rays : HostLink.IRecords
+    {
+        internal readonly List<(int Slot, bool Hit)> Seen = new();
+        public void OnRay(in HostRay ray) => Seen.Add((ray.Slot, ray.Hit));
+        public void OnHit(in HostHit hit) { }
+        public void OnWake(in HostWake wake) { }
+        public void OnSnapshot(int mask, ReadOnlySpan<HostTotals> totals) { }
+        public void OnHurt(in HostHurt hurt) { }
+        public void OnSupply(in HostSupply supply) { }
+        public void OnPack(in HostPack pack) { }
+    }
+
+    // On the host, the shot its own player fires goes to the peers as a ray that struck; another player's does not.
+    [Fact]
+    public void TheHostsOwnShotGoesToThePeersAsARay()
+    {
+        using var game = new NetGame(host: true);
+        HostRun.Script("player 0 Alice local", "player 1 Bob", "level 31 1 0 5152", "enemy 1 20 12 0 3", "frames 2",
+            "shoot 1 1 25", "shoot 0 1 30", "seconds 0.5", "success", "frames 3");
+        var rays = new Rays();
+        foreach (var payload in game.Sent()) Assert.True(HostLink.Read(payload, rays));
+        Assert.Equal([(0, true)], rays.Seen);
     }
 
     [Fact]

@@ -148,7 +148,8 @@ public class PlaybackTests
         HostRun.Script("player 0 Alice local", "player 1 Bob", "level 31 2 6 8160", "enemy 1 20 12 0 3", "seconds 1.1",
             "shoot 0 1 30", "frames 2", "kill 1 1", "hurt 0 5", "frames 3", "success", "frames 3");
         string path = HostRun.Newest("R31B7");
-        var analysis = Replayer.Analyse(path, ReplayLibrary.Find(HostRun.ReplayFolder, path)!.Header!).Result;
+        var header = ReplayLibrary.Find(HostRun.ReplayFolder, path)!.Header!;
+        var analysis = Replayer.Analyse(path, header).Result;
         var report = analysis.Report!;
 
         var enemy = Assert.Single(report.EnemyTypes());
@@ -156,13 +157,17 @@ public class PlaybackTests
         Assert.Equal((20UL, 1, 1, 0, 1, 1330f), (enemy.DataId, enemy.Appeared, enemy.Killed, enemy.Escaped, enemy.TtkCount, enemy.Overkill));
         Assert.Equal((30f, 0), (report.WeaponsOfSlot(0).Sum(w => w.Damage), report.WeaponsOfSlot(0).Sum(w => w.Kills)));
         Assert.Equal((70f, 1), (report.WeaponsOfSlot(1).Sum(w => w.Damage), report.WeaponsOfSlot(1).Sum(w => w.Kills)));
+        // The Weapons page's row: Alice's main weapon by its archetype's name, with its shot and hit.
+        var carbine = Assert.Single(report.WeaponsOfSlot(0));
+        Assert.Equal((1, 1, 1), (carbine.Wielded, carbine.Shots, carbine.Hits));
+        Assert.Equal("Carbine", GearTypeNames.Name(header.Players[0].Loadout, ForgeReplay.Recorded.LineIndex(carbine.Wielded)));
         Assert.True(report.Danger(out _, out int hunters));
         Assert.Equal(1, hunters);
 
         var clock = new StatsClock(analysis);
         Assert.True(clock.Advance(uint.MaxValue));
         var (alice, bob) = (clock.Players[0], clock.Players[1]);
-        Assert.Equal((30f, 0, 5f), (alice.BulletDamage, alice.Kills, alice.DamageTaken));
+        Assert.Equal((30f, 0, 5f, 1, 1), (alice.BulletDamage, alice.Kills, alice.DamageTaken, alice.Rays, alice.BulletHits));
         Assert.Equal((70f, 1, 0f), (bob.MeleeDamage, bob.Kills, bob.DamageTaken));
         Assert.False(clock.Advance(uint.MaxValue));
         Assert.True(clock.Advance(0));

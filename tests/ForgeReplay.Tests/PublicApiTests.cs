@@ -53,7 +53,7 @@ public class PublicApiTests
             HostRun.Script("frames 20");
             var note = Assert.Single(notes);
             Assert.Equal(("J16", "boss", "phase two", false), (note.ModId, note.Kind, note.Payload, note.Mark));
-            Assert.Matches(@"^0\.000 BULLETHITENEMYSYNC replay\n", ReplayProbe.TraceStop());
+            Assert.Matches(@"^0\.000 CARBINE_FIRE_AUTO replay\n0\.000 BULLETHITENEMYSYNC replay\n", ReplayProbe.TraceStop());
             Assert.Equal("not tracing", ReplayProbe.TraceStop());
 
             Assert.Equal("leaving the replay", ReplayControl.Exit());

@@ -74,6 +74,16 @@ public class RecordLevelTests
         Assert.InRange((int)summary.DurationMs, (int)times[5] + 150, (int)times[5] + 1000);
         Assert.Equal((30f, 0, 1), (summary.Players[0].BulletDamage, summary.Players[0].Kills, summary.Players[1].Kills));
         Assert.Equal(5f, summary.Players[1].DamageTaken);
+
+        // Alice's shot went through her wielded gun: the gun's row (archetype 1 and its sound), and a shot row of
+        // slot 0 with that gun whose ray struck an enemy limb (hit 1, kind 2).
+        var gun = new PayloadReader(events.First(e => e.EventType == EventKind.WeaponSound).Payload!);
+        Assert.Equal((1UL, "CARBINE_FIRE_AUTO"), (gun.U(), gun.Text()));
+        var shot = new PayloadReader(events.Single(e => e.EventType == EventKind.Shot).Payload!);
+        Assert.Equal((0UL, 1UL), (shot.U(), shot.U()));
+        shot.Pos();
+        shot.Pos();
+        Assert.Equal((1UL, 2UL), (shot.U(), shot.U()));
     }
 
     [Fact]

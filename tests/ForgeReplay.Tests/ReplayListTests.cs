@@ -52,6 +52,8 @@ public class ReplayListTests : IDisposable
         var root = json.RootElement;
         Assert.Equal((31, 5, 3, "Alice"), (root.GetProperty("rundown").GetInt32(), root.GetProperty("tier").GetInt32(),
             root.GetProperty("index").GetInt32(), root.GetProperty("recorder").GetString()));
+        var alice = root.GetProperty("players")[0];
+        Assert.Equal((1, 1), (alice.GetProperty("rays").GetInt32(), alice.GetProperty("rayHits").GetInt32()));
         var bob = root.GetProperty("players")[1];
         Assert.Equal(("Bob", 1, 70d), (bob.GetProperty("name").GetString(), bob.GetProperty("kills").GetInt32(), bob.GetProperty("meleeDamage").GetDouble()));
         Assert.Equal(1, root.GetProperty("kills").EnumerateArray().Single().GetProperty("slot").GetInt32());
