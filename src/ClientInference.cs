@@ -214,7 +214,8 @@ sealed class ClientInference
                     {
                         _causes.Add(new Cause(timeMs, HurtSource.Tongue, entity, lx, ly, lz));
                         // The target field is stored one lower, so an encoded 0 becomes -1.
-                        _tongues[entity] = new Tongue(timeMs, entity, lx, ly, lz, (int)r.U() - 1, true);
+                        int target = (int)r.U() - 1;
+                        _tongues[entity] = new Tongue(timeMs, entity, lx, ly, lz, target, target >= 0);
                     }
                     else if (state == 1)
                         Retracted(timeMs, entity);

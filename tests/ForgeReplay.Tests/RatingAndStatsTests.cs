@@ -63,4 +63,18 @@ public class RatingAndStatsTests
             (true, "stats.packs", "9"), (true, "stats.supplied", "11"), (true, "stats.woken", "12"), (true, "stats.mines", "13"),
         ], rows);
     }
+
+    // A tongue launched with no target (encoded 0) and drawn back without a grab or a hurt is a dodge of the
+    // nearest player within reach, marked as inferred.
+    [Fact]
+    public void AnUntargetedTongueDrawnBackIsTheNearestPlayersDodge()
+    {
+        var state = new WorldState();
+        state.Poses[2] = new Pose { Present = true, X = 1f, Z = 1f };
+        var inference = new ClientInference(state);
+        void Tongue(uint ms, ulong phase) => inference.Take(ms, 36, new PayloadWriter().Reset().U(9).U(phase).Pos(1.5f, 0f, 1f).U(0).Span.ToArray());
+        Tongue(100, 0);
+        Tongue(900, 1);
+        Assert.Equal([(2, 9, false)], inference.Dodges.Select(d => (d.Slot, d.Entity, d.TargetRecorded)));
+    }
 }
