@@ -60,6 +60,8 @@ internal sealed class RadarChart
             Release(item);
         }
 
+        // An unfilled layer gives its fill up, since Draw paints any fill a layer holds.
+        if (!filled) Release(item);
         // Built lazily, and only with three or more corners, since fewer enclose no area.
         if (filled && item.Fill == null && item.Corners.Length >= 3)
             item.Fill = MakeFill(item.Corners);
