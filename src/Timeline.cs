@@ -165,7 +165,7 @@ internal sealed class Timeline
         if (_reader.Chunks[_data[index]].Type != ChunkType.Final && _decodedTo != index - 1)
         {
             // This walks back to the nearest full chunk, or to the first chunk.
-            int start = index - 1;
+            int start = Math.Max(index - 1, 0);
             while (start > 0 && _reader.Chunks[_data[start]].Type != ChunkType.Final) start--;
             for (int back = start; back < index; back++)
             {
