@@ -124,14 +124,14 @@ internal static partial class BodyRecorder
     /// 64 at a time.
     internal static void Note(ushort kind, ReadOnlySpan<byte> payload)
     {
-        if (_localSlot < 0 || kind is not (11 or 12 or 30 or 31 or 63)) return;
+        if (_localSlot < 0 || kind is not (EventKind.Shot or EventKind.Melee or EventKind.Interact or EventKind.Throw or EventKind.MeleeCharge)) return;
 
         var reader = Reader.Load(payload);
         // Only the local player's records are queued, and the queue stops at 64 so it cannot grow
         // without end.
         if ((int)reader.U() != _localSlot || Pending.Count >= 64) return;
         // Kind 11 reads no argument and queues zero. Other arguments are cut to int.
-        ulong argument = kind == 11 ? 0 : reader.U();
+        ulong argument = kind == EventKind.Shot ? 0 : reader.U();
         Pending.Add(new ValueTuple<ushort, int>(kind, (int)argument));
     }
 
@@ -168,22 +168,22 @@ internal static partial class BodyRecorder
         foreach (var (kind, argument) in Pending)
             switch (kind)
             {
-                case 11:
+                case EventKind.Shot:
                     _recoilUntil = now + BodyStates.RecoilMs;
                     Set(slot, BodyStates.Additive, BodyStates.Recoil, BodyStates.FullWeight, now, true);
                     break;
                 // Swing kinds 0 light, 1 heavy (a released charge) and 2 push.
-                case 12 when argument == 0: Act(slot, crouched ? _swingCrouchHash : _swingHash, BodyStates.SwingMs, now); break;
-                case 12 when argument == 1: Act(slot, crouched ? _releaseCrouchHash : _releaseHash, BodyStates.ReleaseMs, now); break;
-                case 12: Act(slot, crouched ? _shoveCrouchHash : _shoveHash, BodyStates.ShoveMs, now); break;
+                case EventKind.Melee when argument == 0: Act(slot, crouched ? _swingCrouchHash : _swingHash, BodyStates.SwingMs, now); break;
+                case EventKind.Melee when argument == 1: Act(slot, crouched ? _releaseCrouchHash : _releaseHash, BodyStates.ReleaseMs, now); break;
+                case EventKind.Melee: Act(slot, crouched ? _shoveCrouchHash : _shoveHash, BodyStates.ShoveMs, now); break;
                 // A charge is held until it ends; an end that finds a swing already playing leaves it.
-                case 63 when argument != 0: Act(slot, crouched ? _chargeCrouchHash : _chargeHash, -1, now); break;
-                case 63: if (_action == _chargeHash || _action == _chargeCrouchHash) _actionUntil = now; break;
-                case 30: Act(slot, BodyStates.InteractState(argument), BodyStates.InteractMs(argument), now); break;
+                case EventKind.MeleeCharge when argument != 0: Act(slot, crouched ? _chargeCrouchHash : _chargeHash, -1, now); break;
+                case EventKind.MeleeCharge: if (_action == _chargeHash || _action == _chargeCrouchHash) _actionUntil = now; break;
+                case EventKind.Interact: Act(slot, BodyStates.InteractState(argument), BodyStates.InteractMs(argument), now); break;
                 // Throw status 1 charges and is held, 2 throws, anything else puts the throw down.
-                case 31 when argument == 1: Act(slot, BodyStates.ThrowState(1), -1, now); break;
-                case 31 when argument == 2: Act(slot, BodyStates.ThrowState(2), BodyStates.ThrowMs, now); break;
-                case 31: if (_action == BodyStates.ThrowState(1)) _actionUntil = now; break;
+                case EventKind.Throw when argument == 1: Act(slot, BodyStates.ThrowState(1), -1, now); break;
+                case EventKind.Throw when argument == 2: Act(slot, BodyStates.ThrowState(2), BodyStates.ThrowMs, now); break;
+                case EventKind.Throw: if (_action == BodyStates.ThrowState(1)) _actionUntil = now; break;
             }
         Pending.Clear();
 

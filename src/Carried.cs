@@ -32,7 +32,7 @@ internal static class Carried
             foreach ((StateKey key, byte[] mirror) in state.Objects)
             {
                 (ushort kind, ulong serial) = key;
-                if (kind != 27) continue;
+                if (kind != EventKind.ItemState) continue;
                 // The first field is skipped and the second must equal PickedUp.
                 PayloadReader reader = PayloadReader.Over(mirror); reader.U();
                 if (reader.U() != PickedUp) continue;

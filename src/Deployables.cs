@@ -76,11 +76,11 @@ internal static class Deployables
     /// </summary>
     private const uint BurstGapMs = 400;
 
-    private const ushort SentryKind = 32;
-    private const ushort MineKind = 34;
-    private const ushort FoamKind = 61;
-    private const ushort LightsExtra = 66;
-    private const ushort AmmoExtra = 93;
+    private const ushort SentryKind = EventKind.Sentry;
+    private const ushort MineKind = EventKind.Mine;
+    private const ushort FoamKind = EventKind.Foam;
+    private const ushort LightsExtra = EventKind.ZoneLights;
+    private const ushort AmmoExtra = EventKind.SentryAmmo;
     private const ulong FoamSprayed = 0;
     private const ulong FoamGrown = 1;
     private const ulong FoamGone = 2;

@@ -422,7 +422,7 @@ internal static class EnemyRecorder
         // Remove also drops the hook's mark.
         bool died = Died.Remove(Pointers[slot]) || (!NativeObjects.Gone(agent) && !agent!.Alive);
         Rec.Begin().U((ulong)(FirstEntity + slot)).U(died ? 1UL : 0UL);
-        Rec.Emit(2);
+        Rec.Emit(EventKind.EnemyGone);
         pipeline.Forget(FirstEntity + slot);
         EntityOf.Remove(Pointers[slot]);
         // The global id resolves to the dead enemy for GoneKeepMs, unless
@@ -459,7 +459,7 @@ internal static class EnemyRecorder
         var origin = agent.Position;
         Rec.Begin().U((ulong)(FirstEntity + slot)).U(DataIds[slot]).U((ulong)Dimensions[slot])
             .Pos(origin.x, origin.y, origin.z).U(HealthTenths[slot]);
-        Rec.Emit(1);
+        Rec.Emit(EventKind.EnemySpawn);
         WriteLook(slot, agent);
     }
 
@@ -472,7 +472,7 @@ internal static class EnemyRecorder
         LastMode[slot] = ai == null ? 0 : (int)ai.Mode;
         Rec.Begin().U((ulong)(FirstEntity + slot)).U(SizeMilli[slot]).S(Seeds[slot])
             .U((ulong)LastMode[slot]);
-        Rec.Emit(71);
+        Rec.Emit(EventKind.EnemyLook);
     }
 
     /// <summary>
@@ -505,7 +505,7 @@ internal static class EnemyRecorder
         if (cell == LastMind[slot]) return;
         LastMind[slot] = cell;
         Rec.Begin().U((ulong)(FirstEntity + slot)).U((ulong)(cell & 0xFF)).U((ulong)flags).U((ulong)glue);
-        Rec.Emit(69);
+        Rec.Emit(EventKind.EnemyMind);
     }
 
     // One sample holds position, rotation, alert and health. A state frame
@@ -534,7 +534,7 @@ internal static class EnemyRecorder
         if (state == LocomotionStates[slot]) return;
         LocomotionStates[slot] = state;
         Rec.Begin().U((ulong)(FirstEntity + slot)).U((ulong)state);
-        Rec.Emit(51);
+        Rec.Emit(EventKind.EnemyState);
     }
 
     /// <summary>

@@ -160,16 +160,16 @@ internal static class EventPresenter
             }
             switch (r.EventType)
             {
-                case 11:
+                case EventKind.Shot:
                     Shot(read, state, r.TimeMs);
                     break;
-                case 101:
+                case EventKind.Note:
                     ReplayEvents.Noted(new ReplayNote(r.TimeMs, read.Text(), read.Text(), read.Text(), read.U() != 0));
                     break;
-                case 4:
+                case EventKind.EnemyLimb:
                     Puppeteer.EnemyLimb((int)read.U(), read.U());
                     break;
-                case 33:
+                case EventKind.SentryShot:
                 {
                     read.U();
                     var (fromX, fromY, fromZ) = read.Pos();
@@ -207,7 +207,7 @@ internal static class EventPresenter
                     }
                     break;
                 }
-                case 39:
+                case EventKind.Scout:
                 {
                     var enemy = (int)read.U();
                     var outward = read.U() == 1;
@@ -218,16 +218,16 @@ internal static class EventPresenter
                     }
                     break;
                 }
-                case 26:
+                case EventKind.ItemSpawn:
                     if (Setter != null && Setter.Spawns(state.ItemSpawns, state.ItemSpawns.Count) > 0)
                     {
                         Skipped.Note("an item spawned during the recorded level could not be shown", "after a jump");
                     }
                     break;
-                case 10:
+                case EventKind.PlayerStatus:
                     Downed(read);
                     break;
-                case 12:
+                case EventKind.Melee:
                 {
                     var slot = (int)read.U() & 3;
                     var swing = read.U();
@@ -238,7 +238,7 @@ internal static class EventPresenter
                     }
                     break;
                 }
-                case 3:
+                case EventKind.EnemyHurt:
                 {
                     var hurt = EnemyHurtEvent.Read(read);
                     var onLimb = Puppeteer.LimbPoint(hurt.Entity, hurt.LimbId, out var limb);
@@ -268,7 +268,7 @@ internal static class EventPresenter
                     }
                     break;
                 }
-                case 2:
+                case EventKind.EnemyGone:
                 {
                     var enemy = (int)read.U();
                     // The uint cast also rejects negative ids before Poses is indexed.
@@ -285,7 +285,7 @@ internal static class EventPresenter
                     LastHurtVoice.Remove(enemy);
                     break;
                 }
-                case 64:
+                case EventKind.Say:
                     if (_tier == SoundTier.All)
                     {
                         var said = ReplayExtras.Said(r.Payload);
@@ -295,13 +295,13 @@ internal static class EventPresenter
                         }
                     }
                     break;
-                case 70:
+                case EventKind.EnemyBeat:
                 {
                     var (enemy, phase, x, y, z) = ReplayExtras.Beat(r.Payload);
                     Puppeteer.EnemyBeat(enemy, phase, new Vector3(x, y, z));
                     break;
                 }
-                case 53:
+                case EventKind.Wake:
                 {
                     var enemy = (int)read.U();
                     if (Where(state, enemy, out var at))
@@ -310,7 +310,7 @@ internal static class EventPresenter
                     }
                     break;
                 }
-                case 36:
+                case EventKind.Tongue:
                 {
                     var enemy = (int)read.U();
                     var phase = read.U();
@@ -353,7 +353,7 @@ internal static class EventPresenter
                     }
                     break;
                 }
-                case 37:
+                case EventKind.Projectile:
                 {
                     var kind = read.U();
                     var id = read.U();
@@ -380,31 +380,31 @@ internal static class EventPresenter
                     }
                     break;
                 }
-                case 23:
+                case EventKind.Wave:
                     if (read.U() == 1 && Camera.main != null)
                     {
                         Sound("PLAY_WAVE_DISTANT_ROAR", Camera.main.transform.position, true);
                     }
                     break;
-                case 24:
+                case EventKind.Terminal:
                 {
                     read.U();
                     var (x, y, z) = read.Pos();
                     Sound("TERMINAL_INPUT_3RD_PERSON", new Vector3(x, y, z), false);
                     break;
                 }
-                case 73:
-                case 74:
-                case 75:
+                case EventKind.TerminalLine:
+                case EventKind.TerminalState:
+                case EventKind.TerminalInput:
                     Terminals.Present(r, _tier == SoundTier.All);
                     break;
-                case 13:
+                case EventKind.PlayerHurt:
                     if (Where(state, (int)read.U() & 3, out var hurtAt))
                     {
                         Sound("PLAYERHURTGENERIC", hurtAt, false);
                     }
                     break;
-                case 49:
+                case EventKind.EnemyAttack:
                 {
                     var enemy = (int)read.U();
                     var attack = (Enemies.ES_StateEnum)(byte)read.U();
@@ -413,7 +413,7 @@ internal static class EventPresenter
                     Puppeteer.EnemyAttack(enemy, attack, new Vector3(x, y, z), target, (float)read.U() / 1000f);
                     break;
                 }
-                case 50:
+                case EventKind.EnemyHit:
                 {
                     var enemy = (int)read.U();
                     var reaction = (ES_HitreactType)(byte)read.U();
@@ -421,7 +421,7 @@ internal static class EventPresenter
                     Puppeteer.EnemyHit(enemy, reaction, direction, (int)read.U());
                     break;
                 }
-                case 38:
+                case EventKind.Scream:
                 {
                     var enemy = (int)read.U();
                     var kind = read.U();
@@ -435,30 +435,30 @@ internal static class EventPresenter
                     }
                     break;
                 }
-                case 14:
+                case EventKind.Revive:
                     if (Where(state, (int)read.U() & 3, out var revivedAt))
                     {
                         Sound("REVIVEEND", revivedAt, false);
                     }
                     break;
-                case 41:
+                case EventKind.Ping:
                 {
                     read.U();
                     var (x, y, z) = read.Pos();
                     Sound("PING_PLACED_GENERIC", new Vector3(x, y, z), false);
                     break;
                 }
-                case 95:
-                case 96:
-                case 98:
-                case 99:
-                case 102:
-                case 103:
-                case 114:
-                case 115:
+                case EventKind.ShownFx:
+                case EventKind.ShownSound:
+                case EventKind.ShownPose:
+                case EventKind.ShownModelState:
+                case EventKind.ShownHeld:
+                case EventKind.ShownLoop:
+                case EventKind.TrackedObject:
+                case EventKind.TrackedState:
                     ShownPlayback.Present(r.EventType, r.Payload, state, _tier, r.TimeMs);
                     break;
-                case 35:
+                case EventKind.Explosion:
                 {
                     var kind = read.U();
                     var (x, y, z) = read.Pos();
@@ -542,7 +542,7 @@ internal static class EventPresenter
         ulong flash = 0;
         // The third field of the gun payload is the flash kind. It stays 0 when the gun is not in
         // the state.
-        if (state.Objects.TryGetValue((StateKey)((ushort)48, item), out var gun))
+        if (state.Objects.TryGetValue((StateKey)(EventKind.WeaponSound, item), out var gun))
         {
             var inner = InnerReader.On(gun);
             inner.U();
@@ -563,7 +563,7 @@ internal static class EventPresenter
         var fresh = _shotMs[slot] != timeMs || _shotItem[slot] != item;
         _shotMs[slot] = timeMs;
         _shotItem[slot] = item;
-        if (fresh && state.Objects.TryGetValue((StateKey)((ushort)48, item), out var payload))
+        if (fresh && state.Objects.TryGetValue((StateKey)(EventKind.WeaponSound, item), out var payload))
         {
             var inner = InnerReader.On(payload);
             inner.U();
@@ -638,7 +638,7 @@ internal static class EventPresenter
         _sentryPending = false;
         // Only a hurt event at the same instant as the shot counts. Kind 0 hurts give a limb to
         // aim the tracer at; anything else shows the flash with no direction and no tracer.
-        if (next.EventType == 3 && next.TimeMs == _sentryMs)
+        if (next.EventType == EventKind.EnemyHurt && next.TimeMs == _sentryMs)
         {
             var read = InnerReader.On(next.Payload);
             var enemy = (int)read.U();
@@ -732,10 +732,10 @@ internal static class EventPresenter
         ItemHome(kind, key, read);
         switch (kind)
         {
-            case 20:
+            case EventKind.Door:
                 Show(kind, key, at, value, extra, true);
                 break;
-            case 21:
+            case EventKind.Scan:
             {
                 // Only the low byte of the last packed state is compared, so a change in extra
                 // alone does not put the scan again.
@@ -766,37 +766,37 @@ internal static class EventPresenter
                 }
                 break;
             }
-            case 22:
-            case 60:
+            case EventKind.Puzzle:
+            case EventKind.Music:
                 Put(kind, key, at, value, extra, true);
                 break;
-            case 25:
-            case 42:
-            case 59:
-            case 76:
+            case EventKind.Generator:
+            case EventKind.ResourceBox:
+            case EventKind.Disinfection:
+            case EventKind.WeakLock:
                 Show(kind, key, at, value, extra, false);
                 break;
-            case 27:
+            case EventKind.ItemState:
                 if (Setter != null && !Put(kind, key, at, value, extra, true))
                 {
                     Skipped.Note("a recorded item has no item in the replay level", "key " + key + " near " + at);
                 }
                 break;
-            case 32:
+            case EventKind.Sentry:
                 if (value == 0)
                 {
                     HoldSound("SENTRYGUN_DEPLOY", at);
                 }
                 Deployables.Note(kind, key, value, extra, at, read, true);
                 break;
-            case 34:
+            case EventKind.Mine:
                 if (value == 1)
                 {
                     Sound("STICKYMINETRIGGER", at, false);
                 }
                 Deployables.Note(kind, key, value, extra, at, read, true);
                 break;
-            case 43:
+            case EventKind.Reactor:
                 Put(kind, key, at, value, extra, true);
                 if (value == 2)
                 {
@@ -807,24 +807,24 @@ internal static class EventPresenter
                     Sound("REACTOR_SHUTDOWN", at, false);
                 }
                 break;
-            case 44:
+            case EventKind.Environment:
                 EnvironmentView.Recorded((uint)value);
                 break;
-            case 61:
+            case EventKind.Foam:
                 Deployables.Note(kind, key, value, extra, at, read, true);
                 break;
-            case 77:
-            case 78:
-            case 79:
+            case EventKind.Bulkhead:
+            case EventKind.HsuActivator:
+            case EventKind.Portal:
                 Show(kind, key, at, value, extra, true);
                 break;
-            case 80:
-            case 81:
-            case 84:
-            case 85:
+            case EventKind.GeneratorCluster:
+            case EventKind.FogTurbine:
+            case EventKind.ScanMove:
+            case EventKind.Spitter:
                 Show(kind, key, at, value, extra, false);
                 break;
-            case 82:
+            case EventKind.Cluster:
                 if (!known || (last & 255) != value)
                 {
                     Show(kind, key, at, value, extra, true);
@@ -859,17 +859,17 @@ internal static class EventPresenter
     }
 
     private static bool Settable(ushort kind)
-        => kind is 20 or 21 or 22 or 25 or 27 or 42 or 43 or 59 or 60 || LevelPiece(kind);
+        => kind is EventKind.Door or EventKind.Scan or EventKind.Puzzle or EventKind.Generator or EventKind.ItemState or EventKind.ResourceBox or EventKind.Reactor or EventKind.Disinfection or EventKind.Music || LevelPiece(kind);
 
     private static bool LevelPiece(ushort kind)
-        => kind is 76 or 82 || Machine(kind);
+        => kind is EventKind.WeakLock or EventKind.Cluster || Machine(kind);
 
     private static bool Machine(ushort kind)
-        => kind is >= 77 and <= 81 or 84 or 85;
+        => kind is >= EventKind.Bulkhead and <= EventKind.FogTurbine or EventKind.ScanMove or EventKind.Spitter;
 
     private static ulong Seen(ushort kind, ulong value, ulong extra)
     {
-        if (kind is 21 or 61 or 76 or 82)
+        if (kind is EventKind.Scan or EventKind.Foam or EventKind.WeakLock or EventKind.Cluster)
         {
             // Packs value and extra into one number so that a change in either shows as a new
             // state. For example, value 3 with extra 2 gives 3 | 2 << 8 = 515. Machines shift
@@ -881,7 +881,7 @@ internal static class EventPresenter
 
     private static void ItemHome(ushort kind, ulong key, PayloadReader read)
     {
-        if (kind != 27 || Setter == null)
+        if (kind != EventKind.ItemState || Setter == null)
         {
             return;
         }
@@ -982,9 +982,9 @@ internal static class EventPresenter
     {
         return kind switch
         {
-            20 => 1,
-            25 => 1,
-            42 => 2,
+            EventKind.Door => 1,
+            EventKind.Generator => 1,
+            EventKind.ResourceBox => 2,
             _ => 0,
         };
     }
@@ -1023,7 +1023,7 @@ internal static class EventPresenter
                 }
                 // An item not yet spawned at the target time is dropped from Applied, so its next
                 // put is not skipped as already held.
-                if (id.Kind == 27 && Setter != null && Setter.NotSpawnedYet(id.Key))
+                if (id.Kind == EventKind.ItemState && Setter != null && Setter.NotSpawnedYet(id.Key))
                 {
                     Applied.Remove(id);
                     continue;
@@ -1035,7 +1035,7 @@ internal static class EventPresenter
                 }
                 // Items go back to their recorded home when one is known, not to the last place
                 // they were seen.
-                var place = id.Kind == 27 && Setter?.Home(id.Key) is { } home ? home : at;
+                var place = id.Kind == EventKind.ItemState && Setter?.Home(id.Key) is { } home ? home : at;
                 if (!Put(id.Kind, id.Key, place, value, extra, true))
                 {
                     Unrestored(id.Kind, id.Key);
@@ -1055,7 +1055,7 @@ internal static class EventPresenter
             foreach (var (key, payload) in state.Objects)
             {
                 var (kind, _) = key;
-                if (kind != 48 && !PuzzleRebuild.Owns(kind))
+                if (kind != EventKind.WeaponSound && !PuzzleRebuild.Owns(kind))
                 {
                     environment = JumpedTo(kind, payload, environment);
                 }
@@ -1097,7 +1097,7 @@ internal static class EventPresenter
         // An item whose state has 0 in its low byte is never treated as held and is always put
         // again. Any other piece counts as held only when both state and extra match the last
         // successful put.
-        if ((id.Kind != 27 || (byte)state != 0) && Applied.TryGetValue(id, out var applied))
+        if ((id.Kind != EventKind.ItemState || (byte)state != 0) && Applied.TryGetValue(id, out var applied))
         {
             return applied.State == state && applied.Extra == extra;
         }
@@ -1113,7 +1113,7 @@ internal static class EventPresenter
         // Operator precedence makes this (_jumping and kind 20, 42 or 76 to 79) or (instant and
         // kind 85). Sounds the game starts inside Set are captured and stopped afterwards, so
         // putting these objects makes no noise.
-        var quiet = _jumping && kind is 20 or 42 or >= 76 and <= 79 || instant && kind == 85;
+        var quiet = _jumping && kind is EventKind.Door or EventKind.ResourceBox or >= EventKind.WeakLock and <= EventKind.Portal || instant && kind == EventKind.Spitter;
         if (quiet)
         {
             GameVoices.Catch(Caught);
@@ -1160,7 +1160,7 @@ internal static class EventPresenter
         Last[(kind, key)] = Seen(kind, value, extra);
         // The environment value is taken from the payload and not put. When several such payloads
         // appear, the last one read wins.
-        if (kind == 44)
+        if (kind == EventKind.Environment)
         {
             return (uint)value;
         }

@@ -11,6 +11,6 @@ namespace ForgeReplay
         /// <summary>
         /// Built fresh on each read rather than stored, so it always matches Anchor, Id and Track.
         /// </summary>
-        internal StateKey State => new(98, (uint)Id, Track, Anchor);
+        internal StateKey State => new(EventKind.ShownPose, (uint)Id, Track, Anchor);
     }
 }

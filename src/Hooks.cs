@@ -80,7 +80,7 @@ namespace ForgeReplay
                 // Checkpoint row 28 carries 0 when a checkpoint is reached and 1 when it is
                 // reloaded.
                 Rec.Begin().U(0);
-                Rec.Emit(28);
+                Rec.Emit(EventKind.Checkpoint);
             };
             GameEvents.MasterChanged += HostChanged;
             Items.Spawned += (data, replicator) =>
@@ -92,7 +92,7 @@ namespace ForgeReplay
                     var pickup = data.mode == ItemMode.Pickup ? replicator?.Item?.GetComponentInChildren<LG_PickupItem_Sync>() : null;
                     // The last field is 0 for a live spawn and 1 for a census row.
                     Rec.Begin().U(data.itemData.itemID_gearCRC).Pos(position.x, position.y, position.z).U((ulong)data.mode).U(pickup == null ? 0 : Rec.Key(pickup)).U(0);
-                    Rec.Emit(26);
+                    Rec.Emit(EventKind.ItemSpawn);
                     NoteSpawned(data, replicator);
                 }
                 catch (Exception error) { Rec.Fail("item-spawn", error); }
@@ -101,7 +101,7 @@ namespace ForgeReplay
             {
                 if (!Rec.On) return;
                 Rec.Begin().U(1);
-                Rec.Emit(28);
+                Rec.Emit(EventKind.Checkpoint);
                 // After a reload, player state is marked unsettled as well as the checkpoint row
                 // being written.
                 PlayerRecorder.Unsettled();
@@ -121,7 +121,7 @@ namespace ForgeReplay
                     if (item == null || item.WasCollected || pickup.GetCurrentState().status != ePickupItemStatus.PlacedInLevel) continue;
                     var position = pickup.transform.position;
                     Rec.Begin().U(item.pItemData.itemID_gearCRC).Pos(position.x, position.y, position.z).U((ulong)ItemMode.Pickup).U(Rec.Key(pickup)).U(1);
-                    Rec.Emit(26);
+                    Rec.Emit(EventKind.ItemSpawn);
                 }
             }
             catch (Exception error) { Rec.Fail("item-census", error); }
@@ -177,7 +177,7 @@ namespace ForgeReplay
                 try
                 {
                     Rec.Begin().U((ulong)downed.m_owner.PlayerSlotIndex);
-                    Rec.Emit(14);
+                    Rec.Emit(EventKind.Revive);
                 }
                 catch (Exception error) { Rec.Fail("revive", error); }
             }));
@@ -188,7 +188,7 @@ namespace ForgeReplay
             }));
             Subscribe("Puzzle", () => GameHooks.PuzzleState.After((call, _) =>
             {
-                try { World(22, call.Item1, Rec.Key(call.Item1), (ulong)call.Item3.status, 0); }
+                try { World(EventKind.Puzzle, call.Item1, Rec.Key(call.Item1), (ulong)call.Item3.status, 0); }
                 catch (Exception error) { Rec.Fail("puzzle", error); }
             }));
             Subscribe("Wake", () => GameHooks.HibernateWakeActivated.After(Wake.Activated));
@@ -198,7 +198,7 @@ namespace ForgeReplay
                 try
                 {
                     Rec.Begin().U(0).U(WaveId(wave));
-                    Rec.Emit(23);
+                    Rec.Emit(EventKind.Wave);
                 }
                 catch (Exception error) { Rec.Fail("wave", error); }
             }));
@@ -212,13 +212,13 @@ namespace ForgeReplay
                     var position = terminal.transform.position;
                     var key = Rec.Key(terminal);
                     Rec.Begin().U(key).Pos(position.x, position.y, position.z).Text(call.Item3, 200).U((ulong)call.Item2).U(TerminalUserOf(key));
-                    Rec.Emit(24);
+                    Rec.Emit(EventKind.Terminal);
                 }
                 catch (Exception error) { Rec.Fail("terminal", error); }
             }));
             Subscribe("GeneratorState", () => GameHooks.GeneratorState.After((call, _) =>
             {
-                try { World(25, call.Item1, Rec.Key(call.Item1), (ulong)call.Item2.status, PlayerOf(call.Item2.playerThatChangedTheState)); }
+                try { World(EventKind.Generator, call.Item1, Rec.Key(call.Item1), (ulong)call.Item2.status, PlayerOf(call.Item2.playerThatChangedTheState)); }
                 catch (Exception error) { Rec.Fail("generator", error); }
             }));
             Subscribe("ItemPicked", () => GameHooks.PickupItemState.After((call, _) =>
@@ -283,7 +283,7 @@ namespace ForgeReplay
                 var kind = result ? HitKind(data) : 0;
                 var slot = shooter.PlayerSlotIndex;
                 Rec.Begin().U((ulong)slot).U(ShooterGun).Pos(originPos.x, originPos.y, originPos.z).Pos(point.x, point.y, point.z).U(result ? 1 : 0UL).U(kind);
-                Rec.Emit(11);
+                Rec.Emit(EventKind.Shot);
                 // Only the local player's own shots go to the host, with a flag for whether they
                 // struck an enemy limb.
                 if (HostSync.Sending && shooter.IsLocallyOwned) HostSync.Ray(slot, kind == 2);
@@ -427,7 +427,7 @@ namespace ForgeReplay
             Rec.Begin().U((ulong)entity).U(kind).U(Pack(amount, 10f)).U(attacker).U((ulong)Mathf.Max(0, limbId)).U(settled ? 1UL : 0)
                 .U(Pack(taken, 10f)).U(lethal ? 1UL : 0).U(Pack(overkill, 10f)).U((ulong)Mathf.Clamp(type, 0, 2)).U(Pack(multiplier, 100f))
                 .U(behind ? 1UL : 0).U(gear).U(Pack(distance, 100f));
-            Rec.Emit(3);
+            Rec.Emit(EventKind.EnemyHurt);
             // Only settled hits by a player slot 0 to 3 go to the host. Own passes settled false,
             // so locally predicted hits are written but never sent from here.
             if (settled && attacker < 4 && HostSync.Sending && enemy is not null)
@@ -447,7 +447,7 @@ namespace ForgeReplay
                     // Enemy health rows are 90 and player health rows 91, both with before and
                     // after in tenths.
                     Rec.Begin().U((ulong)entity).U(Pack(before, 10)).U(Pack(enemy.Health, 10));
-                    Rec.Emit(90);
+                    Rec.Emit(EventKind.EnemyHealth);
                     return;
                 }
                 var player = receiver.TryCast<Dam_PlayerDamageBase>();
@@ -456,7 +456,7 @@ namespace ForgeReplay
                     var id = player.Owner?.PlayerSlotIndex ?? -1;
                     if (id < 0) return;
                     Rec.Begin().U((ulong)id).U(Pack(before, 10)).U(Pack(player.Health, 10));
-                    Rec.Emit(91);
+                    Rec.Emit(EventKind.PlayerHealth);
                 }
             }
             catch (Exception error) { Rec.Fail("health-sync", error); }
@@ -467,7 +467,7 @@ namespace ForgeReplay
             var slot = damage.Owner?.PlayerSlotIndex ?? -1;
             if (slot < 0) return;
             Rec.Begin().U((ulong)slot).U(kind).U(Pack(amount, 10f)).U(attacker).U(fromPlayer);
-            Rec.Emit(13);
+            Rec.Emit(EventKind.PlayerHurt);
         }
 
         private static void EnemyLimbDestroyed(Dam_EnemyDamageLimb_Custom limb, bool ran)
@@ -478,7 +478,7 @@ namespace ForgeReplay
                 var enemy = EnemyRecorder.Entity(limb.m_base?.Owner);
                 if (enemy < 0) return;
                 Rec.Begin().U((ulong)enemy).U((ulong)limb.m_limbID);
-                Rec.Emit(4);
+                Rec.Emit(EventKind.EnemyLimb);
             }
             catch (Exception error) { Rec.Fail("enemy-limb", error); }
         }
@@ -491,7 +491,7 @@ namespace ForgeReplay
                 var owner = pack.Owner;
                 if (owner == null) return;
                 Rec.Begin().U((ulong)owner.PlayerSlotIndex).U(pack.ItemDataBlock?.persistentID ?? 0);
-                Rec.Emit(15);
+                Rec.Emit(EventKind.Pack);
                 if (HostSync.Sending && owner.IsLocallyOwned) HostSync.Pack(owner.PlayerSlotIndex);
             }
             catch (Exception error) { Rec.Fail("pack", error); }
@@ -511,7 +511,7 @@ namespace ForgeReplay
             var position = door.transform.position;
             Rec.Begin().U(key).U((ulong)state.status).U(0).Pos(position.x, position.y, position.z).U(PlayerOf(state.instigator))
                 .U(Pack(state.damageTaken, 10f)).U(Pack(health, 10f)).U(Pack(Mathf.Clamp01(state.glueRel), 100f));
-            Rec.EmitState(20, key, 0, 0);
+            Rec.EmitState(EventKind.Door, key, 0, 0);
         }
 
         private static void ItemState(Component item, ulong key, pPickupItemState state)
@@ -524,7 +524,7 @@ namespace ForgeReplay
             Rec.Begin().U(key).U((ulong)state.status).U(0).Pos(position.x, position.y, position.z).U(PlayerOf(state.pPlayer))
                 .U(Pack(state.custom.ammo, 100f)).U(state.placement.droppedOnFloor ? 1UL : 0).U(state.placement.linkedToMachine ? 1UL : 0)
                 .Pos(home.x, home.y, home.z);
-            Rec.EmitState(27, key, 0, 0);
+            Rec.EmitState(EventKind.ItemState, key, 0, 0);
         }
 
         private static void InstallMoreBrackets()
@@ -562,7 +562,7 @@ namespace ForgeReplay
             Subscribe("Noise.Made", () => GameHooks.NoiseMade.Before(Noise.Made));
             Subscribe("ResourceBox", () => GameHooks.ResourceContainerState.After((call, _) =>
             {
-                try { World(42, call.Item1, Rec.Key(call.Item1), (ulong)call.Item2.status, 0); }
+                try { World(EventKind.ResourceBox, call.Item1, Rec.Key(call.Item1), (ulong)call.Item2.status, 0); }
                 catch (Exception error) { Rec.Fail("resource-box", error); }
             }));
             Subscribe("Reactor", () => GameHooks.ReactorState.After((call, _) =>
@@ -582,7 +582,7 @@ namespace ForgeReplay
                     _lastReactorText = text;
                     var key = Rec.Key(call.Reactor);
                     Rec.Begin().U(key).U(call.Visible ? 1UL : 0).Text(call.Message, 500).Text(call.TimerPrefix, 200).Text(call.TimerSuffix, 200);
-                    Rec.EmitState(89, key, 0, 0);
+                    Rec.EmitState(EventKind.ReactorText, key, 0, 0);
                 }
                 catch (Exception error) { Rec.Fail("reactor-text", error); }
             }));
@@ -598,7 +598,7 @@ namespace ForgeReplay
                     _lastLog = call.Item1;
                     _lastLogMs = now;
                     Rec.Begin().U((ulong)call.Item2).Text(call.Item1, 200);
-                    Rec.Emit(47);
+                    Rec.Emit(EventKind.GameLog);
                 }
                 catch (Exception error) { Rec.Fail("game-log", error); }
             }));
@@ -614,7 +614,7 @@ namespace ForgeReplay
             Rec.Begin().U(key).U((ulong)state.status).U((ulong)Mathf.RoundToInt(Mathf.Clamp01(state.stateProgress) * 100f))
                 .Pos(position.x, position.y, position.z).U((ulong)Math.Max(0, state.stateCount)).U(state.verifyFailed ? 1UL : 0)
                 .Text(reactor.CurrentStateOverrideCode, 200);
-            Rec.EmitState(43, key, 0, 0);
+            Rec.EmitState(EventKind.Reactor, key, 0, 0);
         }
 
         /// <summary>
@@ -700,7 +700,7 @@ namespace ForgeReplay
             var archetype = weapon.m_archeType?.m_archetypeData;
             if (archetype is not null)
                 writer.U(Pack(archetype.Damage, 100f)).U(Pack(archetype.DamageFalloff.x, 10f)).U(Pack(archetype.DamageFalloff.y, 10f)).U(Pack(BulletWeapon.s_falloffMin, 100f));
-            Rec.EmitState(48, itemId, 0, 0);
+            Rec.EmitState(EventKind.WeaponSound, itemId, 0, 0);
         }
 
         private static void Reloaded(ItemEquippable item)
@@ -709,7 +709,7 @@ namespace ForgeReplay
             try
             {
                 Rec.Begin().U(Slot(item.Owner));
-                Rec.Emit(52);
+                Rec.Emit(EventKind.Reload);
             }
             catch (Exception error) { Rec.Fail("reload", error); }
         }
@@ -737,7 +737,7 @@ namespace ForgeReplay
             var writer = Rec.Begin().U(key).U(state).U(OwnerExtra(item)).Pos(position.x, position.y, position.z).Pos(angles.x, angles.y, angles.z).U(itemId);
             // Only sentries (32) carry their gear as JSON. Newlines become spaces so the text
             // stays on one line, and it is capped at 8192.
-            if (kind == 32) writer.Text(gear is null ? "" : gear.ToJSON().Replace("\n", " "), 8192);
+            if (kind == EventKind.Sentry) writer.Text(gear is null ? "" : gear.ToJSON().Replace("\n", " "), 8192);
             Rec.EmitState(kind, key, 0, 0);
         }
 
@@ -750,7 +750,7 @@ namespace ForgeReplay
                 if (entity < 0) return;
                 EnemyRecorder.Hot(entity);
                 Rec.Begin().U((ulong)entity).U(call.Item2 ? 1UL : 0).U((ulong)Math.Max(0, call.Item3)).U(Pack(call.Item4, 1000f)).U(call.Item5 ? 1UL : 0);
-                Rec.Emit(92);
+                Rec.Emit(EventKind.WakeUp);
             }
             catch (Exception error) { Rec.Fail("wake-up", error); }
         }
@@ -778,7 +778,7 @@ namespace ForgeReplay
                 if (state == _lastMusic) return;
                 _lastMusic = state;
                 Rec.Begin().U(0).U((ulong)state).U(0).Pos(0f, 0f, 0f);
-                Rec.EmitState(60, 0, 0, 0);
+                Rec.EmitState(EventKind.Music, 0, 0, 0);
             }
             catch (Exception error) { Rec.Fail("music", error); }
         }
@@ -819,7 +819,7 @@ namespace ForgeReplay
             LastObjective[layer] = (status, progress, true, signature);
             Rec.Begin().U((ulong)layer).U((ulong)status).U((ulong)progress).Pos(0f, 0f, 0f).U(Pack(mainStart, 10f)).U(Pack(secondStart, 10f))
                 .U(Pack(thirdStart, 10f)).U(Pack(extra, 10f)).U(header).U(text).U((ulong)flags);
-            Rec.EmitState(58, (ulong)layer, 0, 0);
+            Rec.EmitState(EventKind.Objective, (ulong)layer, 0, 0);
         }
 
         internal static void HostChanged()
@@ -828,7 +828,7 @@ namespace ForgeReplay
             try
             {
                 Rec.Begin().U(GameEvents.Master).U(ForgeCore.Session.IsHost ? 1UL : 0);
-                Rec.Emit(46);
+                Rec.Emit(EventKind.HostChanged);
             }
             catch (Exception error) { Rec.Fail("host-changed", error); }
         }
@@ -877,7 +877,7 @@ namespace ForgeReplay
                     .Text(data.WardenIntel?.ToString(), 200).Text(data.CustomSubObjectiveHeader?.ToString(), 200)
                     .Text(data.CustomSubObjective?.ToString(), 200).Text(data.SoundSubtitle?.ToString(), 200)
                     .Text(data.WorldEventObjectFilter, 200);
-                Rec.Emit(65);
+                Rec.Emit(EventKind.WorldEvent);
             }
             catch (Exception error) { Rec.Fail("world-event", error); }
         }
@@ -891,7 +891,7 @@ namespace ForgeReplay
             {
                 if (kind == 0) _lastIntel = text;
                 Rec.Begin().U(kind).U(Pack(duration, 10f)).Text(text, 1000);
-                Rec.Emit(67);
+                Rec.Emit(EventKind.Intel);
             }
             catch (Exception error) { Rec.Fail("intel", error); }
         }
@@ -921,7 +921,7 @@ namespace ForgeReplay
             // light layout emits nothing.
             if (_lastLights != null && built.SequenceEqual(new ReadOnlySpan<byte>(_lastLights))) return;
             _lastLights = built.ToArray();
-            Rec.EmitState(66, 0, 0, 0);
+            Rec.EmitState(EventKind.ZoneLights, 0, 0, 0);
         }
 
         internal static void PollLights()
@@ -949,7 +949,7 @@ namespace ForgeReplay
                 var terminal = interpreter.m_terminal;
                 if (terminal == null) return;
                 Rec.Begin().U(Rec.Key(terminal)).U(type).U(Pack(wait, 1000f)).Text(line, 2000);
-                Rec.Emit(73);
+                Rec.Emit(EventKind.TerminalLine);
             }
             catch (Exception error) { Rec.Fail("terminal-line", error); }
         }
@@ -964,7 +964,7 @@ namespace ForgeReplay
             if (slot < 0 || slot > 3 || Charging[slot] == charging) return;
             Charging[slot] = charging;
             Rec.Begin().U((ulong)slot).U(charging ? 1UL : 0);
-            Rec.EmitState(63, (ulong)slot, 0, 0);
+            Rec.EmitState(EventKind.MeleeCharge, (ulong)slot, 0, 0);
         }
 
         internal static void NoteSpawned(pItemSpawnData data, ItemReplicator replicator)
@@ -1042,7 +1042,7 @@ namespace ForgeReplay
             // recording resumes compares against the item's real state.
             if (!Rec.On) return;
             Rec.Begin().U(thrown.Key).U(phase).U(extra).Pos(p.x, p.y, p.z).U(thrown.ItemId).U(thrown.Owner);
-            Rec.EmitState(72, thrown.Key, 0, 0);
+            Rec.EmitState(EventKind.Thrown, thrown.Key, 0, 0);
         }
 
         internal static void PollSpitters()
@@ -1067,7 +1067,7 @@ namespace ForgeReplay
                     // Exploding takes priority over glued. The state is 1 exploding, 2 glued, 0
                     // neither.
                     Rec.Begin().U(index).U(state.Exploding ? 1UL : state.Glued ? 2UL : 0).U(0).Pos(position.x, position.y, position.z);
-                    Rec.EmitState(85, index, 0, 0);
+                    Rec.EmitState(EventKind.Spitter, index, 0, 0);
                 }
             }
             catch (Exception error) { Rec.Fail("spitter", error); }
@@ -1099,7 +1099,7 @@ namespace ForgeReplay
                 if (current == _lastTimer || !current.Shown && !_lastTimer.Shown) return;
                 _lastTimer = current;
                 Rec.Begin().U(0).U(current.Shown ? 1UL : 0).U((ulong)current.Seconds).U(current.Blinking ? 1UL : 0).Text(current.Title, 200);
-                Rec.EmitState(68, 0, 0, 0);
+                Rec.EmitState(EventKind.ObjectiveTimer, 0, 0, 0);
             }
             catch (Exception error) { Rec.Fail("objective-timer", error); }
         }
@@ -1245,7 +1245,7 @@ namespace ForgeReplay
                 try
                 {
                     Rec.Begin().U((ulong)owner.PlayerSlotIndex).U(kind).U(1);
-                    Rec.Emit(12);
+                    Rec.Emit(EventKind.Melee);
                 }
                 catch (Exception error) { Rec.Fail("melee", error); }
             }
@@ -1281,7 +1281,7 @@ namespace ForgeReplay
                     // 12 to 15. For example, 50 percent with slots 0 and 2 inside and a limit of 4
                     // is 50 | 0x500 | 0x4000 = 17714.
                     var extra = (ulong)Mathf.RoundToInt(Mathf.Clamp01(progress) * 100f) | players << 8 | (ulong)Math.Clamp(playersMax, 0, 15) << 12;
-                    World(21, __instance, Rec.Key(__instance), (ulong)status, extra);
+                    World(EventKind.Scan, __instance, Rec.Key(__instance), (ulong)status, extra);
                 }
                 catch (Exception error) { Rec.Fail("scan", error); }
             }
@@ -1299,7 +1299,7 @@ namespace ForgeReplay
                 {
                     Rec.Begin().U(1).U(WaveId(__instance)).U(__instance.m_settings is null ? 0UL : __instance.m_settings.persistentID)
                         .U(__instance.m_populationDataID).U((ulong)__instance.m_spawnType);
-                    Rec.Emit(23);
+                    Rec.Emit(EventKind.Wave);
                 }
                 catch (Exception error) { Rec.Fail("wave", error); }
             }
@@ -1317,7 +1317,7 @@ namespace ForgeReplay
                 {
                     // 255 marks a message with no sending player.
                     Rec.Begin().U((ulong)(fromPlayer == null ? 255 : fromPlayer.PlayerSlotIndex())).Text(message, 200);
-                    Rec.Emit(29);
+                    Rec.Emit(EventKind.Chat);
                 }
                 catch (Exception error) { Rec.Fail("chat", error); }
             }
@@ -1348,7 +1348,7 @@ namespace ForgeReplay
             {
                 if (Repeated(LastInteract, slot, type)) return;
                 Rec.Begin().U(slot).U(type);
-                Rec.Emit(30);
+                Rec.Emit(EventKind.Interact);
             }
         }
 
@@ -1377,7 +1377,7 @@ namespace ForgeReplay
             {
                 if (Repeated(LastThrow, slot, status)) return;
                 Rec.Begin().U(slot).U(status);
-                Rec.Emit(31);
+                Rec.Emit(EventKind.Throw);
             }
         }
 
@@ -1389,7 +1389,7 @@ namespace ForgeReplay
             {
                 try
                 {
-                    Deployed(32, __instance, Rec.Key(__instance), 0, 0, __instance.GearIDRange);
+                    Deployed(EventKind.Sentry, __instance, Rec.Key(__instance), 0, 0, __instance.GearIDRange);
                     Ammo(__instance);
                 }
                 catch (Exception error) { Rec.Fail("sentry", error); }
@@ -1406,7 +1406,7 @@ namespace ForgeReplay
                 if (Shown.TryGetValue(key, out var last) && last == shots) return;
                 Shown[key] = shots;
                 Rec.Begin().U(key).U(shots);
-                Rec.EmitState(93, key, 0, 0);
+                Rec.EmitState(EventKind.SentryAmmo, key, 0, 0);
             }
 
             internal static void Reset()
@@ -1416,7 +1416,7 @@ namespace ForgeReplay
 
             internal static void Removed(SentryGunInstance __instance)
             {
-                try { Deployed(32, __instance, Rec.Key(__instance), 1, 0, __instance.GearIDRange); }
+                try { Deployed(EventKind.Sentry, __instance, Rec.Key(__instance), 1, 0, __instance.GearIDRange); }
                 catch (Exception error) { Rec.Fail("sentry", error); }
             }
 
@@ -1434,7 +1434,7 @@ namespace ForgeReplay
                     var audio = __instance.m_audioData;
                     Rec.Begin().U(Rec.Key(gameObject)).Pos(position.x, position.y, position.z).U(sentry == null ? 0 : Rec.Key(sentry))
                         .Pos(forward.x, forward.y, forward.z).U(audio is null ? 0UL : audio.persistentID).U((ulong)__instance.m_fireMode);
-                    Rec.Emit(33);
+                    Rec.Emit(EventKind.SentryShot);
                     if (sentry != null) Ammo(sentry);
                 }
                 catch (Exception error) { Rec.Fail("sentry-shot", error); }
@@ -1480,7 +1480,7 @@ namespace ForgeReplay
 
             private static void State(MineDeployerInstance mine, ulong state)
             {
-                try { Deployed(34, mine, Rec.Key(mine), state, mine.ItemDataBlock is null ? 0UL : mine.ItemDataBlock.persistentID); }
+                try { Deployed(EventKind.Mine, mine, Rec.Key(mine), state, mine.ItemDataBlock is null ? 0UL : mine.ItemDataBlock.persistentID); }
                 catch (Exception error) { Rec.Fail("mine", error); }
             }
 
@@ -1510,7 +1510,7 @@ namespace ForgeReplay
                     var position = __instance.transform.position;
                     Rec.Begin().U(0).Pos(position.x, position.y, position.z).U(Pack(__instance.m_damageMax, 10f)).U(Pack(__instance.m_damageMin, 10f))
                         .U(Pack(__instance.m_distanceMin, 10f)).U(Pack(__instance.m_distanceMax, 10f));
-                    Rec.Emit(35);
+                    Rec.Emit(EventKind.Explosion);
                 }
                 catch (Exception error) { Rec.Fail("explosion", error); }
             }
@@ -1529,7 +1529,7 @@ namespace ForgeReplay
                 {
                     var position = thing.transform.position;
                     Rec.Begin().U(kind).Pos(position.x, position.y, position.z);
-                    Rec.Emit(35);
+                    Rec.Emit(EventKind.Explosion);
                 }
                 catch (Exception error) { Rec.Fail("explosion", error); }
             }
@@ -1575,7 +1575,7 @@ namespace ForgeReplay
                     var target = tentacle.PlayerTarget;
                     var reach = Reach(tentacle, target);
                     Rec.Begin().U((ulong)entity).U(2).Pos(reach.x, reach.y, reach.z).U((ulong)(target == null ? 0 : target.PlayerSlotIndex + 1)).U((ulong)index);
-                    Rec.Emit(36);
+                    Rec.Emit(EventKind.Tongue);
                 }
                 catch (Exception error) { Rec.Fail("tongue", error); }
             }
@@ -1604,7 +1604,7 @@ namespace ForgeReplay
                     var target = tentacle.PlayerTarget;
                     var reach = Reach(tentacle, target);
                     Rec.Begin().U((ulong)entity).U(phase).Pos(reach.x, reach.y, reach.z).U((ulong)(target == null ? 0 : target.PlayerSlotIndex + 1));
-                    Rec.Emit(36);
+                    Rec.Emit(EventKind.Tongue);
                 }
                 catch (Exception error) { Rec.Fail("tongue", error); }
             }
@@ -1675,7 +1675,7 @@ namespace ForgeReplay
                             // Row 37 sub-kinds: 0 targeting fire, 1 glue fired, 2 glue destroyed,
                             // 3 flight sample, 4 flight end.
                             Rec.Begin().U(3).U(Rec.Key(id)).Pos(position.x, position.y, position.z).U(last.Type).Pos(forward.x, forward.y, forward.z);
-                            Rec.Emit(37);
+                            Rec.Emit(EventKind.Projectile);
                         }
                     }
                     // Projectiles that left the manager's list since the last sample get an end
@@ -1695,7 +1695,7 @@ namespace ForgeReplay
             {
                 Flying.Remove(id);
                 Rec.Begin().U(4).U(Rec.Key(id)).Pos(p.x, p.y, p.z);
-                Rec.Emit(37);
+                Rec.Emit(EventKind.Projectile);
             }
 
             private static ulong TypeOf(ProjectileManager manager, ProjectileTargeting projectile)
@@ -1721,7 +1721,7 @@ namespace ForgeReplay
                     var target = data.target.TryGet(out Agents.Agent agent) ? agent?.TryCast<PlayerAgent>() : null;
                     Rec.Begin().U(0).U(0).Pos(position.x, position.y, position.z).U((ulong)Math.Max(0, data.burstSize)).U((ulong)data.type)
                         .Pos(forward.x, forward.y, forward.z).U((ulong)(target == null ? 0 : target.PlayerSlotIndex + 1));
-                    Rec.Emit(37);
+                    Rec.Emit(EventKind.Projectile);
                 }
                 catch (Exception error) { Rec.Fail("projectile", error); }
             }
@@ -1801,7 +1801,7 @@ namespace ForgeReplay
                 Rec.Begin().U(id).U(phase).U(Pack(volume.volume, 1000f)).Pos(p.x, p.y, p.z).Pos(velocity.x, velocity.y, velocity.z)
                     .U(Pack(fired ? Mathf.Max(0f, expand) : volume.expandVolume, 1000f)).U(Pack(volume.currentScale, 1000f))
                     .U(Pack(strength, 1000f)).U(splat ? 1UL : 0).U(owner);
-                Rec.EmitState(61, id, 0, 0);
+                Rec.EmitState(EventKind.Foam, id, 0, 0);
             }
 
             [HarmonyPatch(typeof(ProjectileManager), "DoDestroyGlue")]
@@ -1820,7 +1820,7 @@ namespace ForgeReplay
                 try
                 {
                     Rec.Begin().U(kind).U(id).Pos(p.x, p.y, p.z);
-                    Rec.Emit(37);
+                    Rec.Emit(EventKind.Projectile);
                 }
                 catch (Exception error) { Rec.Fail("projectile", error); }
             }
@@ -1852,7 +1852,7 @@ namespace ForgeReplay
                     if (kind == 0 && LastScream.TryGetValue(entity, out var last) && now - last <= RepeatMs) return;
                     if (kind == 0) LastScream[entity] = now;
                     Rec.Begin().U((ulong)entity).U(kind).U(animation);
-                    Rec.Emit(38);
+                    Rec.Emit(EventKind.Scream);
                 }
                 catch (Exception error) { Rec.Fail("scream", error); }
             }
@@ -1870,7 +1870,7 @@ namespace ForgeReplay
                     var duration = Mathf.Max(0f, state.m_attackWindupDuration) + Mathf.Max(0f, state.m_attackDoneTimer);
                     Rec.Begin().U((ulong)entity).U((ulong)state.m_stateEnum).U((ulong)Mathf.Max(0, animation)).Pos(aim.x, aim.y, aim.z)
                         .U((ulong)Mathf.RoundToInt(Mathf.Clamp(duration, 0f, 20f) * 1000f));
-                    Rec.Emit(49);
+                    Rec.Emit(EventKind.EnemyAttack);
                 }
                 catch (Exception error) { Rec.Fail("enemy-attack", error); }
             }
@@ -1884,7 +1884,7 @@ namespace ForgeReplay
                     if (entity < 0) return;
                     var data = state.m_data;
                     Rec.Begin().U((ulong)entity).U((ulong)data.ReactionType).U((ulong)data.ReactionDirection).U(data.AnimationIndex);
-                    Rec.Emit(50);
+                    Rec.Emit(EventKind.EnemyHit);
                 }
                 catch (Exception error) { Rec.Fail("enemy-hit", error); }
             }
@@ -2012,7 +2012,7 @@ namespace ForgeReplay
                     Rec.Begin().U((ulong)entity).U(handed ? 1UL : 0).U(Pack(amount, 10f)).U(Pack(time, 1000f))
                         .U(handed && handedBy >= 0 ? (ulong)handedBy + 1 : 0).U(target is null ? 255UL : (ulong)target.m_detectionType)
                         .U(_hearing ? 1UL : 0).U(maker < 0 ? 0 : (ulong)maker + 1).U(target is null ? 0UL : (ulong)target.noiseType);
-                    Rec.Emit(53);
+                    Rec.Emit(EventKind.Wake);
                     if (HostSync.Sending)
                         HostSync.Wake(enemy, handed, _hearing, target is null ? 7 : (int)target.m_detectionType, maker < 0 ? 0 : maker + 1, target is null ? 0 : (int)target.noiseType, handed ? handedBy : -1);
                 }
@@ -2043,7 +2043,7 @@ namespace ForgeReplay
                     var entity = EnemyRecorder.Entity(enemy);
                     if (entity < 0) return;
                     Rec.Begin().U((ulong)entity).U(on);
-                    Rec.Emit(39);
+                    Rec.Emit(EventKind.Scout);
                 }
                 catch (Exception error) { Rec.Fail("scout", error); }
             }
@@ -2075,7 +2075,7 @@ namespace ForgeReplay
             private static void Write(ulong slot, ulong type, Vector3 p, float radius)
             {
                 Rec.Begin().U(slot).U(type).Pos(p.x, p.y, p.z).U(Pack(radius, 10f));
-                Rec.Emit(40);
+                Rec.Emit(EventKind.Noise);
             }
         }
 
@@ -2090,7 +2090,7 @@ namespace ForgeReplay
                 try
                 {
                     Rec.Begin().U(Slot(__instance)).Pos(worldPos.x, worldPos.y, worldPos.z);
-                    Rec.Emit(41);
+                    Rec.Emit(EventKind.Ping);
                 }
                 catch (Exception error) { Rec.Fail("ping", error); }
             }
@@ -2109,7 +2109,7 @@ namespace ForgeReplay
                     var fog = EnvironmentStateManager.GetCurrentFogID(eDimensionIndex.Reality);
                     var sequence = newState.LatestLightSequenceInteraction;
                     Rec.Begin().U(0).U(fog).U((ulong)Mathf.Max(0, sequence.SectionCount)).Pos(sequence.Position.x, sequence.Position.y, sequence.Position.z);
-                    Rec.EmitState(44, 0, 0, 0);
+                    Rec.EmitState(EventKind.Environment, 0, 0, 0);
                     ZoneLights(newState);
                 }
                 catch (Exception error) { Rec.Fail("environment", error); }
@@ -2148,7 +2148,7 @@ namespace ForgeReplay
             internal static void Write(ulong slot, ulong joined, string name, string loadout)
             {
                 Rec.Begin().U(slot).U(joined).Text(name, 200).Text(loadout, 8192);
-                Rec.Emit(45);
+                Rec.Emit(EventKind.Presence);
                 // A loadout is noted only on join, and only for slots 0 to 3.
                 if (joined == 1 && slot <= 3) PlayerRecorder.NoteLoadout((int)slot, loadout);
             }
@@ -2167,7 +2167,7 @@ namespace ForgeReplay
                     // Written only when both target and source resolve to player agents.
                     if (!data.TargetPlayer.TryGet(out PlayerAgent target) || !data.SourcePlayer.TryGet(out PlayerAgent source)) return;
                     Rec.Begin().U(Slot(target)).U(Slot(source));
-                    Rec.Emit(56);
+                    Rec.Emit(EventKind.ReviveBy);
                 }
                 catch (Exception error) { Rec.Fail("revive-by", error); }
             }
@@ -2205,7 +2205,7 @@ namespace ForgeReplay
                     var from = Slot(giver);
                     var to = Slot(receiver);
                     Rec.Begin().U(from).U(to).U(kind);
-                    Rec.Emit(57);
+                    Rec.Emit(EventKind.Supply);
                     // Only the local giver's hand-outs between valid slots 0 to 3 go to the host.
                     if (HostSync.Sending && giver.IsLocallyOwned && from <= 3 && to <= 3)
                         HostSync.Supply((int)from, (int)to, (int)kind);
@@ -2221,7 +2221,7 @@ namespace ForgeReplay
             [HarmonyPostfix]
             private static void Changed(LG_DisinfectionStation __instance, eDisinfectionStationStatus newStatus)
             {
-                try { World(59, __instance, Rec.Key(__instance), (ulong)newStatus, 0); }
+                try { World(EventKind.Disinfection, __instance, Rec.Key(__instance), (ulong)newStatus, 0); }
                 catch (Exception error) { Rec.Fail("disinfection", error); }
             }
         }
@@ -2243,7 +2243,7 @@ namespace ForgeReplay
                     var owner = voice == null ? null : voice.m_owner;
                     Rec.Begin().U((ulong)Math.Max(0, data.playerID)).U(data.eventID).U(data.seed).U(data.inDialogID).U(data.startDialogID)
                         .U(data.subtitleId).U((ulong)(owner == null ? 0 : owner.PlayerSlotIndex + 1));
-                    Rec.Emit(64);
+                    Rec.Emit(EventKind.Say);
                 }
                 catch (Exception error) { Rec.Fail("say", error); }
             }
@@ -2357,7 +2357,7 @@ namespace ForgeReplay
                     // The last player to use each terminal is remembered. Command rows, which have
                     // no user of their own, can then name that player.
                     if (user != 0) TerminalUser[key] = user;
-                    World(74, terminal, key, (ulong)Math.Max(0, data.state), user);
+                    World(EventKind.TerminalState, terminal, key, (ulong)Math.Max(0, data.state), user);
                 }
                 catch (Exception error) { Rec.Fail("terminal-state", error); }
             }
@@ -2372,7 +2372,7 @@ namespace ForgeReplay
                     var terminal = LG_ComputerTerminalManager.GetTerminal(data.ID);
                     if (terminal == null) return;
                     Rec.Begin().U(Rec.Key(terminal)).Text(data.inputString.data, 200);
-                    Rec.Emit(75);
+                    Rec.Emit(EventKind.TerminalInput);
                 }
                 catch (Exception error) { Rec.Fail("terminal-input", error); }
             }
@@ -2385,7 +2385,7 @@ namespace ForgeReplay
             [HarmonyPostfix]
             private static void Lock(LG_WeakLock __instance, eWeakLockStatus status, bool open)
             {
-                try { World(76, __instance, Rec.Key(__instance), (ulong)status, open ? 1UL : 0); }
+                try { World(EventKind.WeakLock, __instance, Rec.Key(__instance), (ulong)status, open ? 1UL : 0); }
                 catch (Exception error) { Rec.Fail("weak-lock", error); }
             }
         }
@@ -2397,7 +2397,7 @@ namespace ForgeReplay
             [HarmonyPostfix]
             private static void Bulkhead(LG_BulkheadDoorController_Core __instance, pBulkheadDCState newState)
             {
-                try { World(77, __instance, Rec.Key(__instance), (ulong)newState.status, PlayerOf(newState.playerThatChangedTheState)); }
+                try { World(EventKind.Bulkhead, __instance, Rec.Key(__instance), (ulong)newState.status, PlayerOf(newState.playerThatChangedTheState)); }
                 catch (Exception error) { Rec.Fail("bulkhead", error); }
             }
         }
@@ -2409,7 +2409,7 @@ namespace ForgeReplay
             [HarmonyPostfix]
             private static void Hsu(LG_HSUActivator_Core __instance, pHSUActivatorState newState)
             {
-                try { World(78, __instance, Rec.Key(__instance), (ulong)newState.status, newState.isSequenceIncomplete ? 1UL : 0); }
+                try { World(EventKind.HsuActivator, __instance, Rec.Key(__instance), (ulong)newState.status, newState.isSequenceIncomplete ? 1UL : 0); }
                 catch (Exception error) { Rec.Fail("hsu", error); }
             }
         }
@@ -2424,7 +2424,7 @@ namespace ForgeReplay
                 try
                 {
                     var flags = (newState.isClosed ? 1UL : 0) | (newState.isSequenceIncomplete ? 2UL : 0);
-                    World(79, __instance, Rec.Key(__instance), (ulong)newState.status, flags);
+                    World(EventKind.Portal, __instance, Rec.Key(__instance), (ulong)newState.status, flags);
                 }
                 catch (Exception error) { Rec.Fail("portal", error); }
             }
@@ -2437,7 +2437,7 @@ namespace ForgeReplay
             [HarmonyPostfix]
             private static void Cluster(LG_PowerGeneratorCluster __instance, int index)
             {
-                try { World(80, __instance, Rec.Key(__instance), (ulong)Math.Max(0, index), 0); }
+                try { World(EventKind.GeneratorCluster, __instance, Rec.Key(__instance), (ulong)Math.Max(0, index), 0); }
                 catch (Exception error) { Rec.Fail("generator-cluster", error); }
             }
         }
@@ -2457,7 +2457,7 @@ namespace ForgeReplay
                     // transform.
                     var position = newState.owner == eCarryItemWithGlobalStateOwner.Static ? newState.staticPosition : __instance.transform.position;
                     Rec.Begin().U(key).U(newState.status).U((ulong)newState.owner).Pos(position.x, position.y, position.z).U(PlayerOf(newState.player));
-                    Rec.EmitState(81, key, 0, 0);
+                    Rec.EmitState(EventKind.FogTurbine, key, 0, 0);
                 }
                 catch (Exception error) { Rec.Fail("fog-turbine", error); }
             }
@@ -2470,7 +2470,7 @@ namespace ForgeReplay
             [HarmonyPostfix]
             private static void PuzzleCluster(CP_Cluster_Core __instance, eClusterStatus newStatus, float progress)
             {
-                try { World(82, __instance, Rec.Key(__instance), (ulong)newStatus, Pack(Mathf.Clamp01(progress), 100f)); }
+                try { World(EventKind.Cluster, __instance, Rec.Key(__instance), (ulong)newStatus, Pack(Mathf.Clamp01(progress), 100f)); }
                 catch (Exception error) { Rec.Fail("cluster", error); }
             }
         }
@@ -2500,7 +2500,7 @@ namespace ForgeReplay
                     var key = Rec.Key(spline);
                     var position = spline.transform.position;
                     Rec.Begin().U(key).U(phase).U(0).Pos(position.x, position.y, position.z).Pos(from.x, from.y, from.z).Pos(to.x, to.y, to.z);
-                    Rec.EmitState(83, key, 0, 0);
+                    Rec.EmitState(EventKind.Holopath, key, 0, 0);
                 }
                 catch (Exception error) { Rec.Fail("holopath", error); }
             }
@@ -2522,7 +2522,7 @@ namespace ForgeReplay
                     var key = scan != null ? Rec.Key(scan) : Rec.Key(__instance);
                     var position = __instance.transform.position;
                     Rec.Begin().U(key).U(Pack(newState.lerp, 1000f)).U(newState.paused ? 1UL : 0).Pos(position.x, position.y, position.z);
-                    Rec.EmitState(84, key, 0, 0);
+                    Rec.EmitState(EventKind.ScanMove, key, 0, 0);
                 }
                 catch (Exception error) { Rec.Fail("scan-move", error); }
             }
@@ -2541,7 +2541,7 @@ namespace ForgeReplay
                     var position = __instance.transform.position;
                     Rec.Begin().U(Slot(sourceAgent)).U(state ? 1UL : 0).Pos(position.x, position.y, position.z);
                     // Keyed by slot, so each player has at most one hold state.
-                    Rec.EmitState(87, Slot(sourceAgent), 0, 0);
+                    Rec.EmitState(EventKind.InteractHold, Slot(sourceAgent), 0, 0);
                 }
                 catch (Exception error) { Rec.Fail("interact-hold", error); }
             }
@@ -2595,7 +2595,7 @@ namespace ForgeReplay
                     var wielder = data.WielderAgent.TryGet(out PlayerAgent player) && player != null ? (ulong)player.PlayerSlotIndex + 1 : 0;
                     Rec.Begin().U(wielder).Pos(data.Position.x, data.Position.y, data.Position.z).Pos(data.Normal.x, data.Normal.y, data.Normal.z)
                         .U(data.SpawnDecal ? 1UL : 0).U((ulong)Mathf.Max(0, data.MaterialID)).U(data.FeedbackID);
-                    Rec.Emit(100);
+                    Rec.Emit(EventKind.MeleeHit);
                 }
                 catch (Exception error) { Rec.Fail("melee-hit", error); }
             }
@@ -2614,7 +2614,7 @@ namespace ForgeReplay
                     var entity = EnemyRecorder.Entity(__instance.m_enemyAgent);
                     if (entity < 0) return;
                     Rec.Begin().U((ulong)entity).U(Pack(heartbeatStrength, 100f)).Pos(detectPos.x, detectPos.y, detectPos.z);
-                    Rec.Emit(70);
+                    Rec.Emit(EventKind.EnemyBeat);
                 }
                 catch (Exception error) { Rec.Fail("enemy-beat", error); }
             }

@@ -205,7 +205,7 @@ internal static class HostSync
             {
                 // A peer that was linked records the link as closed.
                 HostLink.WriteLink(Rec.Begin(), false, 0, default);
-                Rec.Emit(106);
+                Rec.Emit(EventKind.HostLink);
             }
             _linked = false;
         }
@@ -262,7 +262,7 @@ internal static class HostSync
             // A hit on an enemy this side does not know is not written.
             if (entity < 0) return;
             HostLink.WriteHit(Rec.Begin(), entity, in hit);
-            Rec.Emit(104);
+            Rec.Emit(EventKind.HostHit);
         }
 
         public void OnWake(in HostWake wake)
@@ -270,7 +270,7 @@ internal static class HostSync
             int entity = EnemyRecorder.EntityOfGlobal(wake.Key);
             if (entity < 0) return;
             HostLink.WriteWake(Rec.Begin(), entity, wake.HasPropagator ? EnemyRecorder.EntityOfGlobal(wake.PropagatorKey) : -1, in wake);
-            Rec.Emit(105);
+            Rec.Emit(EventKind.HostWake);
         }
 
         public void OnSnapshot(int mask, ReadOnlySpan<HostTotals> totals)
@@ -278,7 +278,7 @@ internal static class HostSync
             // Marks the link as open, so a later join writes it as closed.
             _linked = true;
             HostLink.WriteLink(Rec.Begin(), true, mask, totals);
-            Rec.Emit(106);
+            Rec.Emit(EventKind.HostLink);
         }
 
         public void OnHurt(in HostHurt hurt)
@@ -286,25 +286,25 @@ internal static class HostSync
             // An enemy key of 0 means no enemy and is written as entity -1.
             int entity = hurt.EnemyKey == 0 ? -1 : EnemyRecorder.EntityOfGlobal(hurt.EnemyKey);
             HostLink.WriteHurt(Rec.Begin(), in hurt, entity);
-            Rec.Emit(111);
+            Rec.Emit(EventKind.HostHurt);
         }
 
         public void OnSupply(in HostSupply supply)
         {
             HostLink.WriteSupply(Rec.Begin(), in supply);
-            Rec.Emit(109);
+            Rec.Emit(EventKind.HostSupply);
         }
 
         public void OnPack(in HostPack pack)
         {
             HostLink.WritePack(Rec.Begin(), in pack);
-            Rec.Emit(110);
+            Rec.Emit(EventKind.HostPack);
         }
 
         public void OnRay(in HostRay ray)
         {
             HostLink.WriteRay(Rec.Begin(), in ray);
-            Rec.Emit(112);
+            Rec.Emit(EventKind.HostRay);
         }
     }
 

@@ -27,7 +27,7 @@ internal sealed class NoiseRebuild
 		switch (type)
 		{
 			// Locomotion: the slot, then the new level. A change to Run, Jump or Land is a noise at the player.
-			case 10:
+			case EventKind.PlayerStatus:
 			{
 				// Masking keeps the slot in 0 to 3, so any value indexes the four-slot arrays.
 				var slot = (int)read.U() & 3;
@@ -40,7 +40,7 @@ internal sealed class NoiseRebuild
 				break;
 			}
 			// Shot: the slot, an unused value, then where it was fired.
-			case 11:
+			case EventKind.Shot:
 			{
 				var slot = (int)read.U() & 3;
 				var origin = read.U();
@@ -52,11 +52,11 @@ internal sealed class NoiseRebuild
 				break;
 			}
 			// Melee: the slot; the noise is at the player.
-			case 12:
+			case EventKind.Melee:
 				AtPlayer(timeMs, (int)read.U() & 3, NoiseAction.Melee);
 				break;
 			// A door's state change: breaking it, or starting to open it, is given to the nearest player.
-			case 20:
+			case EventKind.Door:
 			{
 				var door = read.U();
 				var resting = read.U();

@@ -6,7 +6,7 @@ internal static class PuzzleRebuild
 	internal readonly record struct Step(ushort Kind, ulong Key, byte[]? Payload);
 
 	/// The kinds this rebuild handles.
-	internal static bool Owns(ushort kind) => kind is 21 or 82;
+	internal static bool Owns(ushort kind) => kind is EventKind.Scan or EventKind.Cluster;
 
 	/// <summary>
 	/// The result lists plants, then terminals, then recorded states, each in the order given.

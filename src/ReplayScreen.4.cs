@@ -59,7 +59,7 @@ static partial class ReplayScreen
     {
         // Kind 58 keyed by layer holds that layer's objective. A missing object counts as stage 0,
         // meaning no objective.
-        if (!state.Objects.TryGetValue(((ushort)58, (ulong)layer), out byte[] payload)) return 0;
+        if (!state.Objects.TryGetValue((EventKind.Objective, (ulong)layer), out byte[] payload)) return 0;
         var reader = new PayloadReader(payload);
         // The first value is skipped; stage and step follow.
         reader.U();
@@ -84,7 +84,7 @@ static partial class ReplayScreen
         // Objective also refreshes the text cache as it goes.
         if (layers > 1 || ReplayExtras.Timer(state, out TimerShown timer) && timer.Active) return true;
         foreach (var (key, _) in state.Extras)
-            if (key.Kind == 89) return true;
+            if (key.Kind == EventKind.ReactorText) return true;
         return false;
     }
 
@@ -164,7 +164,7 @@ static partial class ReplayScreen
 
         foreach (var (key, payload) in state.Extras)
         {
-            if (key.Kind != 89) continue;
+            if (key.Kind != EventKind.ReactorText) continue;
             // Reactor text is rebuilt only when the payload differs from the last one seen.
             if (payload != _reactorPayload)
             {

@@ -125,7 +125,7 @@ internal static partial class ReplayScreen
         var bars = 0;
         foreach (var (key, progress) in state.Objects)
         {
-            if (key.Kind != 21) continue;
+            if (key.Kind != EventKind.Scan) continue;
             var reader = new PayloadReader(progress);
             reader.U();
             var code = reader.U();

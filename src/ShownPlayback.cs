@@ -79,8 +79,8 @@ internal static class ShownPlayback
     private const byte EnemyAnchor = 2;
 
     // The state kinds of effects and sounds brought back when the world is restored.
-    private const ushort RestoredEffect = 102;
-    private const ushort RestoredSound = 103;
+    private const ushort RestoredEffect = EventKind.ShownHeld;
+    private const ushort RestoredSound = EventKind.ShownLoop;
 
     // The audit's words for a declared object or state this client cannot place.
     private const string ObjectMissing = "a recorded world object is not in the replay level";

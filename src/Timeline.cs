@@ -77,7 +77,7 @@ internal sealed class Timeline
     }
 
     /// Events whose latest payload per subject is that object's standing state.
-    internal static bool IsStateEvent(ushort kind) => kind is 20 or 21 or 22 or 25 or 27 or 32 or 34 or 42 or 43 or 44 or 48 or 58 or 59 or 60 or 61;
+    internal static bool IsStateEvent(ushort kind) => kind is EventKind.Door or EventKind.Scan or EventKind.Puzzle or EventKind.Generator or EventKind.ItemState or EventKind.Sentry or EventKind.Mine or EventKind.ResourceBox or EventKind.Reactor or EventKind.Environment or EventKind.WeaponSound or EventKind.Objective or EventKind.Disinfection or EventKind.Music or EventKind.Foam;
 
     /// Rebuild the world as of a point in the timeline.
     internal void Seek(uint timeMs)

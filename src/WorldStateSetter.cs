@@ -382,7 +382,7 @@ internal sealed class WorldStateSetter
                     return ForgeCore.WorldStates.FogTurbine(turbine, (byte)state, byWarden, near, instant);
                 case (ushort)EventKind.ScanMove:
                     // The mover of the scan already kept under the same key, or else the nearest mover.
-                    CP_BasicMovable? mover = ((Kept(21, key) as CP_Bioscan_Core)?.GetComponent<CP_BasicMovable>())
+                    CP_BasicMovable? mover = ((Kept(EventKind.Scan, key) as CP_Bioscan_Core)?.GetComponent<CP_BasicMovable>())
                                              ?? Found(kind, key, MovingScans(), near);
                     return mover != null && ForgeCore.WorldStates.ScanMove(mover, state / 1000f, extra == 1, instant);
                 case (ushort)EventKind.SlimeSpitter:
