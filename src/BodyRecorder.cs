@@ -10,9 +10,9 @@ internal static partial class BodyRecorder
     /// <summary>
     /// Four slots by nine layers, indexed slot * 9 + layer, so a layer must be below 9.
     /// </summary>
-    private static readonly (int State, int Weight)[] Last = new (int State, int Weight)[4 * 9];
+    private static readonly (int State, int Weight)[] Last = new (int State, int Weight)[4 * BodyStates.Layers];
 
-    private static readonly float[] LastTime = new float[4 * 9];
+    private static readonly float[] LastTime = new float[4 * BodyStates.Layers];
 
     private static readonly nint[] Agents = new nint[4];
 
@@ -69,7 +69,7 @@ internal static partial class BodyRecorder
     private static void Write(int slot, int layer, int state, long startMs, int fadeMs, int weight)
     {
         // Last is updated here, so both Read and Set compare against what was written.
-        Last[slot * 9 + layer] = (state, weight);
+        Last[slot * BodyStates.Layers + layer] = (state, weight);
         ulong key = BodyStates.Key(slot, layer);
         // startMs is when the state began, so playback can set its progress.
         Rec.Begin().U(key).S(state).S(startMs).U((ulong)fadeMs).U((ulong)weight);
@@ -103,7 +103,7 @@ internal static partial class BodyRecorder
             int weight = Mathf.RoundToInt(animator.GetLayerWeight(i) * 10);
 
             // A state whose time went back has started over.
-            int index = slot * 9 + i;
+            int index = slot * BodyStates.Layers + i;
             var entry = Last[index];
             // A drop of up to 0.05 in normalised time is not taken as a restart.
             bool reset = entry.State == state && time < LastTime[index] - 0.05f;
@@ -115,7 +115,7 @@ internal static partial class BodyRecorder
                 float position = (info.loop ? time - MathF.Floor(time) : time) * info.length;
                 // | binds before &&. The 100 ms fade is written only while fading and the state
                 // changed or restarted.
-                Write(slot, i, state, now - (long)(position * 1000), fading && entry.State != state | reset ? 100 : 0, weight);
+                Write(slot, i, state, now - (long)(position * 1000), fading && entry.State != state | reset ? BodyStates.FadeMs : 0, weight);
             }
         }
     }
@@ -275,10 +275,10 @@ internal static partial class BodyRecorder
         if (state == 0) return;
         if (!again)
         {
-            var current = Last[slot * 9 + layer];
+            var current = Last[slot * BodyStates.Layers + layer];
             if (current.State == state && current.Weight == weight) return;
         }
 
-        Write(slot, layer, state, (long)now, 100, weight);
+        Write(slot, layer, state, (long)now, BodyStates.FadeMs, weight);
     }
 }

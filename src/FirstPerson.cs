@@ -711,7 +711,7 @@ internal static class FirstPerson
 
         var type = record.EventType;
         // Only shot (11), swing (12), interaction (30) and reload (52) events animate the hand.
-        if(type is not (11 or 12 or 30 or 52)) return;
+        if(type is not (EventKind.Shot or EventKind.Melee or EventKind.Interact or EventKind.Reload)) return;
 
         var reader = new PayloadReader(record.Payload);
         // The first payload value names the player. Its low two bits are matched against the
@@ -727,7 +727,7 @@ internal static class FirstPerson
 
             switch(record.EventType)
             {
-                case 11:
+                case EventKind.Shot:
                     // One shot, however many records report it.
                     if(record.TimeMs != _shotMs || item != _shotItem)
                     {
@@ -737,13 +737,13 @@ internal static class FirstPerson
                         item.TryCast<Weapon>()?.m_muzzleFlash?.Play();
                     }
                     break;
-                case 12:
+                case EventKind.Melee:
                     Swing(item, (int)reader.U());
                     break;
-                case 52:
+                case EventKind.Reload:
                     Reload(item);
                     break;
-                case 30:
+                case EventKind.Interact:
                     var animation = (pGenericInteractAnimation.TypeEnum)(byte)reader.U();
                     if(animation == pGenericInteractAnimation.TypeEnum.MeleeShove) Swing(item, 2);
                     else if(animation == pGenericInteractAnimation.TypeEnum.Consume) item.TriggerFireAnimationSequence();

@@ -157,7 +157,7 @@ internal static class HostLink
                         // -1.
                         int hurtKind = last & 7, fromPlayerCode = (last >> 3) & 7;
                         ulong damage = ForgeCore.Compact.ReadVar(data, ref at), age = ForgeCore.Compact.ReadVar(data, ref at);
-                        if (hurtKind > MaxHurtKind || fromPlayerCode > 4 || damage > MaxCount || age > MaxAgeMs || (last & 0xC0) != 0) { return false; }
+                        if (hurtKind > MaxHurtKind || fromPlayerCode > 4 || damage > MaxPlayerTenths || age > MaxAgeMs || (last & 0xC0) != 0) { return false; }
                         if (into is null) { span = Math.Max(span, (uint)age); }
                         if (into is not null) { into.OnHurt(new HostHurt(slot, hurtKind, fromPlayerCode - 1, enemyKey, (uint)damage, span - (uint)age)); }
                         break;

@@ -91,7 +91,7 @@ internal sealed class NoiseRebuild
 	/// The present player nearest to a point, within 4 m; -1 when there is none.
 	private int Nearest(float x, float y, float z)
 	{
-		const float Reach2 = 4 * 4;
+		const float Reach2 = DoorReach * DoorReach;
 		var best = -1;
 		var at = Reach2;
 		for (var i = 0; i < 4; i++)

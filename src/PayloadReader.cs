@@ -38,7 +38,7 @@ internal sealed class PayloadReader
     }
 
     // An empty reader with one payload's worth of buffer for Load to copy into.
-    internal PayloadReader() : this(new byte[8192]) => _length = 0;
+    internal PayloadReader() : this(new byte[PayloadWriter.Capacity]) => _length = 0;
 
     /// <summary>Points the reader at a copy of one event's bytes.</summary>
     internal PayloadReader Load(ReadOnlySpan<byte> payload)

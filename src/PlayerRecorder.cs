@@ -107,7 +107,10 @@ internal static class PlayerRecorder
     {
         if (_pipeline == null) return;
         // Only these event kinds feed the end-of-run totals; the rest are ignored here.
-        if (kind is 1 or 2 or 3 or 10 or 11 or 13 or 14 or 15 or 30 or 53 or 55 or 57 or 104 or 105 or 106 or 110 or 112)
+        if (kind is EventKind.EnemySpawn or EventKind.EnemyGone or EventKind.EnemyHurt or EventKind.PlayerStatus
+            or EventKind.Shot or EventKind.PlayerHurt or EventKind.Revive or EventKind.Pack or EventKind.Interact
+            or EventKind.Wake or EventKind.PlayerKit or EventKind.Supply or EventKind.HostHit or EventKind.HostWake
+            or EventKind.HostLink or EventKind.HostPack or EventKind.HostRay)
             _counted.Take(Now, kind, Reader.Load(payload), null);
     }
     
@@ -240,7 +243,7 @@ internal static class PlayerRecorder
         _aimChangedMs = 0;
         last = (sbyte)(aiming ? 1 : 0);
         Rec.Begin().U((ulong)slot).U(aiming ? 1ul : 0ul);
-        Rec.EmitState(108, (ulong)slot, 0, 0);
+        Rec.EmitState(EventKind.PlayerAim, (ulong)slot, 0, 0);
     }
 
     private static void Hands(PlayerAgent agent, int slot)
@@ -259,7 +262,7 @@ internal static class PlayerRecorder
         if (hands == LastHands[slot]) return;
         LastHands[slot] = hands;
         Rec.Begin().U((ulong)slot).U((ulong)hands.Clip).U((ulong)hands.ClipSize).U(0ul).U((ulong)hands.Stamina);
-        Rec.Emit(62);
+        Rec.Emit(EventKind.PlayerGun);
     }
 
     private static void Place(PlayerAgent agent, int slot)
@@ -272,7 +275,7 @@ internal static class PlayerRecorder
         if (place == LastPlace[slot]) return;
         LastPlace[slot] = place;
         Rec.Begin().U((ulong)slot).U((ulong)place.Dimension).U((ulong)place.Zone).U((ulong)place.Layer);
-        Rec.Emit(88);
+        Rec.Emit(EventKind.PlayerPlace);
     }
 
     private static void Boosters(int slot)
@@ -311,7 +314,7 @@ internal static class PlayerRecorder
         // match.
         if (last != null && built.SequenceEqual(last)) return;
         LastBoosters[slot] = built.ToArray();
-        Rec.Emit(86);
+        Rec.Emit(EventKind.Boosters);
     }
 
     private static void Motion(PlayerAgent agent, int slot)
@@ -336,7 +339,7 @@ internal static class PlayerRecorder
         if (motion == LastMotion[slot]) return;
         LastMotion[slot] = motion;
         Rec.Begin().U((ulong)slot).S(motion.A).S(motion.B).U((ulong)motion.C).S(motion.D);
-        Rec.Emit(54);
+        Rec.Emit(EventKind.PlayerMotion);
     }
 
     private static void Kit(PlayerAgent agent, int slot)
@@ -373,7 +376,7 @@ internal static class PlayerRecorder
         // Nothing is emitted when the encoded kit bytes match the last ones written.
         if (last != null && built.SequenceEqual(last)) return;
         LastKit[slot] = built.ToArray();
-        Rec.Emit(55);
+        Rec.Emit(EventKind.PlayerKit);
     }
 
     private static ulong ItemIn(PlayerBackpack backpack, InventorySlot slot)
@@ -449,7 +452,7 @@ internal static class PlayerRecorder
         var writer = Rec.Begin().U((ulong)slot);
         // Negative values are written as 0 because the fields are unsigned.
         for (var i = 0; i < StatusSize; i++) writer.U((ulong)Math.Max(0, status[i]));
-        Rec.Emit(10);
+        Rec.Emit(EventKind.PlayerStatus);
         return (int)state;
     }
 

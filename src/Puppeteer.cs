@@ -238,9 +238,9 @@ internal static partial class Puppeteer {
     internal static void EnemyLimb(int entity, ulong limb)
     {
         // The limb mask holds bits 0 to 63 only, so higher limbs cannot be restored after a jump.
-        if (limb > 63u)
+        if (limb > WorldState.MaxLimbId)
         {
-            Plugin.Logger.ErrorOnce("An enemy lost limb " + limb + ", above the limb ids (0 to " + 63 + ") a jump restores: it shows only while playing past it.");
+            Plugin.Logger.ErrorOnce("An enemy lost limb " + limb + ", above the limb ids (0 to " + WorldState.MaxLimbId + ") a jump restores: it shows only while playing past it.");
         }
 
         if (!Foes.TryGetValue(entity, out Foe foe) || foe.Parked || foe.Puppet == null || !foe.Puppet.Held)

@@ -237,7 +237,7 @@ namespace ForgeReplay
             if (limitMb >= 0) Plugin.DiskLimitMb.Value = limitMb;
             var entries = ReplayLibrary.List(Plugin.ReplayFolder);
             return "disk used=" + ReplayLibrary.TotalBytes(Plugin.ReplayFolder) + " bytes"
-                + " limit=" + Plugin.DiskLimitMb.Value + " MB keep=" + 20
+                + " limit=" + Plugin.DiskLimitMb.Value + " MB keep=" + ReplayLibrary.Keep
                 + " listed=" + entries.Count + " starred=" + entries.Count(e => e.Starred);
         }
 

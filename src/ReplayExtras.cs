@@ -18,7 +18,7 @@ internal static class ReplayExtras
     internal static bool Gun(WorldState state, int slot, out PlayerGun gun)
     {
         gun = default;
-        if (!state.Extras.TryGetValue((StateKey)((ushort)62, (ulong)slot), out var body)) { return false; }
+        if (!state.Extras.TryGetValue((StateKey)(EventKind.PlayerGun, (ulong)slot), out var body)) { return false; }
         var r = PayloadReader.Over(body);
         // The leading value of each extras body is not used once the entry is found by key, but it
         // must still be read to reach the later fields. Thrown reads this same position as its
@@ -37,7 +37,7 @@ internal static class ReplayExtras
     internal static bool Aim(WorldState state, int slot, out bool aiming)
     {
         aiming = false;
-        if (!state.Extras.TryGetValue((StateKey)((ushort)108, (ulong)slot), out var body)) { return false; }
+        if (!state.Extras.TryGetValue((StateKey)(EventKind.PlayerAim, (ulong)slot), out var body)) { return false; }
         var r = PayloadReader.Over(body);
         r.U();
         aiming = r.U() != 0;
@@ -47,7 +47,7 @@ internal static class ReplayExtras
     internal static bool AnimLayer(WorldState state, int slot, int layer, out BodyLayer played)
     {
         played = default;
-        if (!state.Extras.TryGetValue((StateKey)((ushort)113, BodyStates.Key(slot, layer)), out var body)) { return false; }
+        if (!state.Extras.TryGetValue((StateKey)(EventKind.PlayerAnimLayer, BodyStates.Key(slot, layer)), out var body)) { return false; }
         var r = PayloadReader.Over(body);
         r.U();
         played = new BodyLayer((int)r.S(), r.S(), (int)r.U(), (int)r.U());
@@ -56,7 +56,7 @@ internal static class ReplayExtras
 
     internal static bool MeleeCharging(WorldState state, int slot)
     {
-        if (!state.Extras.TryGetValue((StateKey)((ushort)63, (ulong)slot), out var body)) { return false; }
+        if (!state.Extras.TryGetValue((StateKey)(EventKind.MeleeCharge, (ulong)slot), out var body)) { return false; }
         var r = PayloadReader.Over(body);
         r.U();
         return r.U() != 0;
@@ -66,7 +66,7 @@ internal static class ReplayExtras
     {
         // The outputs stay zero whenever this returns false.
         x = y = z = 0;
-        if (!state.Extras.TryGetValue((StateKey)((ushort)87, (ulong)slot), out var body)) { return false; }
+        if (!state.Extras.TryGetValue((StateKey)(EventKind.InteractHold, (ulong)slot), out var body)) { return false; }
         var r = PayloadReader.Over(body);
         r.U();
         // A zero presence value means nothing is held, and the position is then never read.
@@ -78,7 +78,7 @@ internal static class ReplayExtras
     internal static bool Place(WorldState state, int slot, out PlayerPlace place)
     {
         place = default;
-        if (!state.Extras.TryGetValue((StateKey)((ushort)88, (ulong)slot), out var body)) { return false; }
+        if (!state.Extras.TryGetValue((StateKey)(EventKind.PlayerPlace, (ulong)slot), out var body)) { return false; }
         var r = PayloadReader.Over(body);
         r.U();
         // Only the middle field is stored plus one; a stored zero decodes to -1.
@@ -109,7 +109,7 @@ internal static class ReplayExtras
     internal static bool Mind(WorldState state, int entity, out EnemyMind mind)
     {
         mind = default;
-        if (!state.Extras.TryGetValue((StateKey)((ushort)69, (ulong)entity), out var body)) { return false; }
+        if (!state.Extras.TryGetValue((StateKey)(EventKind.EnemyMind, (ulong)entity), out var body)) { return false; }
         var r = PayloadReader.Over(body);
         r.U();
         var mode = (int)r.U() - 1;
@@ -123,7 +123,7 @@ internal static class ReplayExtras
     internal static bool WakeUp(WorldState state, int entity, out (bool LocalTransition, int Cause, uint WakeFromState) wake)
     {
         wake = default;
-        if (!state.Extras.TryGetValue((StateKey)((ushort)92, (ulong)entity), out var body)) { return false; }
+        if (!state.Extras.TryGetValue((StateKey)(EventKind.WakeUp, (ulong)entity), out var body)) { return false; }
         var r = PayloadReader.Over(body);
         r.U();
         // The clamps stop a large stored value from wrapping when cast. For example, 3,000,000,000
@@ -136,7 +136,7 @@ internal static class ReplayExtras
     internal static bool Look(WorldState state, int entity, out EnemyLook look)
     {
         look = default;
-        if (!state.Extras.TryGetValue((StateKey)((ushort)71, (ulong)entity), out var body)) { return false; }
+        if (!state.Extras.TryGetValue((StateKey)(EventKind.EnemyLook, (ulong)entity), out var body)) { return false; }
         var r = PayloadReader.Over(body);
         r.U();
         // The first field is unsigned thousandths, so 1500 decodes to 1.5.
@@ -160,16 +160,16 @@ internal static class ReplayExtras
         {
             // Every kind-72 entry is decoded in full before its phase is checked, and phase-2
             // entries are never yielded.
-            if (key.Kind != 72) { continue; }
-            var gone = Thrown(body);
-            if (gone.Phase != 2) { yield return gone; }
+            if (key.Kind != EventKind.Thrown) { continue; }
+            var thrown = Thrown(body);
+            if (thrown.Phase != 2) { yield return thrown; }
         }
     }
 
     internal static ZoneLightMap? Lights(WorldState state)
     {
         // The light map is stored once, under sub-key 0.
-        if (!state.Extras.TryGetValue((StateKey)((ushort)66, 0ul), out var body)) { return null; }
+        if (!state.Extras.TryGetValue((StateKey)(EventKind.ZoneLights, 0ul), out var body)) { return null; }
         var r = PayloadReader.Over(body);
         r.U();
         // Each level of the jagged array has its own count prefix, so rows may differ in length. A
@@ -193,7 +193,7 @@ internal static class ReplayExtras
     internal static bool Timer(WorldState state, out TimerShown timer)
     {
         timer = default;
-        if (!state.Extras.TryGetValue((StateKey)((ushort)68, 0ul), out var body)) { return false; }
+        if (!state.Extras.TryGetValue((StateKey)(EventKind.ObjectiveTimer, 0ul), out var body)) { return false; }
         var r = PayloadReader.Over(body);
         r.U();
         timer = new TimerShown(r.U() != 0, (int)r.U(), r.U() != 0, r.Text());
@@ -204,7 +204,7 @@ internal static class ReplayExtras
         out string after)
     {
         message = before = after = "";
-        if (!state.Extras.TryGetValue((StateKey)((ushort)89, key), out var body)) { return false; }
+        if (!state.Extras.TryGetValue((StateKey)(EventKind.ReactorText, key), out var body)) { return false; }
         var r = PayloadReader.Over(body);
         r.U();
         var show = r.U() != 0;

@@ -443,7 +443,7 @@ internal static class ReplayList
         // A zero or negative setting means no disk limit, and the tooltip then leaves the limit
         // out.
         int limit = System.Math.Max(0, Plugin.DiskLimitMb.Value);
-        list.Tooltip(UIText.Key("list.title"), limit > 0 ? UIText.Key("list.keeplimit", 20, limit) : UIText.Key("list.keep", 20));
+        list.Tooltip(UIText.Key("list.title"), limit > 0 ? UIText.Key("list.keeplimit", ReplayLibrary.Keep, limit) : UIText.Key("list.keep", ReplayLibrary.Keep));
     }
 
     internal static string RundownLabel(ReplayEntry e) => RundownNames.Name(e) ?? _ui.Text("list.unknownrundown");

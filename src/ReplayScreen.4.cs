@@ -197,7 +197,7 @@ static partial class ReplayScreen
         // Each empty slot takes a fixed 34 and the filled cards share the rest, capped at
         // CardMost. Math.Max keeps the divisor at 1 when nothing is filled. With three filled and
         // one empty, 34 is set aside and the rest is split three ways.
-        float card = Math.Min(CardMost, (zone.Height - RatingPad - (4 - count) * 34f) / Math.Max(1, count));
+        float card = Math.Min(CardMost, (zone.Height - RatingPad - (4 - count) * CardEmpty) / Math.Max(1, count));
         // Details need the pointer over the cards and room for more than the short height.
         bool details = _cardsOpen && card > CardShort;
         float width = details ? zone.Width : Math.Min(CardNarrow, zone.Width);
@@ -205,14 +205,14 @@ static partial class ReplayScreen
         float top = zone.Top;
         for (int i = 0; i < 4; i++)
         {
-            float height = !CardFilled[i] ? 34f : details ? card : CardShort;
+            float height = !CardFilled[i] ? CardEmpty : details ? card : CardShort;
             HudBox box = new(zone.Right - width, top - height, zone.Right, top);
             Card(hud, c, state, i, state.Poses[i].Present, CardFilled[i], details, box);
-            top -= height + 6f;
+            top -= height + CardGap;
         }
 
         // Undo the gap added after the last card.
-        float bottom = top + 6f;
+        float bottom = top + CardGap;
         // Hover over the whole stack decides whether the next frame draws cards open.
         _cardsOpen = HudPointer.Over(
             hud, zone.Right - width / 2f, (zone.Top + bottom) / 2f, width, zone.Top - bottom);
@@ -376,7 +376,7 @@ static partial class ReplayScreen
             longest = Math.Max(longest, c.TextWidth(_ui.Text(key), RatingPad, true));
         // Leaves 44 for the check box and 24 of right margin. room wins over MenuMinWidth when it
         // is smaller.
-        return Math.Min(Math.Max(MenuMinWidth, 44f + longest + 24f), room);
+        return Math.Min(Math.Max(MenuMinWidth, MenuText + longest + 24f), room);
     }
 
     static void Menu(HudElement hud, HudCanvas c, float right, float top, float width)
@@ -410,7 +410,7 @@ static partial class ReplayScreen
         float left = cx - width / 2f;
         c.Frame(left + 24f, y, RatingPad, RatingPad, 8f, on ? UIKitColors.MenuOver : Fade(UIKitColors.GameText, PopRise));
         if (on) c.Rect(left + 24f, y, 9f, 9f, UIKitColors.MenuOver);
-        c.Text(c.FitText(_ui.Text(MenuKeys[line]), RatingPad, on, width - 44f - TipPx), left + 44f, y, RatingPad,
+        c.Text(c.FitText(_ui.Text(MenuKeys[line]), RatingPad, on, width - MenuText - TipPx), left + MenuText, y, RatingPad,
             on ? UIKitColors.MenuOver : UIKitColors.GameText, HudAlign.Left, on);
 
         bool clicked = HudPointer.Click(hud, cx, y, width - 12f, MenuRow);
@@ -509,7 +509,7 @@ static partial class ReplayScreen
         uint total = Replayer.Clock?.DurationMs ?? 0;
         float timeWidth = c.TextWidth(DurationClock.Of(total, ms => TimelineMath.Clock(ms)), TipPx, true) + 8f;
         float chrome = 44f + timeWidth + 12f;
-        float maxWidth = Math.Min(zone.Width, 900f);
+        float maxWidth = Math.Min(zone.Width, ListMaxWidth);
         // The width is measured from the title and every row only once per list. A value of zero
         // or less means not yet measured.
         if (ListWidths[list] <= 0f)

@@ -31,7 +31,7 @@ internal static partial class ReplayScreen
         for (var i = first - 1; i >= 0; i--)
         {
             // At most four chat lines show, counting back from the newest one at or before now.
-            if (i < first - 4) break;
+            if (i < first - ChatLines) break;
             var line = chat[i];
             if (now - line.TimeMs > ChatMs) break;
             var progress = (float)(now - line.TimeMs) / ChatMs;
@@ -82,7 +82,7 @@ internal static partial class ReplayScreen
         // the lines that stay up: the recent ones, about eight rows at most
         var start = end;
         var rows = 0;
-        while (start > 0 && now - lines[start - 1].TimeMs <= 6000)
+        while (start > 0 && now - lines[start - 1].TimeMs <= GameLineMs)
         {
             rows += Math.Max(1, Wrapped(c, lines[start - 1].Text, 17, false, width).Count);
             // The check runs after counting the older line, so that line is dropped once the rows
@@ -96,7 +96,7 @@ internal static partial class ReplayScreen
         {
             var line = lines[i];
             var wrapped = Wrapped(c, line.Text, 17, false, width);
-            var progress = (float)(now - line.TimeMs) / 6000;
+            var progress = (float)(now - line.TimeMs) / GameLineMs;
             var alpha = progress > 0.8f ? (1 - progress) / 0.2f : 1f;
             var widest = 0f;
             foreach (var text in wrapped) widest = Math.Max(widest, c.TextWidth(text, 17, false));
@@ -136,7 +136,7 @@ internal static partial class ReplayScreen
             if (code != 3 && (code != 2 || percent <= 0)) continue;
             // The count rises before the test, so the fourth live scan breaks the loop and at most
             // three bars are drawn.
-            if (bars++ == 3) break; // at most three
+            if (bars++ == ScanBarsShown) break; // at most three
             // The text depends only on bits, so bits can key the cache. For example, bits 0x2350
             // gives percent 0x50 = 80, PopCount(0x3) = 2 and a top nibble of 2.
             if (!ScanTexts.TryGetValue(bits, out var text))

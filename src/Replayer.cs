@@ -143,7 +143,7 @@ internal static class Replayer
 			// Opened with Write and Delete sharing, so the file stays open even when something
 			// else writes or deletes it.
 			_stream = new FileStream(Pending.Path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
-			_timeline = new Timeline(ChunkLog.Open(_stream, 13));
+			_timeline = new Timeline(ChunkLog.Open(_stream, ReplayHeader.FormatVersion));
 			_clock = new PlaybackClock(_timeline.DurationMs);
 			// The analysis reads the whole file on a ThreadPool thread; stopping the
 			// replay cancels it.
@@ -188,7 +188,7 @@ internal static class Replayer
 		{
 			// A stream of its own, so the analysis never moves the playback stream's position.
 			using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read | FileShare.Write | FileShare.Delete);
-			return Analysis.Run(new Timeline(ChunkLog.Open(stream, 13)), exact, recorder,
+			return Analysis.Run(new Timeline(ChunkLog.Open(stream, ReplayHeader.FormatVersion)), exact, recorder,
 				id => notable.TryGetValue(id, out var kind) && kind,
 				id => hearing.TryGetValue(id, out var heard) ? heard : null, damage, header.Players, cancel);
 		}, cancel);
@@ -549,7 +549,7 @@ internal static class Replayer
 
 	private static void OnEvent(Record record)
 	{
-		if (record.EventType == 2)
+		if (record.EventType == EventKind.EnemyGone)
 		{
 			var reader = new PayloadReader(record.Payload);
 			Puppeteer.EnemyEnded((int)reader.U(), reader.U() == 1);

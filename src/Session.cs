@@ -243,9 +243,9 @@ internal static class Session
         // HeaderTick then logs it and drops the steps. FileShare.Read lets the file be read while
         // it is written.
         _stream = new FileStream(FilePath, FileMode.CreateNew, FileAccess.Write, FileShare.Read);
-        _writer = ChunkLog.Create(_stream, 13);
+        _writer = ChunkLog.Create(_stream, ReplayHeader.FormatVersion);
         // The header is the first chunk, written before the player recorder can append anything.
-        _writer.Append(0, 0, 0, header.Encode());
+        _writer.Append(ChunkType.Header, 0, 0, header.Encode());
         PlayerRecorder.Start(_writer);
     }
 

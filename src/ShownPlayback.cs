@@ -75,7 +75,7 @@ internal static class ShownPlayback
     private const float WaitSeconds = 30f;
 
     // The model phase that hides what is already in the world, and the anchor kind of an enemy.
-    private const byte HidePhase = 1;
+    private const byte HidePhase = ShownCodec.ModelHidden;
     private const byte EnemyAnchor = 2;
 
     // The state kinds of effects and sounds brought back when the world is restored.

@@ -56,7 +56,7 @@ internal sealed partial class ShownRecorder : IShownObserver
         {
             Rec.Begin().Text(note.ModId, 200).Text(note.Kind, 200).Text(note.Payload, 1024)
                 .U(note.Mark ? 1UL : 0);
-            Rec.Emit(101);
+            Rec.Emit(EventKind.Note);
         }
         catch (Exception e) { Rec.Fail("note", e); }
     }
@@ -191,7 +191,7 @@ internal sealed partial class ShownRecorder : IShownObserver
                                                            p.x, p.y, p.z,
                                                            r.x, r.y, r.z, r.w,
                                                            s.x, s.y, s.z));
-            Rec.EmitState(114, (ulong)name);
+            Rec.EmitState(EventKind.TrackedObject, (ulong)name);
         }
         catch (Exception e) { Rec.Fail("tracked-object", e); }
         return true;
@@ -251,7 +251,7 @@ internal sealed partial class ShownRecorder : IShownObserver
                 ShownCodec.Write(Rec.Begin(), new ShownModelRecord(key, ShownCodec.ModelHidden, 0,
                     anchor == 0 ? ShownCodec.WorldRoot : anchor, id, path,
                     model.At.x, model.At.y, model.At.z, 0, 0, 0, 1, 1, 1, 1, -1));
-                Rec.EmitState(99, key);
+                Rec.EmitState(EventKind.ShownModelState, key);
                 return;
             }
             if (model.Body == null || model.Body.WasCollected) return;
@@ -317,7 +317,7 @@ internal sealed partial class ShownRecorder : IShownObserver
             position.x, position.y, position.z,
             rotation.x, rotation.y, rotation.z, rotation.w,
             scale.x, scale.y, scale.z, tracked.Follows));
-        Rec.EmitState(99, tracked.Key);
+        Rec.EmitState(EventKind.ShownModelState, tracked.Key);
     }
 
     // Stored at a coarse resolution; what a viewer draws with this
@@ -351,7 +351,7 @@ internal sealed partial class ShownRecorder : IShownObserver
     private static void WriteEnd(ulong key)
     {
         ShownCodec.Write(Rec.Begin(), ShownCodec.EndedModel(key));
-        Rec.EmitState(99, key);
+        Rec.EmitState(EventKind.ShownModelState, key);
     }
 
     // First use as the wire field, once; after that the bare decimal.
@@ -364,7 +364,7 @@ internal sealed partial class ShownRecorder : IShownObserver
         if (_named[id]) return (ulong)id;
         _named[id] = true;
         ShownCodec.Name(Rec.Begin(), id, RecordingNames.Name(id));
-        Rec.EmitState(94, (ulong)id);
+        Rec.EmitState(EventKind.ShownName, (ulong)id);
         return (ulong)id;
     }
 
@@ -378,7 +378,7 @@ internal sealed partial class ShownRecorder : IShownObserver
         int id = LookBase + Looks.Count;
         Looks.Add((look, id));
         ShownCodec.Name(Rec.Begin(), id, LookText.Write(look), 6000);
-        Rec.EmitState(94, (ulong)id);
+        Rec.EmitState(EventKind.ShownName, (ulong)id);
         return (ulong)id;
     }
 
@@ -432,8 +432,8 @@ internal sealed partial class ShownRecorder : IShownObserver
         ShownCodec.Write(Rec.Begin(), new ShownFxRecord((byte)e.Kind, (int)name, (ulong)e.Key,
             e.At.x, e.At.y, e.At.z, e.To.x, e.To.y, e.To.z,
             e.Size, (uint)Pack(e.Colour), e.Head, e.Seconds, e.Fade));
-        if (held) Rec.EmitState(102, (ulong)e.Key);
-        else Rec.Emit(95);
+        if (held) Rec.EmitState(EventKind.ShownHeld, (ulong)e.Key);
+        else Rec.Emit(EventKind.ShownFx);
     }
 
     private static long Pack(Color colour)
@@ -446,8 +446,8 @@ internal sealed partial class ShownRecorder : IShownObserver
     private static void WriteRelease(int key)
     {
         ShownCodec.Write(Rec.Begin(),
-            new ShownFxRecord(4, 0, (ulong)key, 0, 0, 0, 0, 0, 0, float.NaN, uint.MaxValue, true, 0, 0));
-        Rec.EmitState(102, (ulong)key);
+            new ShownFxRecord(ShownCodec.Release, 0, (ulong)key, 0, 0, 0, 0, 0, 0, float.NaN, uint.MaxValue, true, 0, 0));
+        Rec.EmitState(EventKind.ShownHeld, (ulong)key);
     }
 
     // An id nobody declared: nothing to say.
@@ -461,9 +461,9 @@ internal sealed partial class ShownRecorder : IShownObserver
         if (s.Loop > 0)
         {
             Loops.Add(s.Loop);
-            Rec.EmitState(103, (ulong)s.Loop);
+            Rec.EmitState(EventKind.ShownLoop, (ulong)s.Loop);
         }
-        else Rec.Emit(96);
+        else Rec.Emit(EventKind.ShownSound);
     }
 
     private static readonly HashSet<long> Loops = [];
@@ -474,7 +474,7 @@ internal sealed partial class ShownRecorder : IShownObserver
         // Only loops recorded by Sound get an end record.
         if (loop == 0 || !Loops.Remove(loop) || !Rec.On) return;
         ShownCodec.Write(Rec.Begin(), new ShownSoundRecord(0, 0, false, 0, 0, 0, 0, 0, 0, (ulong)loop));
-        Rec.EmitState(103, (ulong)loop);
+        Rec.EmitState(EventKind.ShownLoop, (ulong)loop);
     }
 
     public void Pose(in ShownPose p)
@@ -504,7 +504,7 @@ internal sealed partial class ShownRecorder : IShownObserver
         {
             ShownCodec.Write(Rec.Begin(), new ShownPoseRecord(true, kind, id, p.Track,
                 0, 0, false, 0, 0, 0, 0, null, p.FadeOut));
-            Rec.EmitState(98, (ulong)id, p.Track, kind);
+            Rec.EmitState(EventKind.ShownPose, (ulong)id, p.Track, kind);
             return;
         }
 
