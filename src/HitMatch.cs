@@ -71,7 +71,7 @@ internal sealed class HitMatch
         (float x, float y, float z) = read.Pos();
         // The recorder's own shots are never matched here. Only a payload carrying exactly one
         // entry of the ray kind is matched; anything else returns -1.
-        if (slot == _recorder || read.U() != 1 || read.U() != (uint)TelemetryKinds.Ray) return -1;
+        if (slot == _recorder || read.U() != 1 || read.U() != TelemetryKinds.Ray) return -1;
         int entity = Nearest(state, timeMs, x, y, z, Reach);
         if (entity >= 0) Hit(timeMs, entity, slot, 0);
         return entity;

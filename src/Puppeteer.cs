@@ -672,7 +672,7 @@ internal static partial class Puppeteer {
                     || !ForgeCore.Level.CourseNodeIn(dimension, spot, 2f, ref node)
                     || node == null)
                 {
-                    SpawnFailed(entity, "no place to stand in its dimension", (ulong)kept.dataId);
+                    SpawnFailed(entity, "no place to stand in its dimension", kept.dataId);
                     continue;
                 }
 
@@ -681,7 +681,7 @@ internal static partial class Puppeteer {
                 Enemies.EnemyAgent body = Enemies.EnemyAllocator.Current.SpawnEnemy((uint)kept.dataId, node, Agents.AgentMode.Hibernate, spot, facing, null, -1);
                 if (body == null)
                 {
-                    SpawnFailed(entity, "the game made nothing", (ulong)kept.dataId);
+                    SpawnFailed(entity, "the game made nothing", kept.dataId);
                     continue;
                 }
 

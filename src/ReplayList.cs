@@ -672,7 +672,7 @@ internal static class ReplayList
         return _ui.Text("list.counts", value, downs.ToString(CultureInfo.InvariantCulture));
     }
 
-    static string Duration(ReplayEntry e) => e.Header == null ? Dim("—") : TimelineMath.Clock((uint)e.DurationMs);
+    static string Duration(ReplayEntry e) => e.Header == null ? Dim("—") : TimelineMath.Clock(e.DurationMs);
 
     /// <summary>
     /// With no outcome, a complete recording shows none and an incomplete one shows that it was

@@ -36,7 +36,7 @@ internal static class ReplayUpgrade
                     try { old = ChunkLog.Open(original, version); }
                     catch (ChunkLogFormatException e) when (e.FoundVersion == 13) { return; }
                     if (old.HasInvalidChunk) throw new InvalidDataException("A legacy chunk fails its checksum.");
-                    if (old.Chunks.Count == 0 || old.Chunks[0].Type != (ushort)ChunkType.Header) throw new InvalidDataException("The old recording has no readable header.");
+                    if (old.Chunks.Count == 0 || old.Chunks[0].Type != ChunkType.Header) throw new InvalidDataException("The old recording has no readable header.");
                     using (FileStream destination = new(temp, FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
                     {
                         ChunkWriter writer = ChunkLog.Create(destination, 13);
@@ -66,7 +66,7 @@ internal static class ReplayUpgrade
         }
     }
 
-    private static bool Data(ChunkInfo chunk) => chunk.Type is (ushort)ChunkType.Live or (ushort)ChunkType.Final;
+    private static bool Data(ChunkInfo chunk) => chunk.Type is ChunkType.Live or ChunkType.Final;
 
     private static byte[] Rewrite(ChunkReader old, ChunkInfo chunk)
     {
@@ -131,14 +131,14 @@ internal static class ReplayUpgrade
             if (!Data(oldChunk))
             {
                 if (!oldPayload.AsSpan().SequenceEqual(newPayload)) throw new InvalidDataException("The converted recording changed a non-data chunk.");
-                if (oldChunk.Type == (ushort)ChunkType.Header) ReplayHeader.Decode(newPayload);
-                if (oldChunk.Type == (ushort)ChunkType.Summary) RunSummary.Decode(newPayload);
+                if (oldChunk.Type == ChunkType.Header) ReplayHeader.Decode(newPayload);
+                if (oldChunk.Type == ChunkType.Summary) RunSummary.Decode(newPayload);
                 continue;
             }
             previousRecords.Clear();
-            oldDecoder.Decode(oldPayload, oldChunk.RawLength, oldChunk.StartMs, oldChunk.Type == (ushort)ChunkType.Final, previousRecords.Add);
+            oldDecoder.Decode(oldPayload, oldChunk.RawLength, oldChunk.StartMs, oldChunk.Type == ChunkType.Final, previousRecords.Add);
             int used = 0;
-            newDecoder.Decode(newPayload, chunk.RawLength, chunk.StartMs, chunk.Type == (ushort)ChunkType.Final, matched =>
+            newDecoder.Decode(newPayload, chunk.RawLength, chunk.StartMs, chunk.Type == ChunkType.Final, matched =>
             {
                 if (used == previousRecords.Count || !Equivalent(old.FormatVersion, previousRecords[used++], matched)) throw new InvalidDataException($"A converted record differs at {matched.TimeMs} ms.");
             });

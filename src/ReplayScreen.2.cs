@@ -710,7 +710,7 @@ System.Globalization.CultureInfo.InvariantCulture)) : "";
 
             // A non-empty type name is taken to mean the loadout is not null.
             string[] lines = loadout!.Split('\n');
-            ulong peak = (ulong)(long)(Replayer.Report?.AmmoPeak[slot, ammo] ?? 0);
+            ulong peak = Replayer.Report?.AmmoPeak[slot, ammo] ?? 0;
             // The bar's maximum is the larger of the recorded peak and the cap taken from that
             // loadout line. Now 15 against a max of 60 gives "25%". Now 45 against 30 is capped at
             // "100%".

@@ -843,7 +843,7 @@ internal sealed class RunReport
             if (!bad && open[line.Layer] < 0) open[line.Layer] = line.TimeMs;
             else if (bad && open[line.Layer] >= 0)
             {
-                ObjectiveSpans.Add(new((int)line.Layer, (uint)open[line.Layer], line.TimeMs));
+                ObjectiveSpans.Add(new(line.Layer, (uint)open[line.Layer], line.TimeMs));
                 open[line.Layer] = -1;
             }
         }

@@ -369,9 +369,9 @@ internal sealed class Timeline
                 onEvent?.Invoke(r);
                 State.Enemies.Remove(agent);
                 // What was held for the enemy goes with it.
-                State.Extras.Remove(((ushort)EventKind.SentryState, (ulong)agent));
-                State.Extras.Remove(((ushort)EventKind.MineDeckState, (ulong)agent));
-                State.Extras.Remove(((ushort)EventKind.BulkheadTurretState, (ulong)agent));
+                State.Extras.Remove((EventKind.SentryState, (ulong)agent));
+                State.Extras.Remove((EventKind.MineDeckState, (ulong)agent));
+                State.Extras.Remove((EventKind.BulkheadTurretState, (ulong)agent));
                 if ((uint)agent < WorldState.MaxEntities)
                 {
                     State.Poses[agent] = default;

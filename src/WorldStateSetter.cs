@@ -217,7 +217,7 @@ internal sealed class WorldStateSetter
     {
         switch (kind)
         {
-            case (ushort)EventKind.Door:
+            case EventKind.Door:
                 // A door found once is kept under its key; otherwise the nearer of the nearest security
                 // door and the nearest weak door is taken.
                 Component known = Kept(kind, key);
@@ -246,14 +246,14 @@ internal sealed class WorldStateSetter
                 }
                 return false;
 
-            case (ushort)EventKind.Generator:
+            case EventKind.Generator:
                 _generators ??= UnityEngine.Object.FindObjectsOfType<LG_PowerGenerator_Core>();
                 LG_PowerGenerator_Core? generator = Found(kind, key, _generators, near);
                 if (generator == null) return false;
                 ForgeCore.WorldStates.Generator(generator, (ePowerGeneratorStatus)(byte)state, instant);
                 return true;
 
-            case (ushort)EventKind.Pickup:
+            case EventKind.Pickup:
                 LG_PickupItem_Sync? pickup = Item(key, near);
                 if (pickup == null) return false;
                 // A pickup placed in the level is moved back to its recorded place when it has drifted
@@ -264,14 +264,14 @@ internal sealed class WorldStateSetter
                         Vector3.Distance(pickup.transform.position, near) > PlaceTolerance ? near : null);
                 return true;
 
-            case (ushort)EventKind.Puzzle:
+            case EventKind.Puzzle:
                 _puzzles ??= UnityEngine.Object.FindObjectsOfType<ChainedPuzzleInstance>();
                 ChainedPuzzleInstance? puzzle = Found(kind, key, _puzzles, near);
                 if (puzzle == null) return false;
                 ForgeCore.WorldStates.Puzzle(puzzle, (eChainedPuzzleStatus)(byte)state, instant);
                 return true;
 
-            case (ushort)EventKind.Scan:
+            case EventKind.Scan:
                 _scans ??= UnityEngine.Object.FindObjectsOfType<CP_Bioscan_Core>();
                 CP_Bioscan_Core? scan = Found(kind, key, _scans, near);
                 if (scan == null) return false;
@@ -290,14 +290,14 @@ internal sealed class WorldStateSetter
                     (int)(extra >> 12 & 0xF), instant);
                 return true;
 
-            case (ushort)EventKind.Container:
+            case EventKind.Container:
                 _containers ??= UnityEngine.Object.FindObjectsOfType<LG_ResourceContainer_Sync>();
                 LG_ResourceContainer_Sync? container = Found(kind, key, _containers, near);
                 if (container == null) return false;
                 ForgeCore.WorldStates.Container(container, (eResourceContainerStatus)state, instant);
                 return true;
 
-            case (ushort)EventKind.WardenReactor:
+            case EventKind.WardenReactor:
                 _reactors ??= UnityEngine.Object.FindObjectsOfType<LG_WardenObjective_Reactor>();
                 LG_WardenObjective_Reactor? reactor = Found(kind, key, _reactors, near);
                 if (reactor == null) return false;
@@ -305,13 +305,13 @@ internal sealed class WorldStateSetter
                 ForgeCore.WorldStates.Reactor(reactor, (eReactorStatus)state, extra / 100f, instant);
                 return true;
 
-            case (ushort)EventKind.Music:
+            case EventKind.Music:
                 // The game's own music logic would switch the music back, so it is held off while the
                 // recorded state plays.
                 SetMusic((MUS_State)state);
                 return true;
 
-            case (ushort)EventKind.WeakLock:
+            case EventKind.WeakLock:
                 _locks ??= UnityEngine.Object.FindObjectsOfType<LG_WeakLock>();
                 LG_WeakLock? weakLock = Found(kind, key, _locks, near);
                 if (weakLock == null) return false;
@@ -319,13 +319,13 @@ internal sealed class WorldStateSetter
                     (extra & 1) == 1, instant);
                 return true;
 
-            case (ushort)EventKind.Cluster:
+            case EventKind.Cluster:
                 _clusters ??= UnityEngine.Object.FindObjectsOfType<CP_Cluster_Core>();
                 CP_Cluster_Core? cluster = Found(kind, key, _clusters, near);
                 return cluster != null && ForgeCore.WorldStates.Cluster(cluster,
                     (eClusterStatus)(byte)state, (float)extra / 100f, instant);
 
-            case (ushort)EventKind.Disinfection:
+            case EventKind.Disinfection:
                 _stations ??= UnityEngine.Object.FindObjectsOfType<LG_DisinfectionStation>();
                 LG_DisinfectionStation? station = Found(kind, key, _stations, near);
                 if (station == null) return false;
@@ -352,27 +352,27 @@ internal sealed class WorldStateSetter
         {
             switch (kind)
             {
-                case (ushort)EventKind.Bulkhead:
+                case EventKind.Bulkhead:
                     if (Found(kind, key, _bulkheads ??= UnityEngine.Object.FindObjectsOfType<LG_BulkheadDoorController_Core>(), near)
                         is LG_BulkheadDoorController_Core bulkhead)
                         return ForgeCore.WorldStates.Bulkhead(bulkhead, (byte)state, instant);
                     return false;
-                case (ushort)EventKind.HSU:
+                case EventKind.HSU:
                     if (Found(kind, key, _hsus ??= UnityEngine.Object.FindObjectsOfType<LG_HSUActivator_Core>(), near)
                         is LG_HSUActivator_Core hsu)
                         return ForgeCore.WorldStates.Hsu(hsu, (byte)state, (extra & 1) == 1, instant);
                     return false;
-                case (ushort)EventKind.Portal:
+                case EventKind.Portal:
                     if (Found(kind, key, _portals ??= UnityEngine.Object.FindObjectsOfType<LG_DimensionPortal>(), near)
                         is LG_DimensionPortal portal)
                         return ForgeCore.WorldStates.Portal(portal, (byte)state, (extra & 1) == 1, (extra & 2) == 2, instant);
                     return false;
-                case (ushort)EventKind.GeneratorCluster:
+                case EventKind.GeneratorCluster:
                     if (Found(kind, key, _generatorClusters ??= UnityEngine.Object.FindObjectsOfType<LG_PowerGeneratorCluster>(), near)
                         is LG_PowerGeneratorCluster cluster)
                         return ForgeCore.WorldStates.GeneratorCluster(cluster, (int)state, instant);
                     return false;
-                case (ushort)EventKind.FogTurbine:
+                case EventKind.FogTurbine:
                     if (Found(kind, key, _turbines ??= LevelFind.All<HeavyFogRepellerGlobalState>(), near)
                         is not { } turbine) return false;
                     // A recorded low byte of 1 is passed on as 2, and every other value is passed
@@ -380,12 +380,12 @@ internal sealed class WorldStateSetter
                     // does no such mapping.
                     byte byWarden = (byte)(extra & 0xFF) == 1 ? (byte)2 : (byte)(extra & 0xFF);
                     return ForgeCore.WorldStates.FogTurbine(turbine, (byte)state, byWarden, near, instant);
-                case (ushort)EventKind.ScanMove:
+                case EventKind.ScanMove:
                     // The mover of the scan already kept under the same key, or else the nearest mover.
                     CP_BasicMovable? mover = ((Kept(EventKind.Scan, key) as CP_Bioscan_Core)?.GetComponent<CP_BasicMovable>())
                                              ?? Found(kind, key, MovingScans(), near);
                     return mover != null && ForgeCore.WorldStates.ScanMove(mover, state / 1000f, extra == 1, instant);
-                case (ushort)EventKind.SlimeSpitter:
+                case EventKind.SlimeSpitter:
                     if (SpitterAt(near) is not { } spitter) return false;
                     // State 0 changes nothing but still counts as applied once a spitter is found.
                     // 2 passes true, and any other non-zero value passes false.
@@ -434,7 +434,7 @@ internal sealed class WorldStateSetter
         switch (kind)
         {
             // Doors are read by place only. Nothing is bound to a key here.
-            case (ushort)EventKind.Door:
+            case EventKind.Door:
                 _security ??= UnityEngine.Object.FindObjectsOfType<LG_SecurityDoor>();
                 _weak ??= UnityEngine.Object.FindObjectsOfType<LG_WeakDoor>();
                 LG_SecurityDoor? security = Nearest(_security, near, out float securityDistance);
@@ -448,7 +448,7 @@ internal sealed class WorldStateSetter
                 state = (ulong)weak.LastStatus;
                 return true;
 
-            case (ushort)EventKind.WeakLock:
+            case EventKind.WeakLock:
                 LG_WeakLock? weakLock = Nearest(_locks ??= UnityEngine.Object.FindObjectsOfType<LG_WeakLock>(), near, out _);
                 if (weakLock == null) return false;
                 state = (ulong)weakLock.Status;
@@ -467,20 +467,20 @@ internal sealed class WorldStateSetter
         state = extra = 0;
         switch (kind)
         {
-            case (ushort)EventKind.Bulkhead:
+            case EventKind.Bulkhead:
                 if (Nearest(_bulkheads ??= UnityEngine.Object.FindObjectsOfType<LG_BulkheadDoorController_Core>(), near, out _)
                         is not LG_BulkheadDoorController_Core bulkhead
                     || !ForgeCore.WorldStates.BulkheadStatus(bulkhead, out byte bulkheadState)) return false;
                 state = bulkheadState;
                 return true;
-            case (ushort)EventKind.HSU:
+            case EventKind.HSU:
                 if (Nearest(_hsus ??= UnityEngine.Object.FindObjectsOfType<LG_HSUActivator_Core>(), near, out _)
                         is not LG_HSUActivator_Core hsu
                     || !ForgeCore.WorldStates.HsuStatus(hsu, out byte hsuState, out bool powered)) return false;
                 state = hsuState;
                 extra = powered ? 1UL : 0UL;
                 return true;
-            case (ushort)EventKind.Portal:
+            case EventKind.Portal:
                 if (Nearest(_portals ??= UnityEngine.Object.FindObjectsOfType<LG_DimensionPortal>(), near, out _)
                         is not LG_DimensionPortal portal
                     || !ForgeCore.WorldStates.PortalStatus(portal, out byte portalState, out bool horde, out bool invaded)) return false;
@@ -489,14 +489,14 @@ internal sealed class WorldStateSetter
                 // invaded.
                 extra = (horde ? 1UL : 0UL) | (invaded ? 2UL : 0UL);
                 return true;
-            case (ushort)EventKind.GeneratorCluster:
+            case EventKind.GeneratorCluster:
                 if (Nearest(_generatorClusters ??= UnityEngine.Object.FindObjectsOfType<LG_PowerGeneratorCluster>(), near, out _)
                         is not LG_PowerGeneratorCluster cluster
                     || !ForgeCore.WorldStates.GeneratorClusterStep(cluster, out int step)) return false;
                 // A negative step is read as 0.
                 state = (ulong)Math.Max(0, step);
                 return true;
-            case (ushort)EventKind.FogTurbine:
+            case EventKind.FogTurbine:
                 byte turbineState = 0, turbineByWarden = 0;
                 Vector3 turbineAt = default;
                 if (Nearest(_turbines ??= LevelFind.All<HeavyFogRepellerGlobalState>(), near, out _)
@@ -505,7 +505,7 @@ internal sealed class WorldStateSetter
                 state = turbineState;
                 extra = turbineByWarden;
                 return true;
-            case (ushort)EventKind.ScanMove:
+            case EventKind.ScanMove:
                 if (Nearest(MovingScans(), near, out _) is not { } mover
                     || !ForgeCore.WorldStates.ScanMoveState(mover, out float progress, out bool moving)) return false;
                 // The progress is clamped to [0, 1] and stored in thousandths, so 0.4567 is stored
