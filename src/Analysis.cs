@@ -758,7 +758,6 @@ internal sealed class Analysis
 
         if (_pendingKills.Count > 0)
             FlushKills(timeMs);
-        bool[] wasDown = _wasDown;
         switch (type)
         {
             case (ushort)LogRecord.Shot:
@@ -901,7 +900,7 @@ internal sealed class Analysis
                 bool down = read.U() == 1;
                 // Down is counted only on the change from standing to down.
                 if (down && !_wasDown[slot]) { Count(timeMs, slot, StatKind.Down, 1); Markers.Add(new Marker(timeMs, MarkerKind.Down, slot, -1)); }
-                wasDown[slot] = down;
+                _wasDown[slot] = down;
                 // Wiped reads the down flags, so it runs after this slot's flag is updated.
                 Wiped(timeMs);
                 break;

@@ -288,8 +288,7 @@ internal static partial class Puppeteer {
 
     internal static void EnemyHit(int entity, ES_HitreactType type, ImpactDirection direction, int animation)
     {
-        ForgeCore.EnemyPuppet shown = Live(entity);
-        shown?.Hitreact(type, direction, animation);
+        Live(entity)?.Hitreact(type, direction, animation);
     }
 
     internal static void EnemyScream(int entity, int animation)

@@ -608,8 +608,7 @@ internal static class ShownPlayback
         // noted once.
         if (old == null)
         {
-            var save = "replay " + name;
-            old = new Follower { Target = Models.Get(name) is { } handle ? Models.ReadPoseTarget(model, handle, save) : null };
+            old = new Follower { Target = Models.Get(name) is { } handle ? Models.ReadPoseTarget(model, handle, "replay " + name) : null };
             Followers[key] = old;
             if (old.Target == null) Skipped.Note("a model that followed a body but is not a body model in this install", name);
         }
