@@ -735,18 +735,18 @@ internal sealed class Analysis
             _match.Watch(timeMs, _state, _landed ??= EstimateSwing);
             if (type == (ushort)LogRecord.Shot)
                 EstimateShot(timeMs, _match.Shot(timeMs, new PayloadReader(payload), _state), payload);
-            else if (type is (ushort)LogRecord.DamageFire or (ushort)LogRecord.HeavyAttack)
+            else if (type is (ushort)LogRecord.MeleeCharge or (ushort)LogRecord.Melee)
             {
                 var read2 = new PayloadReader(payload);
                 int firer = (int)read2.U() & 3;
-                if (type == (ushort)LogRecord.DamageFire)
+                if (type == (ushort)LogRecord.MeleeCharge)
                     _match.Charge(timeMs, firer, read2.U() == 1);
                 else
                     _match.Swung(timeMs, firer, (int)read2.U(), _estimate?.MeleeOf(_loadouts[firer]));
             }
             else if (type == (ushort)LogRecord.Boosters)
                 _estimate?.Boosters(new PayloadReader(payload));
-            else if (type == (ushort)LogRecord.ExpeditionerDamaged)
+            else if (type == (ushort)LogRecord.MeleeHit)
                 EstimateStruck(timeMs, new PayloadReader(payload));
             else if (type is (ushort)LogRecord.SentryPlaced or (ushort)LogRecord.MinePlaced)
                 Placed(type, new PayloadReader(payload));
@@ -776,7 +776,7 @@ internal sealed class Analysis
                     Count(timeMs, shooter, StatKind.RayHit, 1);
                 break;
             }
-            case (ushort)LogRecord.HurtStarted:
+            case (ushort)LogRecord.EnemyHurt:
             {
                 EnemyHurtEvent hurt = EnemyHurtEvent.Read(read);
                 int entity = hurt.Entity;
@@ -814,7 +814,7 @@ internal sealed class Analysis
                 }
                 break;
             }
-            case (ushort)LogRecord.SpawnMatched:
+            case (ushort)LogRecord.EnemySpawned:
             {
                 int entity = (int)read.U();
                 _dataOf[entity] = read.U();
@@ -825,7 +825,7 @@ internal sealed class Analysis
                 _fullHealth[entity] = read.U() / 10f;
                 break;
             }
-            case (ushort)LogRecord.KillReality:
+            case (ushort)LogRecord.EnemyGone:
             {
                 int entity = (int)read.U();
                 bool destroyed = read.U() == 1;
@@ -833,7 +833,7 @@ internal sealed class Analysis
                 // Held hits are settled first, while the enemy's health and per-entity state still
                 // exist.
                 OwnReadings(timeMs, entity, destroyed);
-                bool closed = _killer.Remove(entity, out var spoken);
+                bool closed = _killer.Remove(entity, out var killer);
                 uint spawned = _spawnMs.GetValueOrDefault(entity);
                 // A removal with no known killer waits up to KillWaitMs for a lethal host hit
                 // while the host is live. FlushKills drops it after that, and it is never counted.
@@ -851,13 +851,13 @@ internal sealed class Analysis
                 // kill's kind.
                 if (destroyed && !closed && !_hostLive && _match != null)
                 {
-                    int matched = _match.Match(timeMs, entity, _matchCounts, out int sole, out int solo);
+                    int matched = _match.Match(timeMs, entity, _matchCounts, out int sole, out int soleKind);
                     if (matched > 0)
-                    { spoken = (sole, matched == 1 && solo <= 1); closed = true; _lastKind[entity] = solo; }
+                    { killer = (sole, matched == 1 && soleKind <= 1); closed = true; _lastKind[entity] = soleKind; }
                 }
 
                 if (destroyed && closed)
-                    CountKill(timeMs, entity, spoken.Slot, spoken.Exact,
+                    CountKill(timeMs, entity, killer.Slot, killer.Exact,
                         _lastKind.GetValueOrDefault(entity), gone, spawned);
                 // Every per-entity entry is dropped whatever happened above, so nothing about this
                 // entity outlives its removal except a pending kill.
@@ -874,7 +874,7 @@ internal sealed class Analysis
                 _locomotion.Remove(entity);
                 break;
             }
-            case (ushort)LogRecord.Reduced:
+            case (ushort)LogRecord.PlayerHurt:
             {
                 int slot = (int)read.U() & 3;
                 read.U();
@@ -888,7 +888,7 @@ internal sealed class Analysis
                 Count(timeMs, slot, StatKind.Taken, read.U() / 10f);
                 break;
             }
-            case (ushort)LogRecord.HealthChange:
+            case (ushort)LogRecord.PlayerStatus:
             {
                 int slot = (int)read.U() & 3;
                 read.U();
@@ -907,10 +907,10 @@ internal sealed class Analysis
             }
             case (ushort)LogRecord.ExpeditionerRevived:
             {
-                int rescuer = (int)read.U() & 3;
-                Count(timeMs, rescuer, StatKind.Revive, 1);
-                Markers.Add(new Marker(timeMs, MarkerKind.Revive, rescuer, -1));
-                Rescued(timeMs, rescuer);
+                int revived = (int)read.U() & 3;
+                Count(timeMs, revived, StatKind.Revive, 1);
+                Markers.Add(new Marker(timeMs, MarkerKind.Revive, revived, -1));
+                Rescued(timeMs, revived);
                 break;
             }
             case (ushort)LogRecord.ExpeditionerRevivedBy:
@@ -922,15 +922,15 @@ internal sealed class Analysis
                 Count(timeMs, reviver, StatKind.Rescue, 1);
                 break;
             }
-            case (ushort)LogRecord.FWBestowStart:
+            case (ushort)LogRecord.Pack:
             {
-                int booster = (int)read.U() & 3;
-                _exactPacks[booster] = true;
-                _lastUseMs[booster] = timeMs;
+                int user = (int)read.U() & 3;
+                _exactPacks[user] = true;
+                _lastUseMs[user] = timeMs;
                 // Once any kit change has been logged, pack uses are counted from kit changes, and
                 // counting here too would count twice.
                 if (_hasKit) break; // an exact signal already stands
-                Count(timeMs, booster, StatKind.Pack, 1);
+                Count(timeMs, user, StatKind.Pack, 1);
                 break;
             }
             case (ushort)LogRecord.KitChanged:
@@ -949,7 +949,7 @@ internal sealed class Analysis
                 if (used) Count(timeMs, who, StatKind.Pack, 1);
                 break;
             }
-            case (ushort)LogRecord.UsableUse:
+            case (ushort)LogRecord.Interact:
             {
                 int user = (int)read.U() & 3;
                 Busied(timeMs);
@@ -958,14 +958,14 @@ internal sealed class Analysis
                     _lastUseMs[user] = timeMs;
                 break;
             }
-            case (ushort)LogRecord.FWBestowPackStart:
+            case (ushort)LogRecord.Supply:
             {
-                int user2 = (int)read.U();
+                int giver = (int)read.U();
                 int receiver = (int)read.U();
-                if (user2 > 3 || receiver > 3) break;
-                _gave[user2] = true;
-                _lastUseMs[user2] = timeMs;
-                if (user2 == receiver) break;
+                if (giver > 3 || receiver > 3) break;
+                _gave[giver] = true;
+                _lastUseMs[giver] = timeMs;
+                if (giver == receiver) break;
                 Count(timeMs, receiver, StatKind.Supplied, 1);
                 break;
             }
@@ -973,38 +973,38 @@ internal sealed class Analysis
             {
                 ulong mineGuid = read.U();
                 ulong removed = read.U();
-                ulong layer = read.U();
-                // The layer field holds the owner slot plus one. Removals and values outside 1 to
+                ulong owner = read.U();
+                // The owner field holds the owner slot plus one. Removals and values outside 1 to
                 // 4 are skipped, and each mine GUID counts once.
-                if (removed != 0 || layer is < 1 or > 4) break;
+                if (removed != 0 || owner is < 1 or > 4) break;
                 if (_minesCounted.Add(mineGuid))
-                    Count(timeMs, (int)layer - 1, StatKind.Mine, 1);
+                    Count(timeMs, (int)owner - 1, StatKind.Mine, 1);
                 break;
             }
-            case (ushort)LogRecord.TransformerSet:
+            case (ushort)LogRecord.Wake:
             {
-                int carrier = (int)read.U();
-                bool on = read.U() == 1;
+                int entity = (int)read.U();
+                bool propagated = read.U() == 1;
                 read.U(); read.U();
                 // These fields hold their value plus one, so zero becomes -1 for none.
-                int wakedCarrier = (int)read.U() - 1;
+                int propagator = (int)read.U() - 1;
                 int detection = (int)read.U();
-                bool fire = read.U() == 1;
+                bool heard = read.U() == 1;
                 int player = (int)read.U() - 1;
                 int action = (int)read.U();
-                Waked(timeMs, carrier, on, wakedCarrier, detection, fire, player, action, Exact);
+                Waked(timeMs, entity, propagated, propagator, detection, heard, player, action, Exact);
                 break;
             }
-            case (ushort)LogRecord.ContainerSet:
+            case (ushort)LogRecord.EnemyState:
             {
-                int carrier = (int)read.U();
-                int value = (int)read.U();
-                int before = _locomotion.TryGetValue(carrier, out var was) ? was : 0;
-                _locomotion[carrier] = value;
+                int entity = (int)read.U();
+                int state = (int)read.U();
+                int before = _locomotion.TryGetValue(entity, out var was) ? was : 0;
+                _locomotion[entity] = state;
                 // Only an entry into the waking state counts. It also needs no exact or host
                 // source covering wakes, and no wake of this entity within WakeSameMs.
-                if (Exact || _hostLive || value != WakingState || before == WakingState || WokeLately(carrier, timeMs)) break;
-                Woke(timeMs, carrier, -1, WakeCause.Unknown, 0, -1);
+                if (Exact || _hostLive || state != WakingState || before == WakingState || WokeLately(entity, timeMs)) break;
+                Woke(timeMs, entity, -1, WakeCause.Unknown, 0, -1);
                 break;
             }
             case (ushort)LogRecord.SentryFired:
@@ -1025,7 +1025,7 @@ internal sealed class Analysis
                 WakeSource(timeMs, WakeCause.Explosion, blastX, blastY, blastZ);
                 break;
             }
-            case (ushort)LogRecord.FoamReleased:
+            case (ushort)LogRecord.Projectile:
             {
                 if (read.U() == 1) FoamLaunches.Add(timeMs);
                 break;
@@ -1036,40 +1036,40 @@ internal sealed class Analysis
                 if (slot > 3) break;
 
                 bool present = read.U() == 1;
-                string loadout = read.Text(), account = read.Text();
+                string name = read.Text(), loadout = read.Text();
                 Presence.Add(new PresenceLine(timeMs, slot, present,
-                    string.IsNullOrEmpty(loadout) ? null : loadout,
-                    string.IsNullOrWhiteSpace(account) ? null : account));
-                if (present && !string.IsNullOrEmpty(account)) _loadouts[slot] = account;
+                    string.IsNullOrEmpty(name) ? null : name,
+                    string.IsNullOrWhiteSpace(loadout) ? null : loadout));
+                if (present && !string.IsNullOrEmpty(loadout)) _loadouts[slot] = loadout;
                 break;
             }
-            case (ushort)LogRecord.ExpeditionerEntered:
+            case (ushort)LogRecord.Door:
             {
                 if (payload != null)
                 {
                     // A separate reader is used so read is left at the start for Changed.
                     var pread = new PayloadReader(payload);
-                    ulong vitality = pread.U(), typeKey = pread.U();
+                    ulong door = pread.U(), status = pread.U();
                     pread.U();
                     var (X, Y, Z) = pread.Pos();
-                    // A door or scan becomes a wake source only when this key's type value
-                    // changes, its first sighting included.
-                    bool change = !_doorStatus.TryGetValue(vitality, out ulong before) || before != typeKey;
-                    _doorStatus[vitality] = typeKey;
-                    if (change && typeKey is (ulong)VitalInteraction.Door or (ulong)VitalInteraction.Scan)
+                    // A door or scan becomes a wake source only when this door's status changes,
+                    // its first sighting included.
+                    bool change = !_doorStatus.TryGetValue(door, out ulong before) || before != status;
+                    _doorStatus[door] = status;
+                    if (change && status is (ulong)VitalInteraction.Door or (ulong)VitalInteraction.Scan)
                         WakeSource(timeMs, WakeCause.Door, X, Y, Z);
                 }
 
                 Changed(timeMs, type, read, MarkerKind.Door, _seen);
                 break;
             }
-            case (ushort)LogRecord.ExpeditionerAlarmed:
+            case (ushort)LogRecord.Puzzle:
                 Changed(timeMs, type, read, MarkerKind.Alarm, _seen);
                 break;
-            case (ushort)LogRecord.ExpeditionerScanned:
+            case (ushort)LogRecord.Scan:
                 Changed(timeMs, type, read, MarkerKind.Scan, _seen);
                 break;
-            case (ushort)LogRecord.PowerOnRequested:
+            case (ushort)LogRecord.Reactor:
                 Changed(timeMs, type, read, MarkerKind.Reactor, _seen);
                 break;
             case (ushort)LogRecord.AssaultStarted:
@@ -1086,7 +1086,7 @@ internal sealed class Analysis
             case (ushort)LogRecord.CheckpointPassed:
                 Markers.Add(new Marker(timeMs, MarkerKind.Checkpoint, -1, -1));
                 break;
-            case (ushort)LogRecord.DamageTypeChanged:
+            case (ushort)LogRecord.HostChanged:
             {
                 read.U();
                 if (TotalsOnly) break;
@@ -1096,10 +1096,10 @@ internal sealed class Analysis
                 if (!Exact && _match == null) _match = new(RecorderSlot);
                 break;
             }
-            case (ushort)LogRecord.TotalsSync:
+            case (ushort)LogRecord.Objective:
             {
-                ulong host = read.U();
-                Objectives.Add(new ObjectiveLine(timeMs, host >= 3 ? -1 : (int)host, read.U()));
+                ulong layer = read.U();
+                Objectives.Add(new ObjectiveLine(timeMs, layer >= 3 ? -1 : (int)layer, read.U()));
                 break;
             }
             case (ushort)LogRecord.IntelReceived:
@@ -1242,7 +1242,7 @@ internal sealed class Analysis
                 int slot = (int)read.U() & 3;
                 float before = read.U() / 10f;
                 float after = read.U() / 10f;
-                // Skips slots whose damage taken already comes from Reduced, and counts only
+                // Skips slots whose damage taken already comes from PlayerHurt, and counts only
                 // losses.
                 if (slot == RecorderSlot || (Exact && _hurtSeen[slot])) break;
 
@@ -1273,7 +1273,7 @@ internal sealed class Analysis
                 _fromHost = false;
                 break;
             }
-            case (ushort)LogRecord.HostHurt:
+            case (ushort)LogRecord.HostHit:
             {
                 int entity = (int)read.U();
                 int kind = (int)read.U();
@@ -1459,12 +1459,12 @@ internal sealed class Analysis
         ulong sentry = read.U();
         var (dirX, dirY, dirZ) = read.Pos();
         read.U();
-        ulong item = read.U();
+        ulong mode = read.U();
         if (!_sentryOwners.TryGetValue(sentry, out int owner)) return;
 
         int entity = _match.Sentry(timeMs, owner, fromX, fromY, fromZ, dirX, dirY, dirZ, _state, out float range);
         if (Estimating(entity, out var enemy))
-            _estimate.Sentry(timeMs, entity, enemy.Item1, enemy.Item3, owner, item, range,
+            _estimate.Sentry(timeMs, entity, enemy.Item1, enemy.Item3, owner, mode, range,
                 DamageEstimate.BackDot(_state, entity, timeMs, dirX, dirY, dirZ));
     }
 
