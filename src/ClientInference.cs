@@ -155,11 +155,11 @@ sealed class ClientInference
             return;
         }
 
-        int slot = state & 3;
+        int alert = state & 3;
         // Only a move from Sleeping to Awake or higher is a wake, so an enemy first seen awake
         // records none.
-        if (_alert.TryGetValue(entity, out int was) && was == Sleeping && slot >= Awake) Woke(timeMs, entity);
-        _alert[entity] = slot;
+        if (_alert.TryGetValue(entity, out int was) && was == Sleeping && alert >= Awake) Woke(timeMs, entity);
+        _alert[entity] = alert;
     }
 
     /// <summary>Every packet, in log order.</summary>
@@ -171,15 +171,15 @@ sealed class ClientInference
         var r = new PayloadReader(payload);
         switch (type)
         {
-            case PuppetWorld.ExitVis:
+            case PuppetWorld.EnemyGone:
                 {
-                    int slot = (int)r.U();
+                    int entity = (int)r.U();
                     // Gone: it alerts nothing, and its replacement takes the id.
-                    _alert.Remove(slot);
-                    _tongues.Remove(slot);
+                    _alert.Remove(entity);
+                    _tongues.Remove(entity);
                     break;
                 }
-            case PuppetWorld.Locomotion:
+            case PuppetWorld.PlayerStatus:
                 {
                     int slot = (int)(r.U() & 3);
                     int locomotion = (int)r.U();
@@ -205,7 +205,7 @@ sealed class ClientInference
                     if (gained > 0 || infected > 0) Gained(timeMs, slot, 0, gained, infected);
                     break;
                 }
-            case PuppetWorld.TongueLaunch:
+            case PuppetWorld.Tongue:
                 {
                     int entity = (int)r.U();
                     ulong state = r.U();          // Launched = 0, Retracted_Finished = 1, Retracted_Pulled = 2
@@ -221,7 +221,7 @@ sealed class ClientInference
                         Retracted(timeMs, entity);
                     break;
                 }
-            case PuppetWorld.ProjectileCrown:
+            case PuppetWorld.Projectile:
                 // Only kind 0 is recorded as a hurt cause.
                 if (r.U() != 0) break;                  // projectile only
                 r.U();                                  // owner
@@ -230,7 +230,7 @@ sealed class ClientInference
                     _causes.Add(new Cause(timeMs, HurtSource.Projectile, -1, x, y, z));
                 }
                 break;
-            case PuppetWorld.ExplosionCrown:
+            case PuppetWorld.Explosion:
                 r.U(); // weapon slot, unused
 
                 (var px, var py, var pz) = r.Pos();
@@ -275,7 +275,7 @@ sealed class ClientInference
                     Revives.Add(new InferredRevive(timeMs, downed, Reviver(downed)));
                     break;
                 }
-            case PuppetWorld.HurtGeometry:
+            case PuppetWorld.EnemyAttack:
                 {
                     int entity = (int)r.U();
                     r.U();
@@ -561,8 +561,8 @@ sealed class ClientInference
 /// <summary>The packet kinds the inference reads.</summary>
 static class PuppetWorld
 {
-    internal const ushort ExitVis = EventKind.EnemyGone, Locomotion = EventKind.PlayerStatus, Revive = EventKind.Revive,
-        Interaction = EventKind.Interact, Mine = EventKind.Mine, ExplosionCrown = EventKind.Explosion,
-        TongueLaunch = EventKind.Tongue, ProjectileCrown = EventKind.Projectile, Noise = EventKind.Noise,
-        HurtGeometry = EventKind.EnemyAttack;
+    internal const ushort EnemyGone = EventKind.EnemyGone, PlayerStatus = EventKind.PlayerStatus, Revive = EventKind.Revive,
+        Interaction = EventKind.Interact, Mine = EventKind.Mine, Explosion = EventKind.Explosion,
+        Tongue = EventKind.Tongue, Projectile = EventKind.Projectile, Noise = EventKind.Noise,
+        EnemyAttack = EventKind.EnemyAttack;
 }

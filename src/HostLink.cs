@@ -19,10 +19,10 @@ internal static class HostLink
     /// </summary>
     internal const int MaxPacketBytes = 1000;
     /// <summary>
-    /// RecordRoom doubles as the hit flag byte's lethal bit (bit 6). The writer sets it and Walk
-    /// tests it with the same constant.
+    /// The hit flag byte's lethal bit (bit 6). The writer sets it and Walk tests it with the same
+    /// constant.
     /// </summary>
-    internal const int RecordRoom = 0x40, Version = 3;
+    internal const int LethalBit = 0x40, Version = 3;
     // Version 2 added outgoing totals, then the host's side of picking packs up; extended is what lets
     // ReadLink tell the two apart, so the writer has to carry every count it extends in step with its mask.
     internal const int RecordHit = 1, RecordWake = 2, RecordSnapshot = 3, RecordHurt = 4, RecordSupply = 5, RecordPack = 6, RecordRay = 7;
@@ -95,7 +95,7 @@ internal static class HostLink
                         // The offset is measured from the oldest record. With ages 300 and 120 ms,
                         // span is 300 and the offsets are 0 and 180. It is never negative, because
                         // both passes read the same ages.
-                        if (into is not null) { into.OnHit(new HostHit(key, flags & 3, slot, limbCode, (flags & RecordRoom) != 0, (flags & 0x80) != 0, (uint)taken, (uint)gear, (uint)distance, span - (uint)age)); }
+                        if (into is not null) { into.OnHit(new HostHit(key, flags & 3, slot, limbCode, (flags & LethalBit) != 0, (flags & 0x80) != 0, (uint)taken, (uint)gear, (uint)distance, span - (uint)age)); }
                         break;
                     }
                     case RecordWake:
@@ -132,11 +132,11 @@ internal static class HostLink
                         // Totals follow in slot order, ten varints per set bit, matching
                         // Writer.Snapshot. Any value out of range throws FormatException, which
                         // the catch turns into a rejected packet.
-                        for (int slotSlot = 0; slotSlot < 4; slotSlot++)
+                        for (int slot = 0; slot < 4; slot++)
                         {
-                            if ((mask & (1 << slotSlot)) != 0)
+                            if ((mask & (1 << slot)) != 0)
                             {
-                                per[slotSlot] = new HostTotals {
+                                per[slot] = new HostTotals {
                                     BulletTenths = Damage(data, ref at), MeleeTenths = Damage(data, ref at), ExplosionTenths = Damage(data, ref at),
                                     Kills = Count(data, ref at), Landed = Count(data, ref at), Weak = Count(data, ref at), Backstabs = Count(data, ref at), Woken = Count(data, ref at),
                                     Packs = Count(data, ref at), Supplied = Count(data, ref at) };
@@ -237,10 +237,10 @@ internal static class HostLink
         w.U(live ? 2UL : 0UL);
         if (!live) { return; }
         w.U((ulong)(mask & 0xF));
-        for (int slotSlot = 0; slotSlot < 4; slotSlot++)
+        for (int slot = 0; slot < 4; slot++)
         {
-            if ((mask & (1 << slotSlot)) == 0) { continue; }
-            HostTotals total = totals[slotSlot];
+            if ((mask & (1 << slot)) == 0) { continue; }
+            HostTotals total = totals[slot];
             w.U(total.BulletTenths).U(total.MeleeTenths).U(total.ExplosionTenths).U(total.Kills).U(total.Landed).U(total.Weak).U(total.Backstabs).U(total.Woken).U(total.Packs).U(total.Supplied);
         }
     }
@@ -258,12 +258,12 @@ internal static class HostLink
         HostTotals[] totals = new HostTotals[4];
         if (!live) { return totals; }
         mask = (int)read.U() & 0xF;
-        for (int slotSlot = 0; slotSlot < 4; slotSlot++)
+        for (int slot = 0; slot < 4; slot++)
         {
-            if ((mask & (1 << slotSlot)) == 0) { continue; }
+            if ((mask & (1 << slot)) == 0) { continue; }
             // Packs and Supplied are present only for version 2. With version 1 they read as zero
             // without consuming the next fields.
-            totals[slotSlot] = new HostTotals {
+            totals[slot] = new HostTotals {
                 BulletTenths = (uint)read.U(), MeleeTenths = (uint)read.U(), ExplosionTenths = (uint)read.U(),
                 Kills = (uint)read.U(), Landed = (uint)read.U(), Weak = (uint)read.U(), Backstabs = (uint)read.U(), Woken = (uint)read.U(),
                 Packs = extended ? (uint)read.U() : 0u, Supplied = extended ? (uint)read.U() : 0u };
@@ -314,7 +314,7 @@ internal static class HostLink
             _buffer[_length++] = RecordHit;
             // This must mirror Walk's unpacking: kind, slot and limb in two-bit fields, then
             // lethal and behind.
-            _buffer[_length++] = (byte)((hit.Kind & 3) | ((hit.Slot & 3) << 2) | ((hit.Limb & 3) << 4) | (hit.Lethal ? RecordRoom : 0) | (hit.Behind ? 0x80 : 0));
+            _buffer[_length++] = (byte)((hit.Kind & 3) | ((hit.Slot & 3) << 2) | ((hit.Limb & 3) << 4) | (hit.Lethal ? LethalBit : 0) | (hit.Behind ? 0x80 : 0));
             _buffer[_length++] = (byte)hit.Key;
             _buffer[_length++] = (byte)(hit.Key >> 8);
             ForgeCore.Compact.WriteVar(_buffer, ref _length, hit.TakenTenths);
@@ -379,10 +379,10 @@ internal static class HostLink
         {
             _buffer[_length++] = RecordSnapshot;
             _buffer[_length++] = (byte)(mask & 0xF);
-            for (int slotSlot = 0; slotSlot < 4; slotSlot++)
+            for (int slot = 0; slot < 4; slot++)
             {
-                if ((mask & (1 << slotSlot)) == 0) { continue; }
-                HostTotals total = totals[slotSlot];
+                if ((mask & (1 << slot)) == 0) { continue; }
+                HostTotals total = totals[slot];
                 ForgeCore.Compact.WriteVar(_buffer, ref _length, total.BulletTenths);
                 ForgeCore.Compact.WriteVar(_buffer, ref _length, total.MeleeTenths);
                 ForgeCore.Compact.WriteVar(_buffer, ref _length, total.ExplosionTenths);

@@ -14,7 +14,7 @@ internal readonly record struct ScanSpan(
     // Done, or else the last progress seen.
     internal uint EndMs => DoneMs >= 0 ? (uint)DoneMs : LastMs;
     // The players seen inside, a bit per slot.
-    internal uint Zones => (uint)Slots;
+    internal uint PlayersInside => (uint)Slots;
     internal int Completions => DoneMs >= 0 ? 1 : 0;
 }
 

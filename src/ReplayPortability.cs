@@ -9,7 +9,7 @@ namespace ForgeReplay;
 // The event kinds whose payloads changed between formats.
 internal static class EventType
 {
-    internal const ushort ShownPose = EventKind.ShownPose, Intent = EventKind.PlayerMotion, Co2Shown = EventKind.ShownModelState;
+    internal const ushort ShownPose = EventKind.ShownPose, Intent = EventKind.PlayerMotion, ShownModelState = EventKind.ShownModelState;
 }
 
 internal static class ReplayUpgrade
@@ -86,19 +86,19 @@ internal static class ReplayUpgrade
             if (record.EventType == (int)EventType.ShownPose)
             {
                 ulong encoded = Compact.ReadVar(payload, ref offset);
-                byte[] bits = new byte[30]; int bitCount = 0;
+                byte[] fields = new byte[30]; int fieldsLength = 0;
                 // The old pose packed three fields into one varint: bits 0-1 are the track, bit 2
                 // the anchor and the rest the id. They are rewritten as anchor (1 or 2), id, then
                 // track. For example, 45 gives anchor 2, id 5 and track 1.
-                Compact.WriteVar(bits, ref bitCount, ((encoded >> 2) & 1) + 1);
-                Compact.WriteVar(bits, ref bitCount, encoded >> 3);
-                Compact.WriteVar(bits, ref bitCount, encoded & 3);
-                replacement = new byte[bitCount + payload.Length - offset];
-                bits.AsSpan(0, bitCount).CopyTo(replacement);
-                payload.AsSpan(offset).CopyTo(replacement.AsSpan(bitCount));
+                Compact.WriteVar(fields, ref fieldsLength, ((encoded >> 2) & 1) + 1);
+                Compact.WriteVar(fields, ref fieldsLength, encoded >> 3);
+                Compact.WriteVar(fields, ref fieldsLength, encoded & 3);
+                replacement = new byte[fieldsLength + payload.Length - offset];
+                fields.AsSpan(0, fieldsLength).CopyTo(replacement);
+                payload.AsSpan(offset).CopyTo(replacement.AsSpan(fieldsLength));
             }
             else if (old.FormatVersion == 9 && record.EventType == (int)EventType.Intent) replacement = AppendDefaults(payload, 2);
-            else if (old.FormatVersion < 12 && record.EventType == (int)EventType.Co2Shown && StartsModel(payload)) replacement = AppendDefaults(payload, 1);
+            else if (old.FormatVersion < 12 && record.EventType == (int)EventType.ShownModelState && StartsModel(payload)) replacement = AppendDefaults(payload, 1);
             else return;
             result.Write(body, copied, lengthAt - copied);
             int lengthCount = 0; Compact.WriteVar(length, ref lengthCount, (ulong)replacement.Length);
@@ -208,7 +208,7 @@ internal static class ReplayUpgrade
             PayloadReader old = new(a); old.U(); old.S(); old.S();
             return old.AtEnd && HasDefaults(a, b, 2);
         }
-        if (version < 12 && next.EventType == (int)EventType.Co2Shown)
+        if (version < 12 && next.EventType == (int)EventType.ShownModelState)
         {
             PayloadReader current = new(b);
             var model = ShownCodec.ReadModel(current);
@@ -270,16 +270,16 @@ internal readonly record struct ReplayZones(HudBox Work, HudBox Bottom, HudBox M
         // The side width is 26% of the work width, kept between min(420, width/3) and 760. For
         // example, 1000 gives 333.3, 2000 gives 520 and 4000 gives 760.
         float sideWidth = Math.Clamp(work.Width * SideShare, Math.Min(SideMin, work.Width / 3), SideMax);
-        var mission = new HudBox(right - sideWidth, work.Top - row, right, work.Top);
-        var diving = new HudBox(right - sideWidth, work.Bottom + row + gap, right, work.Bottom + 2 * row + gap);
-        var cards = new HudBox(right - Math.Min(cardWidth, sideWidth), diving.Top + gap, right, mission.Bottom - gap);
+        var corner = new HudBox(right - sideWidth, work.Top - row, right, work.Top);
+        var hints = new HudBox(right - sideWidth, work.Bottom + row + gap, right, work.Bottom + 2 * row + gap);
+        var cards = new HudBox(right - Math.Min(cardWidth, sideWidth), hints.Top + gap, right, corner.Bottom - gap);
         var tabs = new HudBox(left, work.Bottom, left + Math.Min(tabsWidth, sideWidth), work.Bottom + row);
         var leftPanel = new HudBox(left, tabs.Top + gap, left + sideWidth, work.Top);
         var views = new HudBox(tabs.Right + gap, work.Bottom, right, work.Bottom + row);
-        var middle = new HudBox(leftPanel.Right + gap, views.Top + gap, mission.Left - gap, work.Top);
+        var middle = new HudBox(leftPanel.Right + gap, views.Top + gap, corner.Left - gap, work.Top);
         // The Mission slot holds the left panel, Corner holds the upper right box and Hints holds
         // the box just above the bottom row.
-        return new ReplayZones(work, bottom, leftPanel, tabs, mission, cards, diving, views, middle);
+        return new ReplayZones(work, bottom, leftPanel, tabs, corner, cards, hints, views, middle);
     }
 
     /// <summary>

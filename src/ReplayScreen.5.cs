@@ -365,10 +365,10 @@ internal static partial class ReplayScreen
         TeamExtra.Clear();
         // Every page is cleared and scrolled back to the top before the null-report return, so a
         // replay without a report shows empty pages, not stale ones.
-        foreach (var extra in new[] { WeaponTable, EnemyTable, ResourceTable, LevelTable, TeamTable })
+        foreach (var table in new[] { WeaponTable, EnemyTable, ResourceTable, LevelTable, TeamTable })
         {
-            extra.Clear();
-            extra.First = 0;
+            table.Clear();
+            table.First = 0;
         }
         var report = analysis.Report;
         if (report == null) return;
@@ -528,7 +528,7 @@ internal static partial class ReplayScreen
             w.Spawned, w.Killed) + (w.Ended ? "" : " " + _ui.Text("lv.endguess")), UIKitColors.Alert)));
         Popup("lv.group.scans", report.Scans.Select((s) =>
             (_ui.Text("lv.scan", TimelineMath.Clock(s.StartMs), Whole((s.EndMs - s.StartMs) / 1000f),
-                s.MaxPercent, BitOperations.PopCount(s.Zones), s.Completions), UIKitColors.Warn)));
+                s.MaxPercent, BitOperations.PopCount(s.PlayersInside), s.Completions), UIKitColors.Warn)));
         Popup("lv.group.terminals", report.TerminalSpans.Select(t =>
             (_ui.Text("lv.terminal", t.Item,
                 t.Uses, Seconds(t.SecondsHeld * 1000)), UIKitColors.Warn)));

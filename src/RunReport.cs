@@ -36,11 +36,13 @@ internal sealed class RunReport
     /// <summary>The recorded event types this report reads.</summary>
     private static class EventId
     {
-        internal const ushort EnemyKilled = 2, EnemyHurt = 3, PlayerStatus = 10, ShotFired = 11, PlayerHurt = 13,
-            PlayerRevived = 14, ObjectState = 20, ScanProgress = 21, WaveChanged = 23, Checkpoint = 28,
-            SentryPlaced = 32, SentryFired = 33, MinePlaced = 34, PickupState = 42, PlayerInLevel = 45,
-            HostChanged = 46, PackItem = 55, Revive = 56, ResourceGiven = 57, FoamDart = 61, PlayerAim = 62,
-            TerminalUser = 74, ZoneEntered = 88, AimChanged = 108, ResourceShared = 109, PlayerHurtDelayed = 111;
+        internal const ushort EnemyKilled = EventKind.EnemyGone, EnemyHurt = EventKind.EnemyHurt, PlayerStatus = EventKind.PlayerStatus,
+            ShotFired = EventKind.Shot, PlayerHurt = EventKind.PlayerHurt, PlayerRevived = EventKind.Revive, ObjectState = EventKind.Door,
+            ScanProgress = EventKind.Scan, WaveChanged = EventKind.Wave, Checkpoint = EventKind.Checkpoint, SentryPlaced = EventKind.Sentry,
+            SentryFired = EventKind.SentryShot, MinePlaced = EventKind.Mine, PickupState = EventKind.ResourceBox, PlayerInLevel = EventKind.Presence,
+            HostChanged = EventKind.HostChanged, PackItem = EventKind.PlayerKit, ReviveBy = EventKind.ReviveBy, ResourceGiven = EventKind.Supply,
+            FoamDart = EventKind.Foam, PlayerGun = EventKind.PlayerGun, TerminalUser = EventKind.TerminalState, ZoneEntered = EventKind.PlayerPlace,
+            AimChanged = EventKind.PlayerAim, ResourceShared = EventKind.HostSupply, PlayerHurtDelayed = EventKind.HostHurt;
     }
 
     private readonly WorldState _state;
@@ -301,16 +303,16 @@ internal sealed class RunReport
                 _hits.Add(new(timeMs, entity, slot, kind, settled, died, weak, behind,
                     kind == KindExplosive ? WieldedExplosive : _wielded[slot]));
 
-                var type_ = Type(data);
+                var enemyType = Type(data);
                 // Only settled hits add damage and overkill, to the enemy type and to the zone the
                 // player struck from.
-                if (settled) { type_.HealthTaken += damage; type_.Overkill += excess; }
+                if (settled) { enemyType.HealthTaken += damage; enemyType.Overkill += excess; }
                 if (settled && _in[slot] is { } at && Zones.TryGetValue(at, out var where)) { where.Damage += damage; if (died) where.Enemies++; }
                 // Distance is only meaningful for what was fired or swung by hand.
                 if (metres >= 0 && kind <= KindMelee)
                 {
-                    type_.DistMetres += metres;
-                    type_.DistCount++;
+                    enemyType.DistMetres += metres;
+                    enemyType.DistCount++;
                 }
                 break;
             }
@@ -321,16 +323,16 @@ internal sealed class RunReport
                 // A kill event that is not lethal counts the enemy as escaped. Both end its life.
                 bool lethal = r.U() == 1;
                 ulong dataid = DataAt(killed, timeMs);
-                var born = Type(dataid);
+                var enemyType = Type(dataid);
 
                 if (lethal)
                 {
-                    born.Killed++;
-                    if (_firstHit.TryGetValue(killed, out var first)) { born.TtkMs += timeMs - first; born.TtkCount++; }
+                    enemyType.Killed++;
+                    if (_firstHit.TryGetValue(killed, out var first)) { enemyType.TtkMs += timeMs - first; enemyType.TtkCount++; }
                     int wave = ActiveWave(timeMs);
                     if (wave >= 0) Waves[wave].Killed++;
                 }
-                else born.Escaped++;
+                else enemyType.Escaped++;
 
                 _live.Remove(killed);
                 _firstHit.Remove(killed);
@@ -357,15 +359,15 @@ internal sealed class RunReport
                 int victim = (int)r.U() & 3;
                 int kind = (int)r.U();
                 float blow = r.U() / 10f;
-                ulong attacks = r.U();
+                ulong enemy = r.U();
                 // The striking player is one-based. Damage dealt to oneself is never counted as
                 // friendly.
-                int struck = (int)r.U() - 1;
+                int striker = (int)r.U() - 1;
                 HurtKnown[victim] = true;
-                ulong stick = attacks > 0 ? DataAt((int)attacks - 1, timeMs) : 0;
+                ulong enemyData = enemy > 0 ? DataAt((int)enemy - 1, timeMs) : 0;
 
-                if (struck >= 0 && struck <= 3 && struck != victim) FriendlyDamage[victim, struck] += blow;
-                _hurts.Add(new(timeMs, victim, kind, stick, struck is >= 0 and <= 3 && struck != victim ? struck : -1, blow));
+                if (striker >= 0 && striker <= 3 && striker != victim) FriendlyDamage[victim, striker] += blow;
+                _hurts.Add(new(timeMs, victim, kind, enemyData, striker is >= 0 and <= 3 && striker != victim ? striker : -1, blow));
 
                 int wave = ActiveWave(timeMs);
                 if (wave >= 0) Waves[wave].DamageTaken += blow;
@@ -377,16 +379,16 @@ internal sealed class RunReport
                 int victim = (int)r.U() & 3;
                 int kind = (int)r.U();
                 float blow = r.U() / 10f;
-                int struck = (int)r.U() - 1;
-                int attacks = (int)r.U() - 1;
+                int striker = (int)r.U() - 1;
+                int enemy = (int)r.U() - 1;
                 // The delay is clamped to the event's own time, so the hurt is placed no earlier
                 // than zero. At 2000 ms with a delay of 5000, atMs becomes 0.
                 uint atMs = timeMs - (uint)Math.Min(r.U(), (ulong)timeMs);
                 HurtKnown[victim] = true;
-                ulong stick = attacks >= 0 ? DataAt(attacks, atMs) : 0;
+                ulong enemyData = enemy >= 0 ? DataAt(enemy, atMs) : 0;
 
-                if (struck >= 0 && struck <= 3 && struck != victim) FriendlyDamage[victim, struck] += blow;
-                _hurts.Add(new(atMs, victim, kind, stick, struck is >= 0 and <= 3 && struck != victim ? struck : -1, blow));
+                if (striker >= 0 && striker <= 3 && striker != victim) FriendlyDamage[victim, striker] += blow;
+                _hurts.Add(new(atMs, victim, kind, enemyData, striker is >= 0 and <= 3 && striker != victim ? striker : -1, blow));
 
                 int wave = ActiveWave(atMs);
                 if (wave >= 0) Waves[wave].DamageTaken += blow;
@@ -395,36 +397,36 @@ internal sealed class RunReport
 
             case EventId.PlayerStatus:
             {
-                int held = (int)r.U() & 3;
+                int slot = (int)r.U() & 3;
                 int grab = (int)r.U();
-                _wielded[held] = (int)r.U();
+                _wielded[slot] = (int)r.U();
                 int infection = (int)r.U();
 
                 bool found = false;
                 for (int ammo = 0; ammo < 3; ammo++)
                 {
                     int count = (int)r.U();
-                    int last = _lastAmmo[held, ammo];
+                    int last = _lastAmmo[slot, ammo];
                     // The first reading after -1 only sets the baseline. A rise in several ammo
                     // types in one status still counts as one pickup.
-                    if (last >= 0 && count < last) AmmoUsed[held, ammo] += last - count;
-                    else if (last >= 0 && count > last) { AmmoGained[held, ammo] += count - last; found = true; }
-                    _lastAmmo[held, ammo] = count;
-                    Ammo[held, ammo].Add(timeMs, count);
+                    if (last >= 0 && count < last) AmmoUsed[slot, ammo] += last - count;
+                    else if (last >= 0 && count > last) { AmmoGained[slot, ammo] += count - last; found = true; }
+                    _lastAmmo[slot, ammo] = count;
+                    Ammo[slot, ammo].Add(timeMs, count);
                 }
-                bool placed = r.U() == 1;
-                if (found) AmmoPickups[held]++;
-                Infection[held].Add(timeMs, infection);
+                bool down = r.U() == 1;
+                if (found) AmmoPickups[slot]++;
+                Infection[slot].Add(timeMs, infection);
 
-                if (grab is GrabbedByTrap or GrabbedByTank or GrabbedByPouncer) _grabs.Add((timeMs, held, grab));
+                if (grab is GrabbedByTrap or GrabbedByTank or GrabbedByPouncer) _grabs.Add((timeMs, slot, grab));
 
                 // Only a change is recorded. An observed edge is never a reported revive, and the
                 // down counts toward a wave only while one is active.
-                if (placed != _down[held])
+                if (down != _down[slot])
                 {
-                    _down[held] = placed;
-                    _downEdges.Add((timeMs, held, !placed, false));
-                    if (placed && ActiveWave(timeMs) >= 0) Waves[ActiveWave(timeMs)].Downs++;
+                    _down[slot] = down;
+                    _downEdges.Add((timeMs, slot, !down, false));
+                    if (down && ActiveWave(timeMs) >= 0) Waves[ActiveWave(timeMs)].Downs++;
                 }
                 break;
             }
@@ -433,11 +435,11 @@ internal sealed class RunReport
                 _downEdges.Add((timeMs, (int)r.U() & 3, true, true));
                 break;
 
-            case EventId.Revive:
+            case EventId.ReviveBy:
                 _reviveBy.Add((timeMs, (int)r.U(), (int)r.U()));
                 break;
 
-            case EventId.PlayerAim:
+            case EventId.PlayerGun:
             {
                 int aimer = (int)r.U() & 3;
                 r.U();
@@ -493,17 +495,17 @@ internal sealed class RunReport
 
             case EventId.PackItem:
             {
-                int shared = (int)r.U() & 3;
+                int slot = (int)r.U() & 3;
 
                 PlayerKit kit = PlayerKit.Read(r);
                 // Only a change to a nonzero item counts. Holding the same item across events is
                 // not counted again, but dropping it and picking it up again is.
-                if (kit.PackItem != 0 && kit.PackItem != _packItem[shared])
+                if (kit.PackItem != 0 && kit.PackItem != _packItem[slot])
                 {
-                    PackPickups.Add((timeMs, shared, kit.PackItem));
-                    PackPickupsBy[shared]++;
+                    PackPickups.Add((timeMs, slot, kit.PackItem));
+                    PackPickupsBy[slot]++;
                 }
-                _packItem[shared] = kit.PackItem;
+                _packItem[slot] = kit.PackItem;
                 break;
             }
 
@@ -549,14 +551,14 @@ internal sealed class RunReport
             case EventId.WaveChanged:
             {
                 bool up = r.U() == 1;
-                ulong feeder = r.U();
+                ulong waveId = r.U();
 
                 if (up)
                 {
                     CloseWave(timeMs, false);
                     // Object initializers run in written order, so the settings id is read before
                     // the population id.
-                    var opened = new WaveStat { StartMs = timeMs, WaveId = feeder, SettingsId = r.U(), PopulationId = r.U() };
+                    var opened = new WaveStat { StartMs = timeMs, WaveId = waveId, SettingsId = r.U(), PopulationId = r.U() };
                     Waves.Add(opened); _wave = Waves.Count - 1;
                 }
                 else CloseWave(timeMs, true);
@@ -655,15 +657,15 @@ internal sealed class RunReport
             case EventId.SentryPlaced:
             {
                 ulong sentry = r.U();
-                ulong sentryPlug = r.U();
+                ulong sentryState = r.U();
                 int owner = (int)r.U() - 1;
 
                 if (owner < 0 || owner > 3) break;
 
                 _sentryOwner[sentry] = owner;
                 // The owner is updated on every placement, so later shots go to the latest owner.
-                // The placed count rises once per sentry id, and only with a zero plug.
-                if (sentryPlug == 0 && _sentriesSeen.Add(sentry)) SentriesPlaced[owner]++;
+                // The placed count rises once per sentry id, and only with a zero state.
+                if (sentryState == 0 && _sentriesSeen.Add(sentry)) SentriesPlaced[owner]++;
                 break;
             }
 
@@ -673,28 +675,28 @@ internal sealed class RunReport
                 r.Pos();
                 ulong gun = r.U();
 
-                if (_sentryOwner.TryGetValue(gun, out int fired)) _sentryShots[fired].Add(timeMs);
+                if (_sentryOwner.TryGetValue(gun, out int owner)) _sentryShots[owner].Add(timeMs);
                 break;
             }
 
             case EventId.MinePlaced:
             {
                 ulong mine = r.U();
-                ulong mineDim = r.U();
+                ulong mineState = r.U();
                 int planter = (int)r.U() - 1;
 
-                if (mineDim == 0 && planter is >= 0 and <= 3 && _minesSeen.Add(mine)) MinesPlaced[planter]++;
+                if (mineState == 0 && planter is >= 0 and <= 3 && _minesSeen.Add(mine)) MinesPlaced[planter]++;
                 break;
             }
 
             case EventId.FoamDart:
             {
                 ulong dart = r.U();
-                ulong dim = r.U();
+                ulong phase = r.U();
                 r.U(); r.Pos(); r.Pos(); r.U(); r.U(); r.U(); r.U();
-                int shot = (int)r.U() - 1;
+                int owner = (int)r.U() - 1;
 
-                if (dim == 0 && shot is >= 0 and <= 3 && _foamSeen.Add(dart)) FoamFired[shot]++;
+                if (phase == 0 && owner is >= 0 and <= 3 && _foamSeen.Add(dart)) FoamFired[owner]++;
                 break;
             }
         }
@@ -789,7 +791,7 @@ internal sealed class RunReport
         foreach (var z in Zones.Values)
             if (z.Occupants > 0) { z.StayMs += durationMs - z.SinceMs; z.Occupants = 0; }
 
-        foreach (var (box, open) in _scanning) Scans.Add(new(box, open.FromMs, open.DoneMs, open.Flags, open.MaxPercent, open.LastMs));
+        foreach (var (scan, open) in _scanning) Scans.Add(new(scan, open.FromMs, open.DoneMs, open.Flags, open.MaxPercent, open.LastMs));
         foreach (var (term, open) in _terminalOpen) TerminalSpans.Add(new(term, open.Slot, open.FromMs, durationMs, TerminalSpans.Count(t => t.Key == term) + 1));
         // Spans are appended as they close, so they are sorted by start here.
         TerminalSpans.Sort((a, b) => a.FromMs.CompareTo(b.FromMs));
@@ -797,19 +799,19 @@ internal sealed class RunReport
 
         // A wave still open ends with the run, or at its cap if that comes first; a wave that
         // never saw its own end ends at the next one's start.
-        uint remaining = Waves.Count > 0 ? Waves[^1].StartMs + WaveCapMs : durationMs;
-        CloseWave(Math.Min(durationMs, remaining), false);
+        uint lastCapMs = Waves.Count > 0 ? Waves[^1].StartMs + WaveCapMs : durationMs;
+        CloseWave(Math.Min(durationMs, lastCapMs), false);
         for (int i = 0; i < Waves.Count; i++)
         {
             var wave = Waves[i];
             if (wave.Ended) continue;
 
-            uint by_some_time = wave.StartMs + WaveCapMs;
+            uint capMs = wave.StartMs + WaveCapMs;
             // Every wave not seen to end is cut at the earliest of its cap, the run's end and the
             // next wave's start. This overrides the end CloseWave gave it. A wave starting at
             // 10000 with the next at 60000 ends at 60000. A last wave starting at 150000 in a
             // 200000 ms run ends at 200000.
-            wave.EndMs = Math.Min(Math.Min(by_some_time, durationMs), i + 1 < Waves.Count ? Waves[i + 1].StartMs : durationMs);
+            wave.EndMs = Math.Min(Math.Min(capMs, durationMs), i + 1 < Waves.Count ? Waves[i + 1].StartMs : durationMs);
         }
         for (int i = 0; i < Waves.Count; i++)
             if (FiercestWave < 0 || Waves[i].Spawned > Waves[FiercestWave].Spawned) FiercestWave = i;
@@ -837,11 +839,11 @@ internal sealed class RunReport
             // Status 0 or 40 and above closes the layer's span, and any other status opens one if
             // none is open. A span still open is closed at the run's end, but only when it has
             // some length.
-            bool bad = line.Status is 0 or >= 40;
+            bool closes = line.Status is 0 or >= 40;
             if (line.Layer is < 0 or > 2) continue;
 
-            if (!bad && open[line.Layer] < 0) open[line.Layer] = line.TimeMs;
-            else if (bad && open[line.Layer] >= 0)
+            if (!closes && open[line.Layer] < 0) open[line.Layer] = line.TimeMs;
+            else if (closes && open[line.Layer] >= 0)
             {
                 ObjectiveSpans.Add(new(line.Layer, (uint)open[line.Layer], line.TimeMs));
                 open[line.Layer] = -1;
