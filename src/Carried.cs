@@ -29,12 +29,12 @@ internal static class Carried
         System.Array.Clear(LevelItemHeld);
         setter = EventPresenter.Setter;
         if (setter != null)
-            foreach ((StateKey key, byte[] mirror) in state.Objects)
+            foreach ((StateKey key, byte[] payload) in state.Objects)
             {
                 (ushort kind, ulong serial) = key;
                 if (kind != EventKind.ItemState) continue;
                 // The first field is skipped and the second must equal PickedUp.
-                PayloadReader reader = PayloadReader.Over(mirror); reader.U();
+                PayloadReader reader = PayloadReader.Over(payload); reader.U();
                 if (reader.U() != PickedUp) continue;
                 reader.U();
                 reader.Pos();
@@ -48,30 +48,30 @@ internal static class Carried
                 if (item is null || !Place(slot, out var at, out var rotation)) continue;
                 // One Shown per serial is kept across frames, so the colliders it turned off are
                 // still known at put-back.
-                if (!Held.TryGetValue(serial, out Shown? shown2))
+                if (!Held.TryGetValue(serial, out Shown? shown))
                 {
                     GameObject? root = RootOf(item);
                     if (root is null) continue;
-                    Held[serial] = shown2 = new Shown { Item = item, Root = root };
+                    Held[serial] = shown = new Shown { Item = item, Root = root };
                 }
-                shown2.Seen = true;
+                shown.Seen = true;
                 LevelItemHeld[slot] = true;
-                Show(shown2, at, rotation);
+                Show(shown, at, rotation);
             }
         Gone.Clear();
-        foreach ((ulong serial2, Shown note) in Held)
-            if (!note.Seen)
+        foreach ((ulong serial, Shown shown) in Held)
+            if (!shown.Seen)
             {
-                Put(note);
-                Gone.Add(serial2);
+                Put(shown);
+                Gone.Add(serial);
             }
         // Removed after the loop, since Held cannot change while it is enumerated.
-        foreach (ulong serial3 in Gone) Held.Remove(serial3);
+        foreach (ulong serial in Gone) Held.Remove(serial);
         // Where an item was placed in somebody's hands above, the stand-in's hands are covered.
-        for (int slot2 = 0; slot2 < 4; slot2++)
+        for (int slot = 0; slot < 4; slot++)
         {
-            var piece = Puppeteer.StandInOf(slot2);
-            if (piece != null) piece.Covered = LevelItemHeld[slot2];
+            var standIn = Puppeteer.StandInOf(slot);
+            if (standIn != null) standIn.Covered = LevelItemHeld[slot];
         }
     }
 
@@ -104,9 +104,9 @@ internal static class Carried
     /// <summary>Whether the slot's player state says it holds something in its hands.</summary>
     private static bool InHands(WorldState state, int slot)
     {
-        byte[]? been = state.PlayerStatus[slot];
-        if (been == null) return false;
-        PayloadReader reader = PayloadReader.Over(been);
+        byte[]? status = state.PlayerStatus[slot];
+        if (status == null) return false;
+        PayloadReader reader = PayloadReader.Over(status);
         reader.U();
         reader.U();
         return (byte)reader.U() == 8;

@@ -492,9 +492,9 @@ internal static class Deployables
         if (block == null) { Skipped.Note("a replayed mine has no item block", piece.ItemId.ToString()); piece.Failed = true; return; }
         var node = NodeNear(piece.At, piece.Rotation, piece.Owner);
         if (node == null) { piece.AskAt = now + RetrySeconds; return; }
-        var guide = Items.Spawn(piece.ItemId, block.inventorySlot, null, ItemMode.ForceOutline, piece.At, piece.Rotation, node, out var refusal)
+        var mine = Items.Spawn(piece.ItemId, block.inventorySlot, null, ItemMode.ForceOutline, piece.At, piece.Rotation, node, out var refusal)
             ?.Item?.TryCast<MineDeployerInstance>();
-        if (guide == null)
+        if (mine == null)
         {
             // A declined spawn is asked again on later frames rather than given up.
             if (refusal == ItemSpawnRefusal.Declined) { piece.AskAt = now + RetrySeconds; return; }
@@ -502,10 +502,10 @@ internal static class Deployables
             piece.Failed = true; return;
         }
         // The replayed mine does not detect or run, and its own pickup goes.
-        guide.m_detectionEnabled = false;
-        guide.enabled = false;
-        if (guide.m_interactPickup is { } pickup && pickup != null) HoldPoint.Disable(pickup);
-        piece.Mine = guide;
+        mine.m_detectionEnabled = false;
+        mine.enabled = false;
+        if (mine.m_interactPickup is { } pickup && pickup != null) HoldPoint.Disable(pickup);
+        piece.Mine = mine;
         // A new instance gets its laser on the next frame.
         piece.LaserSet = false;
     }
@@ -534,7 +534,7 @@ internal static class Deployables
         var map = manager.m_glueGunProjectiles;
         // Passes are counted only when there is a manager and at least one blob. Every thirtieth
         // counted pass rechecks grown blobs whose volume is unchanged.
-        var refaire = ++_foamPasses % 30 == 0;
+        var recheck = ++_foamPasses % 30 == 0;
         foreach (var (id, blob) in Blobs)
             try
             {
@@ -542,7 +542,7 @@ internal static class Deployables
                 // changes its phase.
                 if (blob.Phase == FoamSprayed && blob.Flown) continue;
                 if (blob.Phase == FoamGrown && blob.Live
-                    && blob.Volume == blob.ShownVolume && !refaire) continue;
+                    && blob.Volume == blob.ShownVolume && !recheck) continue;
                 var has = map != null && map.ContainsKey(id);
                 if (blob.Phase == FoamSprayed)
                 {
@@ -692,8 +692,8 @@ internal static class Deployables
             var known = flying.Repeller.CurrentState is eFogRepellerSphereState.ON or eFogRepellerSphereState.FADE_IN;
             if (wanted)
             {
-                float calibration = thrown.Extra >> 4;
-                if (calibration > 0) flying.Repeller.Range = calibration / 10;
+                float rangeTenths = thrown.Extra >> 4;
+                if (rangeTenths > 0) flying.Repeller.Range = rangeTenths / 10;
                 // The recording decides when it stops, so it is kept from running out by itself.
                 flying.Repeller.InfiniteDuration = true;
                 if (!known) flying.Repeller.StartRepelling();

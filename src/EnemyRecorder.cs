@@ -522,7 +522,7 @@ internal static class EnemyRecorder
         float max = MaxHealth[slot];
         // Health scaled to 0–31. For example, 25 of 100 gives round(7.75) = 8. It is 0 when there
         // is no damage object or max health is not positive.
-        int health3 = dmg == IntPtr.Zero || max <= 0f ? 0 : System.Math.Clamp((int)MathF.Round(31f * ReadFloat(dmg, Fields.Health) / max), 0, 31);
+        int health = dmg == IntPtr.Zero || max <= 0f ? 0 : System.Math.Clamp((int)MathF.Round(31f * ReadFloat(dmg, Fields.Health) / max), 0, 31);
         int state = LocomotionState(slot);
         var alert = MindOf(slot, agent) is null ? EnemyAlert.Idle : ForgeCore.Enemies.Alert(ModeAt(MindAt[slot]), state);
         // The next sample time is set before the sample is sent, so a throw in the pipeline does
@@ -530,7 +530,7 @@ internal static class EnemyRecorder
         NextMs[slot] = now + IntervalOf(alert, slot, now);
         // The flag byte holds the alert in the bits below 2 and health in bits 2–6. The shift
         // binds tighter than the OR.
-        pipeline.Sample(now, FirstEntity + slot, x, y, z, r.x, r.y, r.z, r.w, (byte)((int)alert | health3 << 2));
+        pipeline.Sample(now, FirstEntity + slot, x, y, z, r.x, r.y, r.z, r.w, (byte)((int)alert | health << 2));
         if (state == LocomotionStates[slot]) return;
         LocomotionStates[slot] = state;
         Rec.Begin().U((ulong)(FirstEntity + slot)).U((ulong)state);

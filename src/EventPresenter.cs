@@ -370,9 +370,9 @@ internal static class EventPresenter
                     }
                     else if (kind == 3)
                     {
-                        var target = read.U();
+                        var type = read.U();
                         var (vx, vy, vz) = read.Pos();
-                        Flights.Sample(id, r.TimeMs, at, target, new Vector3(vx, vy, vz));
+                        Flights.Sample(id, r.TimeMs, at, type, new Vector3(vx, vy, vz));
                     }
                     else if (kind == 4)
                     {

@@ -43,7 +43,7 @@ internal static class GearTypeNames
             return GameText.Read(block.PublicName);
 
         ArchetypeDataBlock? archetype = GameDataBlockBase<ArchetypeDataBlock>.GetBlock(ForgeCore.Gear.ArchetypeId(range));
-        string? by = archetype != null ? GameText.Read(archetype.PublicName) : "";
-        return by.Length > 0 ? by : GameText.Read(block.PublicName);
+        string? archetypeName = archetype != null ? GameText.Read(archetype.PublicName) : "";
+        return archetypeName.Length > 0 ? archetypeName : GameText.Read(block.PublicName);
     }
 }

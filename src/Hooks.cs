@@ -388,8 +388,8 @@ namespace ForgeReplay
                 // in the next field as slot plus one.
                 var attacker = player != null || source == null ? 0UL : EnemyAttacker(source.TryCast<EnemyAgent>());
                 PlayerDamage(receiver, kind, damage, attacker, (ulong)(player == null ? 0 : player.PlayerSlotIndex + 1));
-                if (HostSync.Sending && receiver.Owner is { WasCollected: false } place)
-                    HostSync.Hurt(place.PlayerSlotIndex, (int)kind, damage, player is null ? -1 : player.PlayerSlotIndex, source?.TryCast<EnemyAgent>()?.GlobalID ?? 0);
+                if (HostSync.Sending && receiver.Owner is { WasCollected: false } victim)
+                    HostSync.Hurt(victim.PlayerSlotIndex, (int)kind, damage, player is null ? -1 : player.PlayerSlotIndex, source?.TryCast<EnemyAgent>()?.GlobalID ?? 0);
             }
             catch (Exception error) { Rec.Fail("player-hurt", error); }
         }

@@ -43,7 +43,7 @@ internal sealed class NoiseRebuild
 			case EventKind.Shot:
 			{
 				var slot = (int)read.U() & 3;
-				var origin = read.U();
+				var gun = read.U();
 				var (x, y, z) = read.Pos();
 				// Dedupe per player, not for everyone: two players firing at the same time are two noise events.
 				if (_shotMs[slot] == timeMs) break;
@@ -70,8 +70,8 @@ internal sealed class NoiseRebuild
 				{
 					// Opening and Open count as one state, so Opening then Open is not a second
 					// noise. Destroyed always counts.
-					var spelled = resting switch { DoorDestroyed => true, DoorOpening or DoorOpen => previous is not (DoorOpening or DoorOpen), _ => false };
-					if (!spelled) break;
+					var noisy = resting switch { DoorDestroyed => true, DoorOpening or DoorOpen => previous is not (DoorOpening or DoorOpen), _ => false };
+					if (!noisy) break;
 					var nearest = Nearest(x, y, z);
 					if (nearest >= 0)
 						Actions.Add(new(timeMs, nearest, resting == DoorDestroyed ? NoiseAction.DoorBreak : NoiseAction.DoorOpen, x, y, z));

@@ -134,19 +134,19 @@ internal static class PlayerRecorder
             // The uint cast sends negative slot indexes past the >= 4 test too, so only slots 0–3
             // are written.
             var agent = agents[i]; if (agent == null || (uint)agent.PlayerSlotIndex >= 4) continue;
-            var pinned = agent.PlayerSlotIndex;
+            var slot = agent.PlayerSlotIndex;
             try
             {
                 // pools: true forces infection and ammo to be read now rather than copied from the
                 // cache.
-                _poll = "player-status"; Status(agent, pinned, pools: true);
-                _poll = "player-motion"; Motion(agent, pinned);
-                _poll = "player-kit"; Kit(agent, pinned);
-                if (agent.IsLocallyOwned) { _poll = "player-hands"; Hands(agent, pinned); }
-                _poll = "player-place"; Place(agent, pinned);
-                _poll = "player-boosters"; Boosters(pinned);
-                if (agent.IsLocallyOwned) { _poll = "player-aim"; Aim(agent, pinned); }
-                _poll = "player-sample"; SampleOne(pipeline, nowMs, pinned, agent);
+                _poll = "player-status"; Status(agent, slot, pools: true);
+                _poll = "player-motion"; Motion(agent, slot);
+                _poll = "player-kit"; Kit(agent, slot);
+                if (agent.IsLocallyOwned) { _poll = "player-hands"; Hands(agent, slot); }
+                _poll = "player-place"; Place(agent, slot);
+                _poll = "player-boosters"; Boosters(slot);
+                if (agent.IsLocallyOwned) { _poll = "player-aim"; Aim(agent, slot); }
+                _poll = "player-sample"; SampleOne(pipeline, nowMs, slot, agent);
             }
             catch (Exception ex) { Rec.Fail(_poll, ex); }
         }

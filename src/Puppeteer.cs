@@ -276,13 +276,13 @@ internal static partial class Puppeteer {
             return false;
         }
 
-        Dam_EnemyDamageLimb mine = limbs[(int)limb];
-        if (mine == null)
+        Dam_EnemyDamageLimb part = limbs[(int)limb];
+        if (part == null)
         {
             return false;
         }
 
-        point = mine.transform.position;
+        point = part.transform.position;
         return true;
     }
 
@@ -596,7 +596,7 @@ internal static partial class Puppeteer {
         {
             // A body is dropped when its entity is gone, now names another enemy type, or its
             // native object was collected.
-            if (!state.Enemies.TryGetValue(entity, out (ulong DataId, ulong Dimension, float WakeWithin) kept) || kept.DataId != foe.DataId
+            if (!state.Enemies.TryGetValue(entity, out (ulong DataId, ulong Dimension, float Max) kept) || kept.DataId != foe.DataId
                 || foe.Agent == null || foe.Agent.WasCollected)
             {
                 Park(foe, forever: true);
@@ -729,7 +729,7 @@ internal static partial class Puppeteer {
             {
                 int layer = entity;
                 bool pin = false;
-                if (locomotion == Enemies.ES_StateEnum.HibernateSearch && ReplayExtras.WakeUp(state, entity, out (bool Pin, int Layer, uint Hold) mine))
+                if (locomotion == Enemies.ES_StateEnum.HibernateSearch && ReplayExtras.WakeUp(state, entity, out (bool Pin, int Layer, uint Hold) wake))
                 {
                     if (foe.WakeSeenMs == NotWaking)
                     {
@@ -737,14 +737,14 @@ internal static partial class Puppeteer {
                     }
 
                     // The wake-up is held for its recorded time before the state moves on.
-                    bool opening = nowMs < foe.WakeSeenMs + mine.Hold;
+                    bool opening = nowMs < foe.WakeSeenMs + wake.Hold;
                     if (opening)
                     {
                         locomotion = Enemies.ES_StateEnum.CustomAnimation;
                     }
 
-                    layer = mine.Layer;
-                    pin = mine.Pin;
+                    layer = wake.Layer;
+                    pin = wake.Pin;
                 }
                 else
                 {

@@ -1,6 +1,6 @@
 namespace ForgeReplay;
 
-/// Rebuilds the puzzle steps (plants and terminals) a replay touched, with their recorded state where there is one.
+/// Rebuilds the puzzle steps (clusters and scans) a replay touched, with their recorded state where there is one.
 internal static class PuzzleRebuild
 {
 	internal readonly record struct Step(ushort Kind, ulong Key, byte[]? Payload);
@@ -13,32 +13,32 @@ internal static class PuzzleRebuild
 	/// </summary>
 	internal static List<Step> Steps(IEnumerable<(ushort Kind, ulong Key)> touched, WorldState state)
 	{
-		var plants = new List<ulong>();
-		var terminals = new List<ulong>();
+		var clusters = new List<ulong>();
+		var scans = new List<ulong>();
 		List<Step> steps = [];
 
-		// Kinds other than 21 and 82 add nothing.
+		// Kinds other than Scan and Cluster add nothing.
 		foreach (var (kind, key) in touched)
 			switch (kind)
 			{
-				case 82: plants.Add(key); break;
-				case 21: terminals.Add(key); break;
+				case EventKind.Cluster: clusters.Add(key); break;
+				case EventKind.Scan: scans.Add(key); break;
 			}
 
-		// First every touched plant and terminal without state.
-		foreach (var key in plants)
-			steps.Add(new(82, key, null));
+		// First every touched cluster and scan without state.
+		foreach (var key in clusters)
+			steps.Add(new(EventKind.Cluster, key, null));
 
-		foreach (var key in terminals)
-			steps.Add(new(21, key, null));
+		foreach (var key in scans)
+			steps.Add(new(EventKind.Scan, key, null));
 
-		// Then the recorded states, and a bare step for each touched terminal that has none.
+		// Then the recorded states, and a bare step for each touched scan that has none.
 		foreach (var (stateKey, pending) in state.Extras)
-			if (stateKey.Kind == 82) steps.Add(new(stateKey.Kind, stateKey.Key, pending));
+			if (stateKey.Kind == EventKind.Cluster) steps.Add(new(stateKey.Kind, stateKey.Key, pending));
 		foreach (var (stateKey, payload) in state.Objects)
-			if (stateKey.Kind == 21) steps.Add(new(stateKey.Kind, stateKey.Key, payload));
-		foreach (var key in terminals)
-			if (!state.Objects.ContainsKey((StateKey)((ushort)21, key))) steps.Add(new(21, key, null));
+			if (stateKey.Kind == EventKind.Scan) steps.Add(new(stateKey.Kind, stateKey.Key, payload));
+		foreach (var key in scans)
+			if (!state.Objects.ContainsKey((StateKey)(EventKind.Scan, key))) steps.Add(new(EventKind.Scan, key, null));
 
 		return steps;
 	}

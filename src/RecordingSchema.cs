@@ -341,15 +341,15 @@ internal sealed class SampleDecoder
                     // The low two bits, the dropped component's index, are carried over. Each
                     // field is checked to fit 15 bits before it is packed back.
                     var from = _rot[entity];
-                    var drop = from & 3UL;
+                    var packed = from & 3UL;
                     for (var k = 0; k < 3; k++)
                     {
                         var element = BlockRecord.Field(from, k) + Compact.ReadVarSigned(body, ref p);
                         if (element is < 0 or > 32767)
                             throw new FormatException($"A turn of entity {entity} leaves the rotation range.");
-                        drop |= (ulong)element << 2 + 15 * k;
+                        packed |= (ulong)element << 2 + 15 * k;
                     }
-                    _rot[entity] = drop;
+                    _rot[entity] = packed;
                 }
                 // SameTurn reuses the stored rotation unchanged.
                 BlockRecord.Unpack(_rot[entity], _scratch);

@@ -58,13 +58,13 @@ internal static class ReplayAssist
     internal static string State()
     {
         var volume = PreLitVolume.Current;
-        var gave = volume == null ? "fog volume none"
+        var volumeText = volume == null ? "fog volume none"
             : $"fog density {volume.m_fogDensity:0.#####} boost {volume.m_densityHeightMaxBoost:0.#####}";
-        uint blocks;
+        uint fogBlock;
         // A failed lookup is reported as block 0.
-        try { blocks = WorldStates.CurrentFog(); }
-        catch (Exception) { blocks = 0; }
-        return $"assist fog {(_fog ? "on" : "off")} brightness {(_bright ? $"on {_brightLevel:0.##}" + (_lease is { Active: true } ? " lease" : " no-lease") : "off")} | {gave} level-fog-block {blocks}";
+        try { fogBlock = WorldStates.CurrentFog(); }
+        catch (Exception) { fogBlock = 0; }
+        return $"assist fog {(_fog ? "on" : "off")} brightness {(_bright ? $"on {_brightLevel:0.##}" + (_lease is { Active: true } ? " lease" : " no-lease") : "off")} | {volumeText} level-fog-block {fogBlock}";
     }
 
     internal static bool Allies
@@ -90,14 +90,14 @@ internal static class ReplayAssist
         var changed = allyViewed != _viewedSeen;
         _viewedSeen = allyViewed;
         // At 60 frames a second this is once a second.
-        var changedPoses = changed || Time.frameCount % 60 == 0; // every 60 frames all markers are checked again
+        var forced = changed || Time.frameCount % 60 == 0; // every 60 frames all markers are checked again
         for (var s = 0; s < 4; s++)
         {
             var stand = Puppeteer.StandInOf(s);
             var ver = stand?.Version ?? -1;
             // Skipped when nothing is forced and the stand's version matches the one the marker
             // drew.
-            if (!changedPoses && ver == Seen[s]) continue;
+            if (!forced && ver == Seen[s]) continue;
             if (!_allies || stand == null || (eyes && s == viewed))
             {
                 // Seen is set to -1, so the slot redraws once it qualifies again.

@@ -50,7 +50,7 @@ internal static class ReplayCamera
     private static Quaternion _shownTurn;
     private static Quaternion _glideTurn;
     private static ViewMode _lastMode;
-    private static int _lastSlot;
+    private static int _lastAim;
 
     internal static ViewMode Mode { get; private set; }
 
@@ -168,7 +168,7 @@ internal static class ReplayCamera
         _pathAt = -1;
         _velocity = Zero;
         _glide = 1;
-        _lastSlot = -1;
+        _lastAim = -1;
         _placed = false;
         if (_pointer == null) _pointer = HudPointer.Toggle("EvtaNix.ForgeReplay");
         _pointer.Enabled = true;
@@ -575,7 +575,7 @@ internal static class ReplayCamera
                 // Smoothing runs only when the last frame showed the same mode and aim and no snap
                 // is pending. Any change jumps straight to the new values, and the glide below
                 // covers the jump.
-                var steady = _placed && !_snap && _lastMode == mode && _lastSlot == aim;
+                var steady = _placed && !_snap && _lastMode == mode && _lastAim == aim;
                 _heading = steady
                     ? Mathf.LerpAngle(_heading, wanted, 1 - Mathf.Exp(-12f * dt))
                     : wanted;
@@ -627,17 +627,17 @@ internal static class ReplayCamera
         {
             // A change of mode or aim glides only when the new spot is under GlideFarthest away.
             // Farther jumps cut, because a long glide would sweep through the level.
-            if ((mode != _lastMode || aim != _lastSlot) && Vector3.Distance(_shown, target) < GlideFarthest)
+            if ((mode != _lastMode || aim != _lastAim) && Vector3.Distance(_shown, target) < GlideFarthest)
             {
                 _glide = 0;
                 _glideFrom = _shown;
                 _glideTurn = _shownTurn;
             }
-            else if (mode != _lastMode || aim != _lastSlot)
+            else if (mode != _lastMode || aim != _lastAim)
                 _glide = 1;
         }
         _lastMode = mode;
-        _lastSlot = aim;
+        _lastAim = aim;
         // A snap comes after the glide check, so it cancels a glide started this same frame.
         if (_snap)
         {

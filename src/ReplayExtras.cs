@@ -24,13 +24,13 @@ internal static class ReplayExtras
         // must still be read to reach the later fields. Thrown reads this same position as its
         // key.
         r.U();
-        var instance = (int)r.U();
-        var catalog = (int)r.U();
+        var clip = (int)r.U();
+        var clipSize = (int)r.U();
         var flags = r.U();
-        var calls = (int)r.U();
-        // Instance and call count are stored plus one, so a stored zero decodes to -1. Only bit 0
+        var stamina = (int)r.U();
+        // Clip and stamina are stored plus one, so a stored zero decodes to -1. Only bit 0
         // of flags is used.
-        gun = new PlayerGun(instance - 1, catalog, (flags & 1) != 0, calls - 1);
+        gun = new PlayerGun(clip - 1, clipSize, (flags & 1) != 0, stamina - 1);
         return true;
     }
 
@@ -86,22 +86,22 @@ internal static class ReplayExtras
         return true;
     }
 
-    internal static List<(uint Slot, int Addition, List<(uint Attribute, float Value)> Attributes)> Boosters(
+    internal static List<(uint Booster, int Uses, List<(uint Effect, float Value)> Effects)> Boosters(
         WorldState state, int slot)
     {
         // A missing entry yields an empty list, never null.
         var result = new List<(uint, int, List<(uint, float)>)>();
-        if (!state.Extras.TryGetValue((StateKey)((ushort)86, (ulong)slot), out var body)) { return result; }
+        if (!state.Extras.TryGetValue((StateKey)(EventKind.Boosters, (ulong)slot), out var body)) { return result; }
         var r = PayloadReader.Over(body);
         r.U();
-        for (var parts = r.U(); parts > 0; parts--)
+        for (var boosters = r.U(); boosters > 0; boosters--)
         {
-            var partSlot = (uint)r.U();
-            var addition = (int)r.U();
-            var attributes = new List<(uint, float)>();
-            // Attribute values are signed thousandths, so a stored -250 decodes to -0.25.
-            for (var nodes = r.U(); nodes > 0; nodes--) { attributes.Add(((uint)r.U(), r.S() / 1000f)); }
-            result.Add((partSlot, addition, attributes));
+            var booster = (uint)r.U();
+            var uses = (int)r.U();
+            var effects = new List<(uint, float)>();
+            // Effect values are signed thousandths, so a stored -250 decodes to -0.25.
+            for (var count = r.U(); count > 0; count--) { effects.Add(((uint)r.U(), r.S() / 1000f)); }
+            result.Add((booster, uses, effects));
         }
         return result;
     }
@@ -112,11 +112,11 @@ internal static class ReplayExtras
         if (!state.Extras.TryGetValue((StateKey)(EventKind.EnemyMind, (ulong)entity), out var body)) { return false; }
         var r = PayloadReader.Over(body);
         r.U();
-        var mode = (int)r.U() - 1;
+        var target = (int)r.U() - 1;
         var flags = r.U();
-        // Bits 0 and 1 of flags are independent booleans. The mode is stored plus one, so a stored
+        // Bits 0 and 1 of flags are independent booleans. The target is stored plus one, so a stored
         // zero becomes -1.
-        mind = new EnemyMind(mode, (flags & 1) != 0, (flags & 2) != 0, (int)r.U());
+        mind = new EnemyMind(target, (flags & 1) != 0, (flags & 2) != 0, (int)r.U());
         return true;
     }
 
@@ -148,10 +148,10 @@ internal static class ReplayExtras
     {
         var r = PayloadReader.Over(payload);
         var key = r.U();
-        var kind = (int)r.U();
-        var phase = r.U();
+        var phase = (int)r.U();
+        var extra = r.U();
         var (x, y, z) = r.Pos();
-        return new ThrownState(key, kind, phase, x, y, z, (uint)r.U(), (int)r.U() - 1);
+        return new ThrownState(key, phase, extra, x, y, z, (uint)r.U(), (int)r.U() - 1);
     }
 
     internal static IEnumerable<ThrownState> ThrownNow(WorldState state)

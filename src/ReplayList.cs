@@ -737,8 +737,8 @@ internal static class ReplayList
             return;
         }
         // True when nothing blocks Play.
-        bool blockedHere = blocked == null;
-        if (blockedHere && OthersInLobby())
+        bool playable = blocked == null;
+        if (playable && OthersInLobby())
         {
             // Confirmed, because playing means leaving the lobby the others are
             // still in.
@@ -746,7 +746,7 @@ internal static class ReplayList
         }
         else
         {
-            details.AddButton(UIText.Key("list.play"), () => Choose(e), true, 0, blockedHere, blocked == null ? null : UIText.Plain(blocked));
+            details.AddButton(UIText.Key("list.play"), () => Choose(e), true, 0, playable, blocked == null ? null : UIText.Plain(blocked));
         }
         details.AddButton(UIText.Key(e.Starred ? "list.unstar" : "list.dostar"), () => Star(screen, e), false, 1);
         details.AddButton(UIText.Plain(_ui.Text("list.more") + (_more ? " ^" : " v")), () =>

@@ -140,13 +140,13 @@ internal static partial class ReplayScreen
         // No known name: strip the data id and the prefix before the first underscore, and
         // read what is left as words.
         string suffix = "_" + dataId.ToString(CultureInfo.InvariantCulture);
-        int piece = asset.IndexOf('_');
+        int underscore = asset.IndexOf('_');
         // The name is trimmed only if at least one character lies between the first underscore and
         // the id suffix. With id 31, "pre_big_runner_31" becomes "big runner", but "pre_31" keeps
         // its underscore and reads as "pre 31".
-        if (asset.EndsWith(suffix, StringComparison.Ordinal) && piece >= 0 && piece < asset.Length - suffix.Length - 1)
+        if (asset.EndsWith(suffix, StringComparison.Ordinal) && underscore >= 0 && underscore < asset.Length - suffix.Length - 1)
         {
-            asset = asset[(piece + 1)..^suffix.Length];
+            asset = asset[(underscore + 1)..^suffix.Length];
         }
 
         return asset.Replace('_', ' ');
@@ -398,12 +398,12 @@ internal static partial class ReplayScreen
     /// or behind the camera counts as not on screen.</summary>
     private static bool OnScreen(Camera camera, Vector3 world, HudBox screen, out float x, out float y)
     {
-        Vector3 around = camera.WorldToViewportPoint(world);
-        x = screen.Left + around.x * (screen.Right - screen.Left);
-        y = screen.Bottom + around.y * (screen.Top - screen.Bottom);
+        Vector3 viewport = camera.WorldToViewportPoint(world);
+        x = screen.Left + viewport.x * (screen.Right - screen.Left);
+        y = screen.Bottom + viewport.y * (screen.Top - screen.Bottom);
         // x and y are filled in even when the point is off screen or behind the camera. Only the
         // return value says whether to use them.
-        return around.z > 0f && around.x is >= 0f and <= 1f && around.y is >= 0f and <= 1f;
+        return viewport.z > 0f && viewport.x is >= 0f and <= 1f && viewport.y is >= 0f and <= 1f;
     }
 
     /// <summary>What the followed man does at a terminal, shown while he is at one.

@@ -75,7 +75,7 @@ internal static partial class ReplayScreen
     /// 101 entries cover 0 through 100 inclusive.
     /// </summary>
     private static readonly string[] Percents = new string[101];
-    private static readonly (float x, float y, float yaw)[] TagsPlaced = new (float, float, float)[4];
+    private static readonly (float x, float y, float width)[] TagsPlaced = new (float, float, float)[4];
     private static readonly List<Pop> Pops = new();
     private static readonly (string text, string icon)[] ObjectiveTexts = new (string, string)[3];
     private static readonly (ulong zone, ulong squad)[] ObjectiveSeen = new (ulong, ulong)[3];

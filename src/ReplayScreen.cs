@@ -511,14 +511,15 @@ internal static partial class ReplayScreen
             const float barWidth = 480f;
             _hints?.Hide();
             canvas.Rect(x, y, right - left, top - bottom, Black);
-            var (ready, done, total, landed, elapsed, limit) = Replayer.PrepareProgress();
-            // One step for being ready, one per item done and four for landing. Example: ready, 3
-            // of 6 done and 2 landed gives (1 + 3 + 2) / 11 ≈ 0.55. Done is capped at total, so
-            // the bar never runs past full on that count.
+            var (lifted, bodies, total, gearDone, elapsed, limit) = Replayer.PrepareProgress();
+            // One step for leaving the elevator, one per player body made and four for the gear.
+            // Example: out of the elevator, 3 of 6 bodies and 2 pieces of gear on gives
+            // (1 + 3 + 2) / 11 ≈ 0.55. Bodies are capped at total, so the bar never runs past full
+            // on that count.
             int steps = 1 + total + 4;
-            float share = System.Math.Clamp(((ready ? 1 : 0) + System.Math.Min(done, total) + landed) / (float)steps, 0f, 1f);
+            float share = System.Math.Clamp(((lifted ? 1 : 0) + System.Math.Min(bodies, total) + gearDone) / (float)steps, 0f, 1f);
             canvas.Text(_ui!.Text("screen.preparing"), x, y + 58f, 22f, UIKitColors.MenuOver, HudAlign.Center, true);
-            canvas.Text(_ui.Text(ready ? "prepare.waiting" : "prepare.landing", new object[] { done, total, landed, 4 }),
+            canvas.Text(_ui.Text(lifted ? "prepare.waiting" : "prepare.landing", new object[] { bodies, total, gearDone, 4 }),
                 x, y + 24f, 16f, UIKitColors.GameText, HudAlign.Center, false);
             canvas.Rect(x, y - 4f, barWidth, 8f, Fade(UIKitColors.GameText, 0.15f));
             // Rect is placed by its centre, as the full-screen rect above shows. So the bar's

@@ -577,8 +577,8 @@ internal static class Replayer
 			if (_preparing && !_leftElevator) return;
 			Recorded.Read(_clock.PositionMs, Pending!.Header!.Players);
 			if (_preparing | inFirstPerson) FirstPerson.Keep(_timeline.State, _follow, Pending.Header.Players);
-			var eyes = ReplayCamera.Mode == ViewMode.Eye ? (Vector3?)ReplayCamera.Shown : null;
-			Puppeteer.Sync(_timeline.State, _clock.PositionMs, _follow, ReplayCamera.Mode == ViewMode.Eye || FirstPerson.Active, eyes,
+			var view = ReplayCamera.Mode == ViewMode.Eye ? (Vector3?)ReplayCamera.Shown : null;
+			Puppeteer.Sync(_timeline.State, _clock.PositionMs, _follow, ReplayCamera.Mode == ViewMode.Eye || FirstPerson.Active, view,
 				_clock.Playing ? _clock.Speed : 0f, delta, Pending.Header.Players);
 			Carried.Frame(_timeline.State);
 			// The observer sweep runs at most once a second.

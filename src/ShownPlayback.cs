@@ -275,7 +275,7 @@ internal static class ShownPlayback
                     break;
                 // A styled beam that could not be built or was released draws nothing.
                 case ShownKind.BeamStyled:
-                    if (held.Beam is { Alive: true } beam2) beam2.Show(held.At, held.To);
+                    if (held.Beam is { Alive: true } beam) beam.Show(held.At, held.To);
                     break;
             }
         }
@@ -490,11 +490,11 @@ internal static class ShownPlayback
         if (label == null) return;
         // A label such as "steps/run" plays "run" from library "steps". A label without a slash
         // finds no library and is noted whole.
-        var at_slash = label.IndexOf('/');
-        var library = at_slash < 0 ? null : AudioLibrary.Find(label[..at_slash]);
-        var sound = at_slash < 0 ? label : label[(at_slash + 1)..];
+        var slash = label.IndexOf('/');
+        var library = slash < 0 ? null : AudioLibrary.Find(label[..slash]);
+        var sound = slash < 0 ? label : label[(slash + 1)..];
         if (library == null)
-        { Skipped.Note("a sound library this install does not have", at_slash < 0 ? label : label[..at_slash]); return; }
+        { Skipped.Note("a sound library this install does not have", slash < 0 ? label : label[..slash]); return; }
         if (!library.Has(sound)) { Skipped.Note("a sound this install's library does not have", label); return; }
         var options = new PlayOptions { Gain = gain, Pitch = pitch, Variant = variant };
         // Place 0 plays the sound without a position.

@@ -186,8 +186,8 @@ internal static class ShownPoses
         if (clip == null && name.StartsWith("game/", StringComparison.Ordinal) && animator != null)
         {
             // A clip of the game's own animator, captured from it since no file holds it.
-            clip = player.CaptureGameClip(name[5..], animator, null, out var cut);
-            if (clip == null) Skipped.Note("a game clip the puppet cannot play", name + ": " + cut);
+            clip = player.CaptureGameClip(name[5..], animator, null, out var why);
+            if (clip == null) Skipped.Note("a game clip the puppet cannot play", name + ": " + why);
         }
         else if (clip == null) Skipped.Note("a clip this install does not have (its mod is not installed)", name);
         return Clips[id] = clip;

@@ -127,9 +127,9 @@ internal sealed partial class ShownRecorder : IShownObserver
         States[name] = value;
         try
         {
-            int name1 = (int)NameId(name);
-            ShownCodec.Write(Rec.Begin(), new TrackedStateRecord(name1, value));
-            Rec.EmitState(115, (ulong)name1);
+            int nameId = (int)NameId(name);
+            ShownCodec.Write(Rec.Begin(), new TrackedStateRecord(nameId, value));
+            Rec.EmitState(EventKind.TrackedState, (ulong)nameId);
         }
         catch (Exception e) { Rec.Fail("tracked-state", e); }
     }
@@ -518,23 +518,23 @@ internal sealed partial class ShownRecorder : IShownObserver
             if (!(p.Joints[j] > 0)) continue;
             mask |= 1UL << j;
             // When every included joint is at least 0.995, the per-joint bytes are left out. With
-            // no joint included, the mask is 0 and at stays null.
+            // no joint included, the mask is 0 and weights stays null.
             all &= p.Joints[j] >= 0.995f;
         }
-        byte[]? at = null;
+        byte[]? weights = null;
         if (!all)
         {
-            at = new byte[System.Numerics.BitOperations.PopCount(mask)];
+            weights = new byte[System.Numerics.BitOperations.PopCount(mask)];
             int k = 0;
             for (int j = 0; j < p.Joints.Length; j++)
                 if (p.Joints[j] > 0)
-                    at[k++] = (byte)Math.Clamp((int)MathF.Round(p.Joints[j] * 100), 1, 100);
+                    weights[k++] = (byte)Math.Clamp((int)MathF.Round(p.Joints[j] * 100), 1, 100);
         }
         // Example: Now 50000 and Elapsed 1.25 give a start of 48750.
         long start = PlayerRecorder.Now - (long)MathF.Round(p.Elapsed * 1000);
         ShownCodec.Write(Rec.Begin(), new ShownPoseRecord(false, kind, id, p.Track,
-            (int)name, start, p.Loop, p.Weight, p.FadeIn, p.FadeOut, mask, at, 0));
-        Rec.EmitState(98, (ulong)id, p.Track, kind);
+            (int)name, start, p.Loop, p.Weight, p.FadeIn, p.FadeOut, mask, weights, 0));
+        Rec.EmitState(EventKind.ShownPose, (ulong)id, p.Track, kind);
     }
 
     private static byte Resolve(Transform on, out int id, out string path)

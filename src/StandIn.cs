@@ -122,7 +122,7 @@ internal sealed class StandIn : IDisposable
             GameObject body = UnityEngine.Object.Instantiate(source, hold.transform);
             body.name = "StandIn";
 
-            PlayerSyncModelData models2 = body.GetComponentInChildren<PlayerSyncModelData>(true);
+            PlayerSyncModelData modelData = body.GetComponentInChildren<PlayerSyncModelData>(true);
             Player.PlayerSyncIK sync = body.GetComponentInChildren<Player.PlayerSyncIK>(true);
             // The IK script and its parts survive the strip, so KeepIK can set them up.
             var keep = new HashSet<IntPtr>();
@@ -135,7 +135,7 @@ internal sealed class StandIn : IDisposable
                     sync.m_fullbodyBipedIK, sync.m_FPSSpineIK, sync.m_FPSLookAt })
                     if (part != null && keep.Add(part.Pointer)) parts.Add(part);
             }
-            Transform socket = models2 != null ? models2.ItemAlign : null;
+            Transform socket = modelData != null ? modelData.ItemAlign : null;
             Strip(body, keep);
             var animator = body.GetComponentInChildren<Animator>(true);
             // Destroying the holder takes the half-built body with it.
@@ -375,8 +375,8 @@ internal sealed class StandIn : IDisposable
         {
             if (r == null || !r.enabled || r.forceRenderingOff) continue;
             meshes++;
-            float xz = r.bounds.size.magnitude;
-            if (xz > largest) { largest = xz; largestName = r.name; }
+            float size = r.bounds.size.magnitude;
+            if (size > largest) { largest = size; largestName = r.name; }
         }
         sb.Append(" meshes ").Append(meshes).Append(" largest ").Append(largestName).Append(' ')
           .Append(largest.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture)).Append(" m");
@@ -683,8 +683,8 @@ internal sealed class StandIn : IDisposable
         // Without a head bone, the head is taken as 1.6 m above the body's position.
         Vector3 head = _head != null ? _head.position : body + new Vector3(0, 1.6f, 0);
         // The look scaled to LampForward long: a look of (0, 0, 2) gives (0, 0, 0.2).
-        Vector3 flat = _look * (LampForward / Mathf.Sqrt(sq));
-        Vector3 at = head + flat;
+        Vector3 ahead = _look * (LampForward / Mathf.Sqrt(sq));
+        Vector3 at = head + ahead;
         _lampAt.SetPositionAndRotation(at, Quaternion.LookRotation(_look));
     }
 

@@ -50,12 +50,12 @@ internal static class Terminals
     /// Keys to drop from Dirty, gathered first since a HashSet cannot change while it is
     /// enumerated.
     /// </summary>
-    private static readonly List<ulong> Set = new();
+    private static readonly List<ulong> Cleaned = new();
     private const string NoTerminal = "a recorded terminal has no terminal of the replay level at its recorded place";
 
     internal static void Reset()
     {
-        _all = null; ByKey.Clear(); Built.Clear(); Shown.Clear(); StateShown.Clear(); Dirty.Clear(); Missing.Clear(); Set.Clear(); Lines.Clear(); Caught.Clear();
+        _all = null; ByKey.Clear(); Built.Clear(); Shown.Clear(); StateShown.Clear(); Dirty.Clear(); Missing.Clear(); Cleaned.Clear(); Lines.Clear(); Caught.Clear();
     }
 
     /// <summary>A state change or someone using the terminal, when it is reached rather than jumped into; a jump restores.</summary>
@@ -105,16 +105,16 @@ internal static class Terminals
     {
         var report = Replayer.Report;
         if (Dirty.Count == 0 || report == null) return;
-        Set.Clear();
+        Cleaned.Clear();
         foreach (var key in Dirty)
         {
             // A screen that throws is still unmarked, so it is not retried every frame; its
             // message is noted once.
-            try { if (Screen(report, key, nowMs)) Set.Add(key); }
-            catch (Exception ex) { Skipped.Note("a recorded terminal screen could not be shown", ex.Message); Set.Add(key); }
+            try { if (Screen(report, key, nowMs)) Cleaned.Add(key); }
+            catch (Exception ex) { Skipped.Note("a recorded terminal screen could not be shown", ex.Message); Cleaned.Add(key); }
         }
-        foreach (var key in Set) Dirty.Remove(key);
-        Set.Clear();
+        foreach (var key in Cleaned) Dirty.Remove(key);
+        Cleaned.Clear();
     }
 
     internal static void Jumped(WorldState state)
@@ -125,14 +125,14 @@ internal static class Terminals
             var terminal = Find(report, key); if (terminal == null) continue;
             // The state is set to what the log has at the point jumped to, and the screen is marked to be rebuilt; a
             // terminal the log never changed is left as it was.
-            ulong state0 = 0, user = 0;
+            ulong terminalState = 0, user = 0;
             // With no marked state in the log, state and user stay 0.
             if (state.Extras.TryGetValue((StateKey)(ReplayExtras.TerminalState, key), out var marked))
             {
-                var rd = new PayloadReader(marked); rd.U(); state0 = rd.U(); user = rd.U();
+                var rd = new PayloadReader(marked); rd.U(); terminalState = rd.U(); user = rd.U();
             }
             // A terminal never set and at 0 is left alone; one set before is set back, even to 0.
-            if (StateShown.ContainsKey(key) || state0 != 0) SetState(key, terminal, state0, user, false);
+            if (StateShown.ContainsKey(key) || terminalState != 0) SetState(key, terminal, terminalState, user, false);
             // Marked only if it showed something before or the log has any screen for it.
             if (Shown.ContainsKey(key) || report.TerminalScreenAt(key, uint.MaxValue, 0, null, out _) > 0) Dirty.Add(key);
         }

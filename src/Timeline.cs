@@ -349,12 +349,12 @@ internal sealed class Timeline
             {
                 var reader = PayloadReader.Over(payload);
                 int agent = (int)reader.U();
-                ulong serial = reader.U(), data = reader.U();
+                ulong dataId = reader.U(), dimension = reader.U();
                 // The position is read only to move past it.
                 reader.Pos();
                 bool fresh = !State.Enemies.ContainsKey(agent);
                 // The last value is stored in tenths. For example, 125 becomes 12.5.
-                State.Enemies[agent] = (serial, data, reader.U() / 10f);
+                State.Enemies[agent] = (dataId, dimension, reader.U() / 10f);
                 // A spawn of an enemy already known is not reported again.
                 if (fresh)
                     onEvent?.Invoke(r);
@@ -394,9 +394,9 @@ internal sealed class Timeline
                 var reader = PayloadReader.Over(payload);
                 uint item = (uint)reader.U();
                 var (x, y, z) = reader.Pos();
-                uint area = (uint)reader.U();
-                ulong data = reader.U();
-                State.ItemSpawns.Add(new ItemSpawned(r.TimeMs, item, x, y, z, area, data, reader.U() == 1));
+                uint mode = (uint)reader.U();
+                ulong key = reader.U();
+                State.ItemSpawns.Add(new ItemSpawned(r.TimeMs, item, x, y, z, mode, key, reader.U() == 1));
                 onEvent?.Invoke(r);
                 return;
             }
