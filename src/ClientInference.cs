@@ -183,7 +183,7 @@ sealed class ClientInference
                 {
                     int slot = (int)(r.U() & 3);
                     int locomotion = (int)r.U();
-                    r.U();                                       // second of the pair
+                    r.U();                                       // wielded slot
                     int infection = (int)r.U();
                     // The low bit is forced on so a Downed at time 0 still reads as set; this
                     // shifts the stamp by at most 1 ms.
@@ -208,7 +208,7 @@ sealed class ClientInference
             case PuppetWorld.Tongue:
                 {
                     int entity = (int)r.U();
-                    ulong state = r.U();          // Launched = 0, Retracted_Finished = 1, Retracted_Pulled = 2
+                    ulong state = r.U();          // 2 launched, 0 attack out, 1 drawn back in
                     var (lx, ly, lz) = r.Pos();
                     if (state == 0)
                     {
@@ -224,14 +224,14 @@ sealed class ClientInference
             case PuppetWorld.Projectile:
                 // Only kind 0 is recorded as a hurt cause.
                 if (r.U() != 0) break;                  // projectile only
-                r.U();                                  // owner
+                r.U();                                  // id
                 {
                     var (x, y, z) = r.Pos();
                     _causes.Add(new Cause(timeMs, HurtSource.Projectile, -1, x, y, z));
                 }
                 break;
             case PuppetWorld.Explosion:
-                r.U(); // weapon slot, unused
+                r.U(); // kind, 1 for foam; unused
 
                 (var px, var py, var pz) = r.Pos();
                 _causes.Add(new Cause(timeMs, HurtSource.Explosion, -1, px, py, pz));
@@ -239,7 +239,7 @@ sealed class ClientInference
             case PuppetWorld.Noise:
                 {
                     ulong slot = r.U();
-                    r.U();                              // weapon slot
+                    r.U();                              // noise type
                     var (nx, ny, nz) = r.Pos();
                     // Slots above 3 become -1, which still counts as a wake candidate but names no
                     // player. The radius arrives in tenths, so 75 becomes 7.5.
@@ -260,7 +260,7 @@ sealed class ClientInference
                 {
                     ulong node = r.U();
                     ulong release = r.U();
-                    r.U();                              // gear
+                    r.U();                              // owner slot plus one
                     var (x, y, z) = r.Pos();
                     // The set reports each node once; later release-0 syncs of the same node are
                     // ignored.

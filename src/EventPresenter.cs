@@ -670,8 +670,8 @@ internal static class EventPresenter
     private static void Downed(PayloadReader read)
     {
         var slot = (int)read.U() & 3;
-        // The down flag is the eighth field here. DownedAt skips seven fields instead because its
-        // payload has no leading slot.
+        // The down flag is the eighth field here. DownedAt skips seven fields instead because it
+        // skips the leading slot rather than reading it.
         for (var i = 0; i < 6; i++)
         {
             read.U();

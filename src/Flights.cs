@@ -60,7 +60,7 @@ internal static class Flights
     }
 
     /// <summary>
-    /// Where a recorded shot is now. <paramref name="type"/> is the creature kind plus one,
+    /// Where a recorded shot is now. <paramref name="type"/> is the projectile kind plus one,
     /// or <c>0</c> for "nothing has named one" — <see cref="Fired"/> is consulted then.
     /// </summary>
     internal static void Sample(ulong id, uint timeMs, Vector3 at, ulong type, Vector3 heading)

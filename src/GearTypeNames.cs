@@ -7,7 +7,7 @@ namespace ForgeReplay;
 
 /// <summary>
 /// Resolves a loadout line's gear to a public name from its data blocks.
-/// Melee and throwable lines use the category's name. Other lines use
+/// Melee and tool lines use the category's name. Other lines use
 /// the archetype's name, falling back to the category's. Results are
 /// cached by the line's text.
 /// </summary>

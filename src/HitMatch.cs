@@ -69,8 +69,8 @@ internal sealed class HitMatch
         read.U();
         read.Pos();
         (float x, float y, float z) = read.Pos();
-        // The recorder's own shots are never matched here. Only a payload carrying exactly one
-        // entry of the ray kind is matched; anything else returns -1.
+        // The recorder's own shots are never matched here. Only a shot that struck something (1)
+        // with a hit of the ray kind, an enemy, is matched; anything else returns -1.
         if (slot == _recorder || read.U() != 1 || read.U() != TelemetryKinds.Ray) return -1;
         int entity = Nearest(state, timeMs, x, y, z, Reach);
         if (entity >= 0) Hit(timeMs, entity, slot, 0);

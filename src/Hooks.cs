@@ -1846,7 +1846,7 @@ namespace ForgeReplay
                     var entity = EnemyRecorder.Entity(enemy);
                     if (entity < 0) return;
                     var now = PlayerRecorder.Now;
-                    // Both scream hooks at 453 can report the same scream, so a second kind-0 row
+                    // Both scream hooks can report the same scream, so a second kind-0 row
                     // for one entity within RepeatMs is dropped. Scout screams are never
                     // deduplicated.
                     if (kind == 0 && LastScream.TryGetValue(entity, out var last) && now - last <= RepeatMs) return;

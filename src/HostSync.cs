@@ -9,7 +9,7 @@ namespace ForgeReplay;
 
 /// <summary>
 /// The host's side of the shared record. While recording with a viewer present, the host
-/// batches what its own game resolved (hits, wakings, hurts, supplies, reloads, light rays)
+/// batches what its own game resolved (hits, wakings, hurts, supplies, pack uses, light rays)
 /// and sends it to every peer, together with a periodic snapshot of the players' totals.
 /// A peer writes what it receives from the host into its own record.
 /// </summary>
@@ -132,7 +132,7 @@ internal static class HostSync
     }
 
     /// <summary>
-    /// One of the host's players reloaded.
+    /// One of the host's players used a resource pack.
     /// </summary>
     internal static void Pack(int slot)
     {

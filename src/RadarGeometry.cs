@@ -1,6 +1,6 @@
 namespace ForgeReplay;
 
-/// The noise radar's silhouette: one spoke per axis, each reaching that axis's score, with zero at the centre.
+/// The rating radar's silhouette: one spoke per axis, each reaching that axis's score, with zero at the centre.
 internal static class RadarGeometry
 {
 	internal static (float X, float Y) Axis(int axis, int axes)

@@ -19,11 +19,11 @@ internal readonly record struct PlayerEntry(
 // A named part and its content hash.
 internal readonly record struct NamedHash(String Name, String Hash);
 
-// The session's header: the build, plugins, content, rundown, seeds and
-// roster a replay starts from.
 // How the recorder came into the level: at its launch, or joining one under way.
 internal enum StartMode : Byte { Launch, MidJoin }
 
+// The session's header: the build, plugins, content, rundown, seeds and
+// roster a replay starts from.
 internal sealed class ReplayHeader
 {
     internal const UInt32 FormatVersion = 13;

@@ -224,8 +224,8 @@ namespace ForgeReplay
                 foreach (var one in series)
                 {
                     json.WriteStartArray();
-                    // Each point is a [time, value] pair. The value is cast to int, so fractions
-                    // are truncated, not rounded: 63.9 becomes 63.
+                    // Each point is a [time, value] pair. Series stores whole-number values (short),
+                    // so the cast to int loses nothing.
                     for (int i = 0; i < one.Times.Count; i++) { json.WriteStartArray(); json.WriteNumberValue(one.Times[i]); json.WriteNumberValue((int)one.Values[i]); json.WriteEndArray(); }
                     json.WriteEndArray();
                 }

@@ -177,7 +177,7 @@ internal static class ShownPoses
         return Players[body] = player;
     }
 
-    /// <summary>A clip is looked up once per level and remembered, also when it is not found.</summary>
+    /// <summary>A found clip is remembered and reused; one not found is looked up again.</summary>
     private static JointClip Clip(int id, string name, JointPlayer player, Animator animator)
     {
         // Only a found clip is reused; one not found is searched again on the next Begin.

@@ -53,7 +53,7 @@ internal sealed class Timeline
 
     internal WorldState State { get; } = new();
 
-    /// The serial of the enemy the last death removed, zero if it was not known.
+    /// The data id of the enemy the last death removed, zero if it was not known.
     internal ulong GoneData { get; private set; }
 
     internal uint DurationMs { get; }
