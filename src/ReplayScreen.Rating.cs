@@ -77,8 +77,8 @@ internal static partial class ReplayScreen
     private static readonly string[] Percents = new string[101];
     private static readonly (float x, float y, float width)[] TagsPlaced = new (float, float, float)[4];
     private static readonly List<Pop> Pops = new();
-    private static readonly (string text, string icon)[] ObjectiveTexts = new (string, string)[3];
-    private static readonly (ulong zone, ulong squad)[] ObjectiveSeen = new (ulong, ulong)[3];
+    private static readonly (string title, string text)[] ObjectiveTexts = new (string, string)[3];
+    private static readonly (ulong stage, ulong step)[] ObjectiveSeen = new (ulong, ulong)[3];
     private static int _timerSeconds = -1;
     private static string _timerTitle = "";
     private static string _timerText = "";
