@@ -513,8 +513,8 @@ internal static partial class ReplayScreen
             canvas.Rect(x, y, right - left, top - bottom, Black);
             var (lifted, bodies, total, gearDone, elapsed, limit) = Replayer.PrepareProgress();
             // One step for leaving the elevator, one per player body made and four for the gear.
-            // Example: out of the elevator, 3 of 6 bodies and 2 pieces of gear on gives
-            // (1 + 3 + 2) / 11 ≈ 0.55. Bodies are capped at total, so the bar never runs past full
+            // Example: out of the elevator, 3 of 4 bodies and 2 pieces of gear on gives
+            // (1 + 3 + 2) / 9 ≈ 0.67. Bodies are capped at total, so the bar never runs past full
             // on that count.
             int steps = 1 + total + 4;
             float share = System.Math.Clamp(((lifted ? 1 : 0) + System.Math.Min(bodies, total) + gearDone) / (float)steps, 0f, 1f);

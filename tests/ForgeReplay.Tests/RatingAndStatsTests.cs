@@ -72,7 +72,7 @@ public class RatingAndStatsTests
         var state = new WorldState();
         state.Poses[2] = new Pose { Present = true, X = 1f, Z = 1f };
         var inference = new ClientInference(state);
-        void Tongue(uint ms, ulong phase) => inference.Take(ms, 36, new PayloadWriter().Reset().U(9).U(phase).Pos(1.5f, 0f, 1f).U(0).Span.ToArray());
+        void Tongue(uint ms, ulong phase) => inference.Take(ms, EventKind.Tongue, new PayloadWriter().Reset().U(9).U(phase).Pos(1.5f, 0f, 1f).U(0).Span.ToArray());
         Tongue(100, 0);
         Tongue(900, 1);
         Assert.Equal([(2, 9, false)], inference.Dodges.Select(d => (d.Slot, d.Entity, d.TargetRecorded)));
