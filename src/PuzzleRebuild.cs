@@ -9,7 +9,8 @@ internal static class PuzzleRebuild
 	internal static bool Owns(ushort kind) => kind is EventKind.Scan or EventKind.Cluster;
 
 	/// <summary>
-	/// The result lists plants, then terminals, then recorded states, each in the order given.
+	/// The result lists plants, then terminals that have a recorded state, then recorded states, then the
+	/// terminals that have none, each in the order given.
 	/// </summary>
 	internal static List<Step> Steps(IEnumerable<(ushort Kind, ulong Key)> touched, WorldState state)
 	{
@@ -25,12 +26,12 @@ internal static class PuzzleRebuild
 				case EventKind.Scan: scans.Add(key); break;
 			}
 
-		// First every touched cluster and scan without state.
+		// First every touched cluster, and every touched scan that has a recorded state, without state.
 		foreach (var key in clusters)
 			steps.Add(new(EventKind.Cluster, key, null));
 
 		foreach (var key in scans)
-			steps.Add(new(EventKind.Scan, key, null));
+			if (state.Objects.ContainsKey((StateKey)(EventKind.Scan, key))) steps.Add(new(EventKind.Scan, key, null));
 
 		// Then the recorded states, and a bare step for each touched scan that has none.
 		foreach (var (stateKey, pending) in state.Extras)

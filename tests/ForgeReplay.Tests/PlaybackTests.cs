@@ -105,6 +105,12 @@ public class PlaybackTests
         Assert.Equal((1600u, 1.6f, false, false, (ulong?)1), Standing(timeline));
         timeline.Seek(0);
         Assert.Equal((0u, 0f, false, false, (ulong?)null), Standing(timeline));
+
+        // A touched scan is put bare once, after the recorded states, when it has none of its own.
+        var world = new WorldState();
+        world.Objects[(EventKind.Scan, 2UL)] = [1];
+        Assert.Equal([(EventKind.Scan, 2UL, false), (EventKind.Scan, 2UL, true), (EventKind.Scan, 3UL, false)],
+            PuzzleRebuild.Steps([(EventKind.Scan, 2UL), (EventKind.Scan, 3UL)], world).Select(s => (s.Kind, s.Key, s.Payload != null)));
     }
 
     // Runs of three kills 3 s apart at most, boss kills, rescues of the nearly gone and wipes are picked, each
